@@ -1,0 +1,18 @@
+using System;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Types;
+
+/// <summary>
+/// Pairs a result with any exception raised by the remote handler.
+/// </summary>
+public class AsyncRequestResult<T>
+{
+    public readonly Exception Exception;
+    public readonly T Result;
+
+    public AsyncRequestResult(T result, Exception exception)
+    {
+        Exception = exception;
+        Result = result;
+    }
+}

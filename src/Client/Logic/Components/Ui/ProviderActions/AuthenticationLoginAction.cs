@@ -1,0 +1,11 @@
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+/// <summary>
+/// Common flags for login actions that authenticate the user.
+/// </summary>
+public abstract class AuthenticationLoginAction : LoginAction, IAuthenticationsAction
+{
+    public bool RememberMe { get; set; }
+    public bool UseStoredCredentials { get; set; }
+    public bool AutoLoginOngoing { get; set; }
+}
