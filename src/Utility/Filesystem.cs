@@ -20,13 +20,15 @@ namespace Shared.Utility
             {
                 var fi = File.GetAttributes(path);
                 isLink = (fi & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
-                if (!isLink && checkParent)
-                {
-                    isLink = IsLink(new FileInfo(path).Directory.FullName);
-                }
             }
             catch (IOException)
             {
+            }
+            // The parent is checked even when the path itself does not exist yet, which is the
+            // usual case for a copy destination.
+            if (!isLink && checkParent)
+            {
+                isLink = IsLink(new FileInfo(path).Directory.FullName);
             }
             return isLink;
         }
@@ -252,7 +254,11 @@ namespace Shared.Utility
                 result = result && RemoveFolder(subDir.FullName);
                 try
                 {
-                    subDir.Delete();
+                    // The recursive call above already deleted the directory when it succeeded.
+                    if (Directory.Exists(subDir.FullName))
+                    {
+                        subDir.Delete();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -272,11 +278,11 @@ namespace Shared.Utility
         /// </summary>
         public static DirectoryInfo GetMaxVersionInDirs(IEnumerable<DirectoryInfo> directories)
         {
-            Version maxVersion = null;
+            System.Version maxVersion = null;
             DirectoryInfo maxDirInfo = null;
             foreach (var directory in directories)
             {
-                if (Version.TryParse(directory.Name, out Version version) && version > maxVersion)
+                if (System.Version.TryParse(directory.Name, out System.Version version) && version > maxVersion)
                 {
                     maxVersion = version;
                     maxDirInfo = directory;

@@ -1,0 +1,18 @@
+using System;
+
+namespace Shared.Service.Exceptions
+{
+    public class ProviderNotSupportedException : Exception
+    {
+        public ProviderNotSupportedException(string message) : base(message)
+        {
+        }
+    }
+
+    public class OnboardingProviderNotSupportedException : ProviderNotSupportedException
+    {
+        public OnboardingProviderNotSupportedException(string message) : base(message)
+        {
+        }
+    }
+}
