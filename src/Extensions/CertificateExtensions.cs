@@ -13,5 +13,14 @@ namespace Shared.Extensions
         {
             return Convert.ToHexString(SHA256.HashData(certificate.RawData)).ToLowerInvariant();
         }
+
+        /// <summary>
+        /// The fingerprint of a PEM certificate.
+        /// </summary>
+        public static string GetSha256ThumbprintLower(this string pemCertificate)
+        {
+            using var certificate = X509Certificate2.CreateFromPem(pemCertificate);
+            return certificate.GetSha256ThumbprintLower();
+        }
     }
 }

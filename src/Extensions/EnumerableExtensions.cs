@@ -51,5 +51,26 @@ namespace Shared.Extensions
             }
             return false;
         }
+    
+        /// <summary>
+        /// A new list with the item added, unless it is already there (compared without case).
+        /// </summary>
+        public static IReadOnlyList<string> AddIfNotPresent(this IReadOnlyList<string> items, string item)
+        {
+            var list = (items ?? new List<string>()).ToList();
+            if (!list.Contains(item, System.StringComparer.OrdinalIgnoreCase))
+            {
+                list.Add(item);
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// A new list without the item (compared without case).
+        /// </summary>
+        public static IReadOnlyList<string> RemoveIfPresent(this IReadOnlyList<string> items, string item)
+        {
+            return (items ?? new List<string>()).Where(existing => !string.Equals(existing, item, System.StringComparison.OrdinalIgnoreCase)).ToList();
+        }
     }
 }

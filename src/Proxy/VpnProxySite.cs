@@ -581,7 +581,7 @@ namespace Shared.Proxy
                         }
 
                         uint filelen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                        uint fraglen = (uint)(datalen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                        uint fraglen = (uint)(datalen - CTRL_FRAGMENT_HDR_SIZE);
 
                         if ((long)filelen + fraglen > int.MaxValue - CTRL_MSG_HDR_SIZE - 1)
                         {

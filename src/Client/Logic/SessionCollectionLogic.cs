@@ -326,7 +326,7 @@ public class SessionCollectionLogic : IAsyncDisposable
     /// Always raises OnFinishProfileSwitch, even when nothing is logged out, so waiting listeners
     /// are released.
     /// </summary>
-    public void Logout(bool removeCredentials, ErrorMessage errorMessage)
+    public void Logout(bool removeCredentials, ErrorMessage errorMessage = null)
     {
         // Guard against logouts without profile, ie client states being processed multiple times
 

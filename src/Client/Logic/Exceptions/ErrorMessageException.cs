@@ -43,4 +43,21 @@ namespace Shared.Client.Logic.Exceptions
         {
         }
     }
+
+    /// <summary>
+    /// A failover to another controller of the profile group was started, so this sign-in stops.
+    /// </summary>
+    public class CollectiveFailoverPendingException : Exception
+    {
+    }
+
+    /// <summary>
+    /// The controller asks for an on-boarding one-time password before it signs the user in.
+    /// </summary>
+    public class OnBoardingOtpException : Exception
+    {
+        public string OtpMessage { get; set; }
+
+        public string Username { get; set; }
+    }
 }

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
-using Shared.Client.Logic.Components.Certificates;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Exceptions;

@@ -12,7 +12,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Tokens;
 using Shared.Client.Tokens.Contracts;
-using Shared.Communication.Rpc.Fetcher.Factory;
+using Shared.Client.Logic.Communication.Interfaces;
 using Shared.Cryptography;
 using Shared.Debug;
 using Shared.Extensions;

@@ -18,12 +18,12 @@ using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Cryptography;
+using Shared.Extensions;
 
 using Shared.Debug;
 using Shared.Http.Exceptions;
 using Shared.Ssl.Exceptions;
 using Shared.Utility.Json;
-using Shared.Utility.Json.Exceptions;
 
 using Log = Shared.Debug.Log;
 
@@ -616,7 +616,7 @@ namespace Shared.Client.Logic.Components.Controller
             return _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider);
         }
 
-        private static bool IsMobile => OperatingSystem.IsAndroid() || OperatingSystem.IsIOS();
+        private static bool IsMobile => System.OperatingSystem.IsAndroid() || System.OperatingSystem.IsIOS();
         /// <summary>
         /// Returns true when a DNS server answers within two seconds, even with no records. On
         /// mobile the OS resolver is used instead, and there an empty result counts as

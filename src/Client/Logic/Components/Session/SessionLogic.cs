@@ -38,8 +38,6 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
-using Shared.Client.Utility;
-using Shared.Client.Vpn;
 using Shared.Cryptography;
 using Shared.Debug;
 using Shared.Exceptions;
@@ -291,7 +289,7 @@ namespace Shared.Client.Logic.Components.Session
             var currentTime = Time.GetTimeInSecondsSinceStart();
             // Synchronizing an empty site set with the change flag set closes every site before
             // the VPN driver and client apps are processed.
-            await _sitesLogic.SynchronizeSitesAsync(new Sites(), true, currentTime).ConfigureAwait(false);
+            await _sitesLogic.SynchronizeSitesAsync(new Sites.Types.Sites(), true, currentTime).ConfigureAwait(false);
             ProcessVpnDriver(currentTime);
             await this._clientAppLogic.ProcessAsync();
         }
@@ -442,7 +440,7 @@ namespace Shared.Client.Logic.Components.Session
         private async Task HandleForceProfileSettingsAsync(ProfileSettingsContract profileSettings)
         {
             await this._statusProvider.NotifyOnProfileConfigurationsUpdatedAsync(
-                profileSettings, this.ConfiguringCollectiveIdentifier, isForced: true).ConfigureAwait(false);
+                profileSettings, this.ConfiguringCollectiveIdentifier, applyProfilesDirectly: true).ConfigureAwait(false);
         }
 
         private bool HandleRefreshSelectedProfile()
@@ -620,7 +618,7 @@ namespace Shared.Client.Logic.Components.Session
                     await this._statusProvider.NotifyOnProfileConfigurationsUpdatedAsync(
                         authorizationData.ProfileSettings,
                         this.ConfiguringCollectiveIdentifier,
-                        isForced: applyDirectly);
+                        applyProfilesDirectly: applyDirectly);
                     break;
             }
 
@@ -849,7 +847,7 @@ namespace Shared.Client.Logic.Components.Session
                 this.ClearLoginSettings();
                 this._platformTools.ClearCookies();
                 this._statusProvider.AppSettings.Setup.ClearRememberMe();
-                (this.Profile.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+                (this.Profile.IdentityProvider as IdentityProviders.CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
             }
             this.Logout();
             // The policy's keep-me-signed-in value is carried into the next login attempt.

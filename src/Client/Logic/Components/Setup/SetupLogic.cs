@@ -441,9 +441,9 @@ namespace Shared.Client.Logic.Components.Setup {
       _taskProcessingQueue.Clear();
       OnSetupWillBeUpdated?.Invoke();
 
-      var task = Task.Run(async () => {
+      var task = new Task(() => {
         Log.Info("Reloading profiles.");
-        await _currentSetup.ReloadProfilesForWebAsync().ConfigureAwait(false);
+        _currentSetup.ReloadProfilesForWebAsync().Wait();
         RetrieveSetupAsync();
       });
       _taskProcessingQueue.Enqueue(task);

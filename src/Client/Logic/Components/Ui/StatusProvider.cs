@@ -18,7 +18,6 @@ using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Debug;
-using Shared.Service.Utils;
 
 namespace Shared.Client.Logic.Components.Ui;
 

@@ -6,10 +6,9 @@ using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Communication.Rpc;
 using Shared.Debug;
-using Shared.Service.Interfaces;
 using Shared.Ssl;
 using Shared.Utility;
-using Shared.Utility.Json;
+using Json = Shared.Utility.Json;
 using Shared.Vpn;
 using StreamJsonRpc;
 

@@ -1,7 +1,7 @@
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
-using Shared.Utility.Json;
+using Json = Shared.Utility.Json;
 using System.IO;
 using System.Text.Json;
 using System.Threading.Channels;

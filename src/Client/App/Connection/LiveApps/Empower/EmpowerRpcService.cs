@@ -781,6 +781,6 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
         // The caller receives error code -10 with the message "Not allowed". Browser-side callers
         // that tell this refusal apart from other failures depend on both values, so keep them
         // unchanged.
-        throw new StreamJsonRpc.RemoteInvocationException("Not allowed", -10, (Exception?)null);
+        throw new StreamJsonRpc.LocalRpcException("Not allowed") { ErrorCode = -10 };
     }
 }

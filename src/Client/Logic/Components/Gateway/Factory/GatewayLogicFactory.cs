@@ -1,21 +1,14 @@
 using Microsoft.VisualStudio.Threading;
 using Shared.Base.Stream.Interfaces;
 using Shared.Base.Types;
-using Shared.Client.Assemblies.Platform.Implementation.Mock;
-using Shared.Client.Assemblies.Platform.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.ControlChannel.Factory;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
-using Shared.Client.Logic.Components.Logs.Factory;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
-using Shared.Client.Logic.TunDevice.Interfaces;
-using Shared.CommandChannel.Grpc.Command.Service;
 using Shared.Debug;
 using Shared.Extensions;
-using Shared.Utils;
-using Shared.Utils.Types;
 
 namespace Shared.Client.Logic.Components.Gateway.Factory
 {
@@ -91,9 +84,9 @@ namespace Shared.Client.Logic.Components.Gateway.Factory
                         debugName: debugName,
                         controlChannelFactory: controlChannelFactory,
                         tokenProvider: tokenProvider,
-                        deviceClaimsTokenConsumer: deviceTokenConsumer,
-                        quickRetryTimer: quickRetryTimer,
-                        idleRetryTimer: idleRetryTimer);
+                        deviceTokenConsumer: deviceTokenConsumer,
+                        increasingRetryTimer: quickRetryTimer,
+                        unreachableSiteTimer: idleRetryTimer);
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ namespace Shared.Client.Logic.Components.Gateway.Types;
 /// <summary>
 /// Value type compared by Id and Address, so it works as a dictionary key or in set comparisons.
 /// </summary>
+[method: JsonConstructor]
 public readonly struct ConnectionBroker(string id, string address)
 {
     [JsonPropertyName("id")]

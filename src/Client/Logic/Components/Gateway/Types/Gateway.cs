@@ -5,6 +5,7 @@ namespace Shared.Client.Logic.Components.Gateway.Types;
 /// <summary>
 /// Value record whose equality covers all four fields, including Weight.
 /// </summary>
+[method: JsonConstructor]
 public readonly struct Gateway(string id, string address, string protocol, int weight)
 {
     [JsonPropertyName("id")]

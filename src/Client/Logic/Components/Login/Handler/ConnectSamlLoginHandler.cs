@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Shared.Client.Logic.Components.Controller.Contracts;
-using Shared.Client.Logic.Components.Controller.Gateway;
-using Shared.Client.Logic.Components.Ui.Converters;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
@@ -29,6 +27,14 @@ public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
     /// cancel is ignored and no new provider handler is started.
     /// </summary>
     private bool _tryProviderLogin;
+
+    public ConnectSamlLoginHandler(LoginData loginData, App.AppSettings appSettings, Controller.ControllerLoginApi controllerLoginApi,
+        Ui.Interfaces.IActionCenter actionCenter, ProviderHandlerFactory tokenHandlerFactory)
+        : base(loginData, appSettings, controllerLoginApi, actionCenter, new Resources.AuthenticationDisplayMessages(Resources.DisplayMessages.SamlFailed))
+    {
+        _tokenHandlerFactory = tokenHandlerFactory;
+        _samlProvider = (SamlProvider)loginData.IdentityProvider;
+    }
 
     protected override async Task HandleCancelAsync(ExternalLoginAction action)
     {

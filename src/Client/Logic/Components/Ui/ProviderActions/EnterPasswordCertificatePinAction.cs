@@ -12,6 +12,13 @@ public class EnterPasswordCertificatePinAction : UserAction
 {
     public override string Type => "enterPasswordCertificatePin";
 
+    public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties,
+        Func<string, SignedData> createSignedDataFunction, string groupId) : base(id, message, remedyProperties?.Name, groupId)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public RemedyProperties RemedyProperties { get; }
     /// <summary>
     /// Pin is the only settable member here.

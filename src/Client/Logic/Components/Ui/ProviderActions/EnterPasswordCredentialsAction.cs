@@ -6,6 +6,9 @@ public class EnterPasswordCredentialsAction : UserAction
 {
     public override string Type => "enterPasswordCredentials";
 
+    public EnterPasswordCredentialsAction(string id, string message, RemedyProperties remedyProperties, string groupId)
+        : base(id, message, remedyProperties?.Name, groupId) => RemedyProperties = remedyProperties;
+
     public RemedyProperties RemedyProperties { get; }
     public string Password { set; get; }
 

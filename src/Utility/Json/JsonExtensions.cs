@@ -1,6 +1,4 @@
-using Shared.Utility.Json;
-
-namespace Shared.Extensions
+namespace Shared.Utility.Json
 {
     public static class JsonExtensions
     {

@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Shared.Client.Logic.Components.ClientApps.Types;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Components.ClientApps;
+
+/// <summary>
+/// Keeps the session's list of apps: one per entitlement, replaced per site by what its gateway
+/// reports once it has.
+/// </summary>
+public class ClientAppLogic : IDisposable
+{
+    private readonly ITokenProvider _tokenProvider;
+    private readonly SitesLogic _sitesLogic;
+    private List<ClientApp> _entitlementApps = new();
+
+    public List<ClientApp> ClientApps { get; private set; } = new();
+
+    public ClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic)
+    {
+        _tokenProvider = tokenProvider;
+        _sitesLogic = sitesLogic;
+        _tokenProvider.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdatedAsync;
+    }
+
+    public void ParseEntitlementToken(List<SiteEntitlements> siteEntitlements)
+    {
+        _entitlementApps = ClientAppParser.ParseEntitlements(siteEntitlements ?? new List<SiteEntitlements>());
+    }
+
+    public Task ProcessAsync()
+    {
+        var reported = _sitesLogic.ClientAppSources.SelectMany(source => source.ClientApps).ToList();
+        var reportedSites = reported.Select(app => app.SiteName).ToHashSet();
+        var apps = _entitlementApps.Where(app => !reportedSites.Contains(app.SiteName)).Concat(reported).ToList();
+
+        if (!apps.Select(app => app.ToString()).SequenceEqual(ClientApps.Select(app => app.ToString())))
+        {
+            Log.Debug($"Client apps updated: {string.Join(", ", apps)}");
+            ClientApps = apps;
+        }
+
+        return Task.CompletedTask;
+    }
+
+    private Task HandleEntitlementTokensUpdatedAsync(AuthorizationData authorizationData)
+    {
+        ParseEntitlementToken(authorizationData.SiteEntitlements);
+        return Task.CompletedTask;
+    }
+
+    public void Dispose()
+    {
+        _tokenProvider.OnEntitlementTokensUpdated -= HandleEntitlementTokensUpdatedAsync;
+    }
+}

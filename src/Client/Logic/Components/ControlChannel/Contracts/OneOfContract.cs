@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+/// <summary>
+/// Remedy actions of which the user completes any one.
+/// </summary>
+public class OneOfContract
+{
+    [JsonPropertyName("groupId")] public string GroupId { get; set; }
+    [JsonPropertyName("displayName")] public string DisplayName { get; set; }
+    [JsonPropertyName("actions")] public List<RemedyContract> Actions { get; set; } = new();
+}

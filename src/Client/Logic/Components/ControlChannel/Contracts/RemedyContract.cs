@@ -1,0 +1,18 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+/// <summary>
+/// A remedy action a gateway asks the user to take; also one entry of a one-of group, where Type
+/// names the kind ("display-message", "otp-authentication", "password-authentication", "reason").
+/// </summary>
+public class RemedyContract
+{
+    [JsonPropertyName("type")] public string Type { get; set; }
+    [JsonPropertyName("message")] public string Message { get; set; }
+    [JsonPropertyName("actionIdentifier")] public string ActionIdentifier { get; set; }
+    [JsonPropertyName("claimSuffix")] public string ClaimSuffix { get; set; }
+    [JsonPropertyName("providerId")] public string ProviderId { get; set; }
+    [JsonPropertyName("name")] public string Name { get; set; }
+    [JsonPropertyName("displayName")] public string DisplayName { get; set; }
+}

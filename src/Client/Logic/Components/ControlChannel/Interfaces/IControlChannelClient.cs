@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces;
+
+public interface IControlChannelClient : IDisposable
+{
+    Connection Connection { get; }
+
+    IControlChannelRequestHandler BeginLogin(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken);
+
+    IControlChannelRequestHandler BeginUpdateTokens(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken);
+
+    void BeginSendUnreachableSites(IEnumerable<string> siteNames);
+}

@@ -1,0 +1,23 @@
+using Shared.Vpn;
+
+namespace Shared.Client.Logic.Components.VpnDriver.Interfaces;
+
+public enum VpnDriverCommunicationStatus
+{
+    Connected,
+    Disconnected
+}
+
+public delegate void ErrorDelegate(VpnErrorCode vpnErrorCode, string message);
+
+public delegate void SiteStatusChangedDelegate(Sites.Types.Sites sites, string? ip4, string? ip6);
+
+public delegate void CommunicationStatusChangedDelegate(VpnDriverCommunicationStatus status);
+
+public delegate void ControlChannelMessageReceivedDelegate(string siteId, object message);
+
+public delegate void ControlChannelErrorReceivedDelegate(string siteId);
+
+public delegate void ConnectionChangedDelegate(bool connected);
+
+public delegate void NetworkIdleStatusDelegate(uint secondsIdle);
