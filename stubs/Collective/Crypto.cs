@@ -57,13 +57,18 @@ public class Pki
         Convert.ToHexStringLower(SHA256.HashData(certificate.RawData));
 
     /// <summary>
-    /// The client's RSA public key (PEM, either form, or bare base64 SubjectPublicKeyInfo) signed by
+    /// The client's RSA public key (a PEM signing request, a PEM key, or bare base64 SubjectPublicKeyInfo) signed by
     /// the CA into a client certificate for the distinguished name; PEM out.
     /// </summary>
     public string SignPublicKey(string publicKey, string distinguishedName)
     {
         using var rsa = RSA.Create();
-        if (publicKey.Contains("-----BEGIN"))
+        if (publicKey.Contains("CERTIFICATE REQUEST"))
+        {
+            var csr = CertificateRequest.LoadSigningRequestPem(publicKey, HashAlgorithmName.SHA256);
+            rsa.ImportSubjectPublicKeyInfo(csr.PublicKey.ExportSubjectPublicKeyInfo(), out _);
+        }
+        else if (publicKey.Contains("-----BEGIN"))
         {
             rsa.ImportFromPem(publicKey);
         }

@@ -1,0 +1,258 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace Shared.Tests.EndToEnd;
+
+/// <summary>
+/// Runs the programs as a user starts them from the README: the controller and gateway stand-in,
+/// the driver stand-in and the client service, each on free loopback ports, in a folder of its own.
+/// </summary>
+public sealed class Programs : IDisposable
+{
+    private readonly List<Process> _processes = new();
+    private readonly StringBuilder _collectiveOutput = new();
+    private readonly Process _collective;
+
+    public string Folder { get; } = Directory.CreateTempSubdirectory("client-e2e-").FullName;
+    public int ControllerPort { get; } = FreePort();
+    public int DriverPort { get; } = FreePort();
+    public int UiPort { get; private set; }
+    public Process Service { get; private set; }
+
+    public Programs(Action<JsonNode> changeCollectiveData = null)
+    {
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "stubs", "Collective", "collective.json")));
+        foreach (var gateway in data["gateways"].AsArray())
+        {
+            gateway["port"] = FreePort();
+        }
+        changeCollectiveData?.Invoke(data);
+        var dataPath = Path.Combine(Folder, "collective.json");
+        File.WriteAllText(dataPath, data.ToJsonString());
+
+        _collective = Start("stubs/Collective/bin/{0}/net10.0/Collective.dll", $"{ControllerPort} {dataPath}", _collectiveOutput);
+        WaitFor(() => Output.Contains("Type 'help'"), "the controller stand-in to start");
+        Start("stubs/Driver/bin/{0}/net10.0/Driver.dll", $"{DriverPort}", new StringBuilder());
+    }
+
+    public static string Root { get; } = FindRoot();
+
+    public string Output
+    {
+        get { lock (_collectiveOutput) return _collectiveOutput.ToString(); }
+    }
+
+    public string ProfileUrl(string identityKind) => Output.Split($"Profile URL ({identityKind}): ")[1].Split('\n')[0].Trim();
+
+    /// <summary>
+    /// A line typed on the stand-in's console: a gateway event, or "totp user".
+    /// </summary>
+    public void Type(string line)
+    {
+        _collective.StandardInput.WriteLine(line);
+        _collective.StandardInput.Flush();
+    }
+
+    public void StartService()
+    {
+        UiPort = FreePort();
+        Service = Start("service/bin/{0}/net10.0/client-service.dll",
+            $"--data {Path.Combine(Folder, "data")} --ui-port {UiPort} --driver 127.0.0.1:{DriverPort}", new StringBuilder());
+        WaitFor(() => File.Exists(Path.Combine(Folder, "data", "logs", "client.log")) &&
+                      ReadServiceLog().Contains("Client service started."), "the client service to start");
+    }
+
+    public string ReadServiceLog()
+    {
+        using var stream = new FileStream(Path.Combine(Folder, "data", "logs", "client.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    public void Dispose()
+    {
+        foreach (var process in _processes.Where(p => !p.HasExited))
+        {
+            process.Kill(entireProcessTree: true);
+            process.WaitForExit();
+        }
+    }
+
+    public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline)
+            {
+                throw new TimeoutException($"Waited {seconds}s for {what}.");
+            }
+            Thread.Sleep(100);
+        }
+    }
+
+    private Process Start(string dll, string arguments, StringBuilder output)
+    {
+        var configuration = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
+        var process = new Process
+        {
+            StartInfo = new ProcessStartInfo("dotnet", $"{Path.Combine(Root, string.Format(dll, configuration))} {arguments}")
+            {
+                WorkingDirectory = Folder,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            }
+        };
+        DataReceivedEventHandler append = (_, e) =>
+        {
+            lock (output) output.AppendLine(e.Data);
+        };
+        process.OutputDataReceived += append;
+        process.ErrorDataReceived += append;
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        _processes.Add(process);
+        return process;
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static string FindRoot()
+    {
+        var folder = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(folder, "Shared.sln")))
+        {
+            folder = Path.GetDirectoryName(folder);
+        }
+        return folder;
+    }
+}
+
+/// <summary>
+/// A UI on the Empower link: JSON-RPC requests and notifications, one JSON message a line.
+/// </summary>
+public sealed class Ui : IDisposable
+{
+    private readonly TcpClient _client;
+    private readonly StreamWriter _writer;
+    private readonly Dictionary<int, JsonNode> _answers = new();
+    private readonly List<JsonNode> _notifications = new();
+    private int _lastId;
+
+    public Ui(int port)
+    {
+        _client = new TcpClient("127.0.0.1", port);
+        var stream = _client.GetStream();
+        _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
+        var reader = new StreamReader(stream);
+        new Thread(() =>
+        {
+            try
+            {
+                while (reader.ReadLine() is { } line)
+                {
+                    var message = JsonNode.Parse(line);
+                    lock (_answers)
+                    {
+                        if (message["method"] != null)
+                        {
+                            _notifications.Add(message);
+                            if (message["id"] != null)
+                            {
+                                Send(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = message["id"].DeepClone(), ["result"] = true });
+                            }
+                        }
+                        else
+                        {
+                            _answers[(int)message["id"]] = message;
+                        }
+                        Monitor.PulseAll(_answers);
+                    }
+                }
+            }
+            catch (IOException)
+            {
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>
+    /// Calls a method with named parameters and returns its answer ("result" or "error").
+    /// </summary>
+    public JsonNode Call(string method, object parameters = null, int seconds = 30)
+    {
+        var id = Interlocked.Increment(ref _lastId);
+        Send(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = method, ["params"] = Params(parameters) });
+        lock (_answers)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!_answers.ContainsKey(id))
+            {
+                if (!Monitor.Wait(_answers, deadline - DateTime.UtcNow))
+                {
+                    throw new TimeoutException($"No answer to '{method}'.");
+                }
+            }
+            return _answers[id];
+        }
+    }
+
+    public void Notify(string method, object parameters = null) =>
+        Send(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = Params(parameters) });
+
+    /// <summary>
+    /// The newest state pushed to the UI.
+    /// </summary>
+    public JsonNode State
+    {
+        get
+        {
+            lock (_answers)
+            {
+                return _notifications.LastOrDefault(n => (string)n["method"] == "currentState")?["params"]?["state"];
+            }
+        }
+    }
+
+    public List<JsonNode> Notifications(string method)
+    {
+        lock (_answers)
+        {
+            return _notifications.Where(n => (string)n["method"] == method).Select(n => n["params"]).ToList();
+        }
+    }
+
+    /// <summary>
+    /// Waits until the newest state passes the check, and returns it.
+    /// </summary>
+    public JsonNode WaitForState(Func<JsonNode, bool> check, string what, int seconds = 30)
+    {
+        Programs.WaitFor(() => State is { } state && check(state), what, seconds);
+        return State;
+    }
+
+    public void Dispose() => _client.Dispose();
+
+    private static JsonNode Params(object parameters) =>
+        parameters == null ? new JsonArray() : System.Text.Json.JsonSerializer.SerializeToNode(parameters);
+
+    private void Send(JsonNode message)
+    {
+        lock (_writer)
+        {
+            _writer.WriteLine(message.ToJsonString());
+        }
+    }
+}
