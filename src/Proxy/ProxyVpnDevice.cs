@@ -294,8 +294,8 @@ public class ProxyVpnDevice : IVpnDevice
 
             var newDeployment = Serializer.ToObject<VpnDeployment>(deploymentJson);
             // This second check catches JSON that differs only in text but deserializes to an
-            // equal deployment.
-            if (newDeployment.Equals(_vpnDeployment))
+            // equal deployment with the same credentials.
+            if (newDeployment.Equals(_vpnDeployment) && (p12 == _p12) && (ca == _ca))
             {
                 return;
             }

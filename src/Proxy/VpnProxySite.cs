@@ -572,7 +572,7 @@ namespace Shared.Proxy
                     }
                 case VpnSubTypeFragment: // Fragment packet, if fragmented then add to fragmented packet.
                     {
-                        if (datalen <= (CTRL_FRAGMENT_HDR_SIZE + 5))
+                        if (datalen <= CTRL_FRAGMENT_HDR_SIZE)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Too short fragment"));
                             fragmentPacketPos = 0;

@@ -166,11 +166,16 @@ public static class SdpProxyWrapper
         state.Log(LogLevel.Info, $"Gateway {id} removed");
     }
 
+    /// <summary>
+    /// Drops every gateway, closing its tunnel, and the routes and DNS settings.
+    /// </summary>
     public static void sdp_proxy_reset(IntPtr proxy)
     {
         var state = Of(proxy);
         lock (state)
         {
+            foreach (var gateway in state.Gateways.Values)
+                SslWrapper.shim_disconnect(gateway.Tunnel);
             state.Gateways.Clear();
             state.Routes.Clear();
             state.ExcludedRoutes.Clear();
