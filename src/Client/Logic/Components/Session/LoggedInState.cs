@@ -29,18 +29,14 @@ namespace Shared.Client.Logic.Components.Session
 
         private void UpdateConnectionStatus(Time currentTime)
         {
-            if (this.ConnectionStatus != ConnectionStatus.Connecting)
+            // A suspended session is not connecting; it begins anew when resumed.
+            if (this.ConnectionStatus != ConnectionStatus.Connecting || this.SessionLogic.IsSuspended)
             {
                 this._connectingSince = null;
                 return;
             }
 
             this._connectingSince ??= currentTime;
-            if (this.SessionLogic.IsSuspended)
-            {
-                return;
-            }
-
             if (this.SessionLogic.GetConnectedSites() == SessionLogic.ConnectedSitesStatus.All ||
                 (currentTime - this._connectingSince.Value).Seconds >= this._connectingStatusTimeout)
             {
