@@ -5,11 +5,9 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
-using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Login.Handler;
 
@@ -78,45 +76,13 @@ public class CertificateLoginHandler : ConnectLoginHandler<CertificateLoginActio
         action.ShowPinUi = false;
         _certificateProvider.SecureCertificate = certificate;
 
-        try
+        await LoginAndFinishAsync(action, otpFollows =>
         {
-            await LoginAsync().ConfigureAwait(false);
-            if (!action.UsePinCaching)
+            if (!otpFollows && !action.UsePinCaching)
             {
                 certificate.RemoveCertificatePin();
             }
-            await FinishAsync(LoginState.LoggingIn).ConfigureAwait(false);
-        }
-        catch (OnBoardingOtpException)
-        {
-            try
-            {
-                LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-                await FinishAsync(LoginState.OnBoardingOtp).ConfigureAwait(false);
-            }
-            catch (ErrorMessageException e)
-            {
-                action.ErrorMessage = e.ErrorMessage;
-                await RequestNewInputAsync(action).ConfigureAwait(false);
-            }
-        }
-        catch (CollectiveFailoverPendingException)
-        {
-            Log.Info("Certificate login aborted due to collective failover.");
-        }
-        catch (IOErrorMessageException e) when (AutoLoginOngoing)
-        {
-            // Auto sign-in is tried again later; the UI shows the error meanwhile.
-            action.ErrorMessage = e.ErrorMessage;
-            action.AutoLoginOngoing = true;
-            await RequestNewInputAsync(action, true).ConfigureAwait(false);
-            throw;
-        }
-        catch (ErrorMessageException e)
-        {
-            action.ErrorMessage = e.ErrorMessage;
-            await RequestNewInputAsync(action).ConfigureAwait(false);
-        }
+        }).ConfigureAwait(false);
     }
 
     protected override Task HandleCancelAsync(CertificateLoginAction action) => RequestNewInputAsync(action);

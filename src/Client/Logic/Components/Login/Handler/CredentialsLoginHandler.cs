@@ -5,11 +5,9 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Cryptography;
-using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Login.Handler;
 
@@ -63,45 +61,7 @@ public class CredentialsLoginHandler : ConnectLoginHandler<CredentialsLoginActio
         }
         _credentialProvider.RememberMe = action.RememberMe && KeepMeSignedInAllowed;
 
-        try
-        {
-            await LoginAsync().ConfigureAwait(false);
-            StoreCredentials();
-            await FinishAsync(LoginState.LoggingIn).ConfigureAwait(false);
-        }
-        catch (OnBoardingOtpException)
-        {
-            // The password was accepted; the controller wants a second factor first.
-            StoreCredentials();
-            try
-            {
-                LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-                await FinishAsync(LoginState.OnBoardingOtp).ConfigureAwait(false);
-            }
-            catch (ErrorMessageException e)
-            {
-                action.ErrorMessage = e.ErrorMessage;
-                await RequestNewInputAsync(action).ConfigureAwait(false);
-            }
-        }
-        catch (CollectiveFailoverPendingException)
-        {
-            Log.Info("Credentials login aborted due to collective failover.");
-        }
-        catch (IOErrorMessageException e) when (AutoLoginOngoing)
-        {
-            // Auto sign-in is tried again later; the UI shows the error meanwhile.
-            action.ErrorMessage = e.ErrorMessage;
-            action.AutoLoginOngoing = true;
-            await RequestNewInputAsync(action, true).ConfigureAwait(false);
-            throw;
-        }
-        catch (ErrorMessageException e)
-        {
-            action.ErrorMessage = e.ErrorMessage;
-            action.UseStoredCredentials = false;
-            await RequestNewInputAsync(action).ConfigureAwait(false);
-        }
+        await LoginAndFinishAsync(action, _ => StoreCredentials(), () => action.UseStoredCredentials = false).ConfigureAwait(false);
     }
 
     protected override Task HandleCancelAsync(CredentialsLoginAction action) => RequestNewInputAsync(action);
