@@ -226,7 +226,7 @@ public class Controller
         ["blockLocalDnsRequests"] = false,
         ["enforceWindowsNetworkProfileAsDomain"] = false,
         ["passwordWarning"] = user.PasswordWarning?.DeepClone(),
-        ["inactivityTimeoutMinutes"] = 0,
+        ["inactivityTimeoutMinutes"] = _data.InactivityTimeoutMinutes,
         ["networkInactivityTimeoutEnabled"] = false
     });
 

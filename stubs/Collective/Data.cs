@@ -11,6 +11,7 @@ public class Data
     public int EntitlementTokenSeconds { get; set; } = 3600;
     public bool NextCa { get; set; }
     public bool OtpPostNotAllowed { get; set; }
+    public int InactivityTimeoutMinutes { get; set; }
     public string MessageOfTheDay { get; set; }
     public string HelpUrl { get; set; }
     public JsonNode ClientSettings { get; set; }
