@@ -31,6 +31,7 @@ public class LoginLogic : IAsyncDisposable
     private ILoginHandler _handler;
     private Task<LoginHandlerResult> _step;
     private bool _autoLoginFailed;
+    private bool _waitsWithoutAutoLogin;
     private bool _finished;
 
     public LoginLogic(LoginLogicFactory factory, LoginData loginData, Func<bool> shouldAutoLogin, bool isSso)
@@ -59,10 +60,18 @@ public class LoginLogic : IAsyncDisposable
             await DisposeHandlerAsync().ConfigureAwait(false);
         }
 
+        // A first step that waits for the user only because auto sign-in was not asked for starts
+        // again once it is (the UI's ready comes after the session has started).
+        if (_waitsWithoutAutoLogin && !_step.IsCompleted && _shouldAutoLogin())
+        {
+            await DisposeHandlerAsync().ConfigureAwait(false);
+        }
+
         if (_handler == null)
         {
             _handler = _factory.CreateLoginHandler(_loginData);
             var allowAutoLogin = !removeCredentials && logoutErrorMessage == null && (_isSso || _shouldAutoLogin());
+            _waitsWithoutAutoLogin = !removeCredentials && logoutErrorMessage == null && !allowAutoLogin;
             var handler = _handler;
             _step = Task.Run(() => StartAsync(handler, allowAutoLogin, logoutErrorMessage));
         }
@@ -72,6 +81,7 @@ public class LoginLogic : IAsyncDisposable
             return false;
         }
 
+        _waitsWithoutAutoLogin = false;
         LoginHandlerResult result;
         try
         {
@@ -142,6 +152,7 @@ public class LoginLogic : IAsyncDisposable
 
     private async Task DisposeHandlerAsync()
     {
+        _waitsWithoutAutoLogin = false;
         var handler = _handler;
         _handler = null;
         _step = null;
