@@ -140,8 +140,9 @@ public class Controller
         if (IsKind(provider, "Certificate"))
         {
             // The signed time must be recent, so an old signature cannot be replayed.
-            bool recent = DateTimeOffset.TryParse(Str(login, "signedTime"), out var signedTime) && (DateTimeOffset.UtcNow - signedTime).Duration() < TimeSpan.FromMinutes(5);
-            var user = recent ? _data.User(CertificateUser(Str(login, "certificate"), Str(login, "signedTime"), Str(login, "signature"))) : null;
+            var signed = Find(login, "signedData");
+            bool recent = DateTimeOffset.TryParse(Str(signed, "data"), out var signedTime) && (DateTimeOffset.UtcNow - signedTime).Duration() < TimeSpan.FromMinutes(5);
+            var user = recent ? _data.User(CertificateUser(Str(signed, "certificate"), Str(signed, "data"), Str(signed, "signature"))) : null;
             return user == null ? (null, null, Error(401, "The certificate is not accepted.", "Login")) : (user, provider.Name, null);
         }
         var named = _data.User(Str(login, "username"));

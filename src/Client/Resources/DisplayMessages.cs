@@ -29,5 +29,6 @@ namespace Shared.Client.Resources
         public const string ProfilesControlledByAdmin = "The profiles are controlled by your administrator.";
         public const string PushRejected = "The push request was rejected.";
         public const string SamlFailed = "Sign-in with the identity provider failed.";
+        public const string WrongPin = "The PIN is not correct.";
     }
 }

@@ -19,6 +19,21 @@ public class SecureCertificate
     public X509Certificate2 Certificate { get; }
 
     /// <summary>
+    /// What the UI shows of the certificate.
+    /// </summary>
+    public string Subject => Certificate.Subject;
+
+    /// <summary>
+    /// The key is on a device (KeyDevice) that signs only with the PIN.
+    /// </summary>
+    public bool KeyOnDevice => !Certificate.HasPrivateKey;
+
+    /// <summary>
+    /// The key is here, or the device takes the PIN.
+    /// </summary>
+    public bool CanSign() => !KeyOnDevice || KeyDevice.Unlocks(Certificate, Pin);
+
+    /// <summary>
     /// The lower-case SHA-256 thumbprint.
     /// </summary>
     public string Id => Certificate.GetSha256ThumbprintLower();
@@ -35,18 +50,22 @@ public class SecureCertificate
     /// </summary>
     public byte[] Sign(byte[] data)
     {
+        if (KeyOnDevice)
+        {
+            return KeyDevice.Sign(Certificate, Pin, data);
+        }
         using var key = Certificate.GetRSAPrivateKey() ?? throw new CryptographicException("The certificate has no RSA private key.");
         return key.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     }
 
     /// <summary>
-    /// The current user's personal certificates that have a private key.
+    /// The current user's personal certificates that have a private key, here or on the device.
     /// </summary>
     public static List<SecureCertificate> FromCurrentUserStore()
     {
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadOnly);
-        return store.Certificates.Where(certificate => certificate.HasPrivateKey)
+        return store.Certificates.Where(certificate => certificate.HasPrivateKey || KeyDevice.HoldsKey(certificate))
                                  .Select(certificate => new SecureCertificate(certificate)).ToList();
     }
 }

@@ -22,7 +22,7 @@ public class CertificateProvider : IdentityProvider
     [JsonIgnore]
     public SecureCertificate SecureCertificate { get; set; }
 
-    public override bool RequireUiAction => SecureCertificate == null;
+    public override bool RequireUiAction => SecureCertificate?.CanSign() != true;
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
     {

@@ -419,7 +419,7 @@ public class StatusProvider : IActionCenterConsumer
         // away.
         if (!settings.PinCaching)
         {
-            (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+            (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate?.RemoveCertificatePin();
         }
 
         SendCurrentState();

@@ -75,13 +75,22 @@ public class CertificateLoginHandler : ConnectLoginHandler<CertificateLoginActio
             certificate.Pin = new NetworkCredential(string.Empty, action.Pin).Password;
             action.Pin = null;
         }
-        action.ShowPinUi = false;
+        // A key on a device signs only with its PIN: the UI is asked for it until the device takes it.
+        action.ShowPinUi = !certificate.CanSign();
+        if (action.ShowPinUi)
+        {
+            action.ErrorMessage = certificate.Pin == null ? null : new ErrorMessage(DisplayMessages.WrongPin);
+            certificate.RemoveCertificatePin();
+            await RequestNewInputAsync(action).ConfigureAwait(false);
+            return;
+        }
         _certificateProvider.SecureCertificate = certificate;
 
         try
         {
             await LoginAsync().ConfigureAwait(false);
-            if (!action.UsePinCaching)
+            // The setting as it is now: the UI may have changed it while the form was shown.
+            if (!AppSettings.PinCaching)
             {
                 certificate.RemoveCertificatePin();
             }
