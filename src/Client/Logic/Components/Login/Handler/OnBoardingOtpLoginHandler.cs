@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
@@ -39,6 +40,18 @@ public class OnBoardingOtpLoginHandler : ConnectLoginHandler<OtpLoginAction>
         var otp = action.Push && string.IsNullOrEmpty(action.Otp) ? "push" : action.Otp;
         try
         {
+            if (action.Fido2 && action.Seed is FIDO2Otp fido2)
+            {
+                // The security key signs the challenge once it has its PIN; until then the UI is asked for it.
+                otp = Fido2Authenticator.GetAssertion(fido2.Challenge, action.Otp);
+                action.Fido2PinRequired = otp == null;
+                if (otp == null)
+                {
+                    action.ErrorMessage = action.Otp == null ? null : new ErrorMessage(DisplayMessages.WrongPin);
+                    await RequestNewInputAsync(action).ConfigureAwait(false);
+                    return;
+                }
+            }
             await LoginWithOnBoardingOtpAsync(otp, () => _canceled).ConfigureAwait(false);
             await FinishAsync(LoginState.LoggingIn).ConfigureAwait(false);
         }

@@ -13,4 +13,5 @@ public class OtpLoginAction : OnboardingLoginAction
     public string Otp { get; set; }
     public bool Push { get; set; }
     public bool Fido2 { get; set; }
+    public bool Fido2PinRequired { get; set; }
 }
