@@ -59,11 +59,15 @@ public sealed class Programs : IDisposable
     public void StartService()
     {
         UiPort = FreePort();
+        // A restart on the same data folder waits for its own start line.
+        var starts = Starts();
         Service = Start("service/bin/{0}/net10.0/client-service.dll",
             $"--data {Path.Combine(Folder, "data")} --ui-port {UiPort} --driver 127.0.0.1:{DriverPort}", new StringBuilder());
-        WaitFor(() => File.Exists(Path.Combine(Folder, "data", "logs", "client.log")) &&
-                      ReadServiceLog().Contains("Client service started."), "the client service to start");
+        WaitFor(() => Starts() > starts, "the client service to start");
     }
+
+    private int Starts() => File.Exists(Path.Combine(Folder, "data", "logs", "client.log"))
+        ? ReadServiceLog().Split("Client service started.").Length - 1 : 0;
 
     public string ReadServiceLog()
     {
