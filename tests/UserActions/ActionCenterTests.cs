@@ -6,7 +6,7 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction;
 using Xunit;
 
-namespace Shared.Tests.Ui;
+namespace Shared.Tests.UserActions;
 
 public class ActionCenterTests
 {
