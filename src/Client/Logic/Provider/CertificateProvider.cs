@@ -69,10 +69,10 @@ public class CertificateProvider : ICertificateProvider
     public string RetrieveCaCertificate(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher,
         ISecureStorage storage, bool throwIfNotStoredInSystem)
     {
-        string caCertificate = storage.FetchCaCertificate(controllerUrl.Url.Host, throwIfNotStoredInSystem);
+        string caCertificate = storage.FetchCaCertificate(controllerUrl.Url.Authority, throwIfNotStoredInSystem);
         if (!string.IsNullOrEmpty(caCertificate))
         {
-            Log.Info("CA certificate found in the storage for '" + controllerUrl.Url.Host + "'.");
+            Log.Info("CA certificate found in the storage for '" + controllerUrl.Url.Authority + "'.");
             CaCertificate = caCertificate;
             return null;
         }
@@ -97,7 +97,7 @@ public class CertificateProvider : ICertificateProvider
             Log.Info("Checking next CA certificate.");
             string nextCaCert = fetcher.GetNextCaCertificate();
             Log.Info("Received a next CA certificate. Storing it.");
-            secureStorage.StoreNextCaCertificate(controllerUrl.Url.Host, nextCaCert);
+            secureStorage.StoreNextCaCertificate(controllerUrl.Url.Authority, nextCaCert);
         }
         catch (HttpNotFoundException)
         {

@@ -310,7 +310,7 @@ namespace Shared.Client.Logic.Components.Controller
       ControllerUrl controllerUrl = this._coreApi.ControllerUrl;
       Log.Info(string.Format("SSL certificate of controller '{0}' was not accepted. Trying the next" +
                              " CA certificate stored in the system.", controllerUrl.Url.Host));
-      string nextCaCertificate = this._secureStorage.FetchNextCaCertificate(controllerUrl.Url.Host);
+      string nextCaCertificate = this._secureStorage.FetchNextCaCertificate(controllerUrl.Url.Authority);
       if (string.IsNullOrEmpty(nextCaCertificate))
       {
         // With no next CA there is nothing to switch to, so any pending forced certificate update
@@ -329,7 +329,7 @@ namespace Shared.Client.Logic.Components.Controller
       this.MigrateProfilesCaFingerprints(nextCaCertificate);
       string currentOnBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(this._certificateProvider.CaCertificate);
       string nextOnBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(nextCaCertificate);
-      this._secureStorage.MigrateNextCaCertificate(controllerUrl.Url.Host, currentOnBoardingPrefix, nextOnBoardingPrefix);
+      this._secureStorage.MigrateNextCaCertificate(controllerUrl.Url.Authority, currentOnBoardingPrefix, nextOnBoardingPrefix);
       // Only after storage is migrated does the provider switch CAs. Forcing a VPN certificate
       // update then makes the next retrieval fetch a certificate under the new CA.
       this._certificateProvider.CaCertificate = nextCaCertificate;

@@ -104,7 +104,7 @@ namespace Shared.Client.Logic.Components.Setup {
     // on, so the session's sign-in finds it in the secure storage.
     public void StoreProfile(Profile profile, string? caCertificate) {
       if (!string.IsNullOrEmpty(caCertificate)) {
-        _secureStorage.StoreCaCertificate(profile.ControllerUrl.Url.Host, caCertificate);
+        _secureStorage.StoreCaCertificate(profile.ControllerUrl.Url.Authority, caCertificate);
       }
       lock (_lock) {
         var profiles = JsonFile.Read<List<Profile>>(_profilesPath);
