@@ -17,6 +17,7 @@ namespace Shared.Base.Types
         }
 
         private double _due;
+        private Behavior _behavior;
 
         public RetryTimer(TimePassed timeout, Behavior behavior)
         {
@@ -28,7 +29,21 @@ namespace Shared.Base.Types
             }
         }
 
-        public Behavior TimeoutBehavior { get; set; }
+        /// <summary>
+        /// Set to Inactive, the timer is due at once, as after Reset.
+        /// </summary>
+        public Behavior TimeoutBehavior
+        {
+            get => _behavior;
+            set
+            {
+                _behavior = value;
+                if (value == Behavior.Inactive)
+                {
+                    _due = 0;
+                }
+            }
+        }
 
         protected TimePassed Timeout { get; set; }
 
