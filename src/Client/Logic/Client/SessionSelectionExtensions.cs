@@ -43,7 +43,8 @@ public static class SessionSelectionExtensions
         {
             cancellationToken.ThrowIfCancellationRequested();
             Log.Info("Checking the controller of " + session.Profile.ToLogString() + ".");
-            var reachable = await session.IsControllerReachable(cancellationToken).ConfigureAwait(false);
+            // An abort ends the wait at once; a check still running is left to finish on its own.
+            var reachable = await session.IsControllerReachable(cancellationToken).WaitAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             if (reachable != false)
             {
