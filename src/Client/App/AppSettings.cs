@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Resources;
 
 namespace Shared.Client.App;
 
@@ -41,6 +42,11 @@ public class AppSettings
     public bool NoIntroMessage { get; set; }
 
     public string BrowserHost { get; set; }
+
+    /// <summary>
+    /// The language the UI last asked for (setLocale); it lasts while the service runs.
+    /// </summary>
+    public string Locale => I18NHelper.Language.Name;
 
     public SwitchingProfileInformation LastProfileSwitch { get; set; } = new();
 
