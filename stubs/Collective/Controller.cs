@@ -226,8 +226,8 @@ public class Controller
         ["blockLocalDnsRequests"] = false,
         ["enforceWindowsNetworkProfileAsDomain"] = false,
         ["passwordWarning"] = user.PasswordWarning?.DeepClone(),
-        ["inactivityTimeoutMinutes"] = 0,
-        ["networkInactivityTimeoutEnabled"] = false
+        ["inactivityTimeoutMinutes"] = _data.InactivityTimeoutMinutes,
+        ["networkInactivityTimeoutEnabled"] = _data.NetworkInactivityTimeoutEnabled
     });
 
     private static List<string> Claims(JsonNode claimsToken) =>
@@ -334,7 +334,10 @@ public class Controller
             ["clientSettings"] = _data.ClientSettings?.DeepClone(),
             ["profileSettings"] = _data.ProfileSettings?.DeepClone(),
             ["messageOfTheDay"] = _data.MessageOfTheDay,
-            ["helpUrl"] = _data.HelpUrl
+            ["helpUrl"] = _data.HelpUrl,
+            ["clientUpdateUrl"] = _data.ClientUpdateUrl,
+            ["forceClientUpdate"] = _data.ForceClientUpdate,
+            ["trustedNetworkCheckDnsSuffix"] = _data.TrustedNetworkCheckDnsSuffix
         });
     }
 

@@ -11,6 +11,11 @@ public class Data
     public int EntitlementTokenSeconds { get; set; } = 3600;
     public bool NextCa { get; set; }
     public bool OtpPostNotAllowed { get; set; }
+    public int InactivityTimeoutMinutes { get; set; }
+    public bool NetworkInactivityTimeoutEnabled { get; set; }
+    public string ClientUpdateUrl { get; set; }
+    public bool ForceClientUpdate { get; set; }
+    public string TrustedNetworkCheckDnsSuffix { get; set; }
     public string MessageOfTheDay { get; set; }
     public string HelpUrl { get; set; }
     public JsonNode ClientSettings { get; set; }
