@@ -40,6 +40,11 @@ public sealed class Programs : IDisposable
 
     public static string Root { get; } = FindRoot();
 
+    /// <summary>
+    /// The controller and gateway stand-in's process (e.g. to stop or kill it).
+    /// </summary>
+    public Process Controller => _collective;
+
     public string Output
     {
         get { lock (_collectiveOutput) return _collectiveOutput.ToString(); }
@@ -182,7 +187,7 @@ public sealed class Ui : IDisposable
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or ObjectDisposedException)
             {
             }
         }) { IsBackground = true }.Start();
