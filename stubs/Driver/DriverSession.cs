@@ -15,6 +15,9 @@ public class DriverSession
 {
     // The device is shared by every connection; its events go to the client that deployed last.
     private static DriverSession _owner;
+    // Held while a client's sites are logged out; a deploy waits for that to end first (a client
+    // taking over deploys while the last one's sites are still being logged out).
+    private static readonly object LogoutLock = new();
     private readonly IVpnDevice _device;
     private JsonRpc _rpc;
 
@@ -36,8 +39,11 @@ public class DriverSession
         _device.OnSiteStatusChanged -= HandleSiteStatusChanged;
         _device.OnControlChannelMessageReceived -= HandleMessageReceived;
         _device.OnControlChannelErrorReceived -= HandleErrorReceived;
-        if (Interlocked.CompareExchange(ref _owner, null, this) == this)
-            _device.Logout();
+        lock (LogoutLock)
+        {
+            if (Interlocked.CompareExchange(ref _owner, null, this) == this)
+                _device.Logout();
+        }
     }
 
     [JsonRpcMethod("hello")]
@@ -54,14 +60,18 @@ public class DriverSession
         _owner = this;
         var deployment = Serializer.ToJson(SiteConfigToDeploy.ToDeployment(siteConfig));
         // The device waits until a site has connected, so the request is answered at once.
-        Task.Run(() => _device.Deploy(deployment, siteConfig.VpnCertificate, siteConfig.CaCertificate));
+        Task.Run(() =>
+        {
+            lock (LogoutLock) { }
+            _device.Deploy(deployment, siteConfig.VpnCertificate, siteConfig.CaCertificate);
+        });
     }
 
     [JsonRpcMethod("undeploy")]
     public void Undeploy()
     {
         Log.Info("undeploy");
-        _device.Logout();
+        lock (LogoutLock) _device.Logout();
     }
 
     [JsonRpcMethod("disconnect", UseSingleObjectParameterDeserialization = true)]
