@@ -228,7 +228,7 @@ public class Controller
         ["enforceWindowsNetworkProfileAsDomain"] = false,
         ["passwordWarning"] = user.PasswordWarning?.DeepClone(),
         ["inactivityTimeoutMinutes"] = _data.InactivityTimeoutMinutes,
-        ["networkInactivityTimeoutEnabled"] = false
+        ["networkInactivityTimeoutEnabled"] = _data.NetworkInactivityTimeoutEnabled
     });
 
     private static List<string> Claims(JsonNode claimsToken) =>
@@ -335,7 +335,10 @@ public class Controller
             ["clientSettings"] = _data.ClientSettings?.DeepClone(),
             ["profileSettings"] = _data.ProfileSettings?.DeepClone(),
             ["messageOfTheDay"] = _data.MessageOfTheDay,
-            ["helpUrl"] = _data.HelpUrl
+            ["helpUrl"] = _data.HelpUrl,
+            ["clientUpdateUrl"] = _data.ClientUpdateUrl,
+            ["forceClientUpdate"] = _data.ForceClientUpdate,
+            ["trustedNetworkCheckDnsSuffix"] = _data.TrustedNetworkCheckDnsSuffix
         });
     }
 
