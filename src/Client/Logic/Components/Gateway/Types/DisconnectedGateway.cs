@@ -7,12 +7,12 @@ namespace Shared.Client.Logic.Components.Gateway.Types;
 /// </summary>
 public class DisconnectedGateway(string siteId, string gatewayId)
 {
-    [JsonPropertyName("id")]
+    [JsonPropertyName("id"), JsonInclude]
     public readonly string ConfigId = "staticid";
 
-    [JsonPropertyName("site-id")]
+    [JsonPropertyName("site-id"), JsonInclude]
     public readonly string SiteId = siteId;
 
-    [JsonPropertyName("gw-id")]
+    [JsonPropertyName("gw-id"), JsonInclude]
     public readonly string GatewayId = gatewayId;
 }
