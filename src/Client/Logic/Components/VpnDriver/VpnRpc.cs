@@ -70,8 +70,10 @@ public class VpnRpc
     /// </summary>
     public void Request(string method, object? parameters, int? timeoutMilliseconds = null)
     {
-        using var timeout = CommunicationHelper.GetTimeoutTokenSource(timeoutMilliseconds ?? CommunicationHelper.DefaultTimeoutMilliseconds);
-        GetJsonRpc().InvokeWithParameterObjectAsync(method, parameters, timeout.Token).Wait();
+        var milliseconds = timeoutMilliseconds ?? CommunicationHelper.DefaultTimeoutMilliseconds;
+        using var timeout = CommunicationHelper.GetTimeoutTokenSource(milliseconds);
+        // The cancellation only asks the driver to cancel; the wait itself ends at the timeout.
+        GetJsonRpc().InvokeWithParameterObjectAsync(method, parameters, timeout.Token).WaitAsync(TimeSpan.FromMilliseconds(milliseconds)).Wait();
     }
 
     /// <summary>
@@ -82,9 +84,10 @@ public class VpnRpc
         using var timeout = CommunicationHelper.GetTimeoutTokenSource();
         try
         {
-            return GetJsonRpc().InvokeWithCancellationAsync<T>(method, parameters, timeout.Token).GetAwaiter().GetResult();
+            return GetJsonRpc().InvokeWithCancellationAsync<T>(method, parameters, timeout.Token)
+                .WaitAsync(TimeSpan.FromMilliseconds(CommunicationHelper.DefaultTimeoutMilliseconds)).GetAwaiter().GetResult();
         }
-        catch (Exception e) when (e is ConnectionLostException or ObjectDisposedException)
+        catch (Exception e) when (e is ConnectionLostException or ObjectDisposedException or TimeoutException)
         {
             throw new IOException(e.Message, e);
         }
