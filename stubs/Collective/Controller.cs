@@ -26,6 +26,7 @@ public class Controller
     private readonly ConcurrentDictionary<string, string> _secrets = new();
     private readonly ConcurrentDictionary<string, bool> _confirmedSecrets = new();
     private readonly ConcurrentDictionary<string, string> _radiusStates = new();
+    private readonly ConcurrentDictionary<string, bool> _refused = new();
 
     public Controller(Data data, Pki pki, Tokens tokens, int port, string logsFolder)
     {
@@ -37,6 +38,9 @@ public class Controller
     }
 
     public string BaseUrl => $"https://127.0.0.1:{_port}";
+
+    /// <summary>The user's next sign-in is refused once, as after a password change or a blocked certificate.</summary>
+    public void RefuseNextSignIn(string user) => _refused[user.ToLowerInvariant()] = true;
 
     public WebApplication Build()
     {
@@ -140,8 +144,9 @@ public class Controller
         if (IsKind(provider, "Certificate"))
         {
             // The signed time must be recent, so an old signature cannot be replayed.
-            bool recent = DateTimeOffset.TryParse(Str(login, "signedTime"), out var signedTime) && (DateTimeOffset.UtcNow - signedTime).Duration() < TimeSpan.FromMinutes(5);
-            var user = recent ? _data.User(CertificateUser(Str(login, "certificate"), Str(login, "signedTime"), Str(login, "signature"))) : null;
+            var signed = Find(login, "signedData");
+            bool recent = DateTimeOffset.TryParse(Str(signed, "data"), out var signedTime) && (DateTimeOffset.UtcNow - signedTime).Duration() < TimeSpan.FromMinutes(5);
+            var user = recent ? _data.User(CertificateUser(Str(signed, "certificate"), Str(signed, "data"), Str(signed, "signature"))) : null;
             return user == null ? (null, null, Error(401, "The certificate is not accepted.", "Login")) : (user, provider.Name, null);
         }
         var named = _data.User(Str(login, "username"));
@@ -186,6 +191,7 @@ public class Controller
     {
         var (user, provider, failure) = FirstFactor(login);
         if (failure != null) return failure;
+        if (_refused.TryRemove(user.Name.ToLowerInvariant(), out _)) return Error(401, "The sign-in was refused.", "Login");
 
         if (user.OnBoardingOtp != null && (!_onBoardingCookies.TryGetValue(user.Name, out var cookie) || cookie != Str(login, "onBoardingCookie")))
         {
@@ -267,8 +273,8 @@ public class Controller
 
     /// <summary>
     /// TOTP codes are checked for real; a RADIUS answer must carry the state handed out and the
-    /// user's code; a push is approved by the password (or "push"); a FIDO2 answer only has to be
-    /// there, as no key is registered here.
+    /// user's code; a push is approved by the password (or "push"); a FIDO2 answer (with or
+    /// without the key's PIN) is accepted, as no key is registered here.
     /// </summary>
     private bool CheckOtp(UserData user, string kind, string otp, string state)
     {
@@ -284,7 +290,7 @@ public class Controller
             case "Push":
                 return otp == user.Password || otp == "push";
             case "Fido2":
-                return !string.IsNullOrEmpty(otp);
+                return true;
             default:
                 return false;
         }
@@ -318,7 +324,9 @@ public class Controller
             ? _tokens.Check(saml, "saml", out var payload) == TokenCheck.Valid && Str(payload, "sub") == user.Name
             : signedData != null
                 ? CertificateUser(Str(signedData, "certificate"), Str(signedData, "data"), Str(signedData, "signature")) == user.Name
-                : Str(body, "password") == user.Password;
+                : Str(body, "providerId") == null // a reason: no identity provider, the text in place of a password
+                    ? !string.IsNullOrWhiteSpace(Str(body, "password"))
+                    : Str(body, "password") == user.Password;
         if (!valid) return Error(401, "The password is not valid.");
         return AuthenticationResponse(user, Str(claims, "provider"), Claims(claims).Append(Str(body, "claimSuffix") ?? "password"), null);
     });

@@ -60,15 +60,23 @@ public static class Events
             case "session-removed":
                 connection.EndSession();
                 return new JsonObject { ["reason"] = text ?? "Removed by the administrator." };
-            case "app-update":
+            case "app-update": // a web app and one the client cannot open, bound by name to the client's "apps"
                 return new JsonObject
                 {
-                    ["example-app"] = new JsonObject { ["displayName"] = text ?? "Example app", ["status"] = "healthy" }
+                    ["apps"] = new JsonObject
+                    {
+                        ["example-app"] = new JsonObject
+                        {
+                            ["displayName"] = text ?? "Example app", ["status"] = "healthy", ["appData"] = new JsonObject { ["url"] = "https://127.0.0.1/example" }
+                        },
+                        ["example-ssh"] = new JsonObject { ["displayName"] = "Example shell", ["status"] = "healthy", ["appData"] = new JsonObject { ["url"] = "ssh://10.20.0.5" } }
+                    }
                 };
             case "send-logs":
                 return new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["hostname"] = "127.0.0.1" };
-            default: // gateway-config-relay: the site's gateways as the data has them now
-                var gateways = (data.Site(connection.Site)?.Gateways ?? []).Select(data.Gateway).Where(g => g != null)
+            default: // gateway-config-relay [gateway names]: the site's gateways as the data has them now, or those named
+                var names = text?.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList() ?? data.Site(connection.Site)?.Gateways ?? [];
+                var gateways = names.Select(data.Gateway).Where(g => g != null)
                     .Select(g => (JsonNode)new JsonObject { ["name"] = g.Name, ["hostname"] = g.Host, ["weight"] = g.Weight });
                 return new JsonObject { ["gateways"] = new JsonArray(gateways.ToArray()) };
         }

@@ -58,7 +58,13 @@ async Task HandleLineAsync(string line)
     if (words[0] == "help")
     {
         Console.WriteLine("[gateway] <event> [text]  events: " + string.Join(", ", Events.Names));
-        Console.WriteLine("totp <user>  prints the user's current TOTP code;  quit");
+        Console.WriteLine("totp <user>  prints the user's current TOTP code;  refuse <user>  refuses the user's next sign-in;  quit");
+        return;
+    }
+    if (words[0] == "refuse" && words.Length > 1)
+    {
+        controller.RefuseNextSignIn(words[1]);
+        Console.WriteLine($"The next sign-in of {words[1]} is refused.");
         return;
     }
     if (words[0] == "totp")
