@@ -97,7 +97,7 @@ public class ConnectedLogicFactory
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic,
         UserActionLifeCycleLogic userActionLifeCycleLogic) =>
-        new(tokenProvider, sitesLogic);
+        new(tokenProvider, sitesLogic, userActionLifeCycleLogic);
 
     public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic,
         SiteStatusProvider siteStatusProvider) =>

@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Debug;
@@ -19,14 +21,16 @@ public class ClientAppLogic : IDisposable
 {
     private readonly ITokenProvider _tokenProvider;
     private readonly SitesLogic _sitesLogic;
+    private readonly UserActionLifeCycleLogic _userActionLifeCycleLogic;
     private List<ClientApp> _entitlementApps = new();
 
     public List<ClientApp> ClientApps { get; private set; } = new();
 
-    public ClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic)
+    public ClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic)
     {
         _tokenProvider = tokenProvider;
         _sitesLogic = sitesLogic;
+        _userActionLifeCycleLogic = userActionLifeCycleLogic;
         _tokenProvider.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdatedAsync;
     }
 
@@ -44,6 +48,12 @@ public class ClientAppLogic : IDisposable
         if (!apps.Select(app => app.ToString()).SequenceEqual(ClientApps.Select(app => app.ToString())))
         {
             Log.Debug($"Client apps updated: {string.Join(", ", apps)}");
+            // Each site's shortcuts are replaced, those of a site without apps now as well.
+            foreach (var site in apps.Concat(ClientApps).Select(app => app.SiteName).Distinct())
+            {
+                _userActionLifeCycleLogic.AppShortcutStore.SetShortcuts(site, apps.Where(app => app.SiteName == site).Select(app =>
+                    new AppShortcut { Id = app.Id, Name = app.Name, Uri = app.Urls.FirstOrDefault(), Source = app.SiteName }));
+            }
             ClientApps = apps;
         }
 
