@@ -23,7 +23,22 @@ public class SecureCertificate
     /// </summary>
     public string Id => Certificate.GetSha256ThumbprintLower();
 
-    public string Pin { get; set; }
+    private string _pin;
+
+    public string Pin
+    {
+        get => _pin;
+        set
+        {
+            _pin = value;
+            PinRequired |= value != null;
+        }
+    }
+
+    /// <summary>
+    /// Once a PIN was given, the key needs one: when the PIN is not kept, it is asked for again.
+    /// </summary>
+    public bool PinRequired { get; private set; }
 
     public void RemoveCertificatePin()
     {

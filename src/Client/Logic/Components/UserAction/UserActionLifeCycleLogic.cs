@@ -44,6 +44,11 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IAsyncDisposable
     private readonly ConcurrentQueue<IRemedyControlChannelAction> _remedies = new();
 
     /// <summary>
+    /// The signed-in user, kept for a renewal: a refused sign-in drops the credentials.
+    /// </summary>
+    private readonly string _username;
+
+    /// <summary>
     /// The browser sign-in of a token renewal or of an external password remedy; one at a time.
     /// </summary>
     private ProviderHandler _providerHandler;
@@ -55,6 +60,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IAsyncDisposable
         _actionCenter = actionCenter;
         _remedyActionHandler = remedyActionHandler;
         _providerHandlerFactory = providerHandlerFactory;
+        _username = (loginData.IdentityProvider as CredentialProvider)?.Credentials?.Username;
     }
 
     private IdentityProvider IdentityProvider => _loginData.IdentityProvider;
@@ -321,6 +327,24 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IAsyncDisposable
                 externalAction.OnUserInputAsync += () => StartExternalPasswordAsync(externalAction, samlProvider);
                 action = externalAction;
                 break;
+            case CertificateProvider { SecureCertificate: { PinRequired: true, Pin: null } certificate }:
+                // The PIN opens the key for this answer only.
+                var pinAction = new EnterPasswordCertificatePinAction(id, remedy.Message, properties, pin =>
+                {
+                    certificate.Pin = pin;
+                    try
+                    {
+                        return SignedData.Create(certificate);
+                    }
+                    finally
+                    {
+                        certificate.RemoveCertificatePin();
+                    }
+                }, remedy.GroupId);
+                pinAction.OnUserInputAsync += () => AnswerEnterPasswordAsync(pinAction,
+                    new EnterPasswordInfo { RemedyProperties = properties, SignedData = pinAction.CreateSignedDataFunction(pinAction.Pin) });
+                action = pinAction;
+                break;
             case CertificateProvider certificateProvider:
                 var certificateAction = new EnterPasswordCertificateAction(id, remedy.Message, properties,
                     () => SignedData.Create(certificateProvider.SecureCertificate), remedy.GroupId);
@@ -493,7 +517,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IAsyncDisposable
                 break;
             case CredentialProvider credentialProvider:
                 // The password is kept encrypted in memory like one typed at sign-in.
-                credentialProvider.Credentials = new Credentials(credentialProvider.Credentials?.Username,
+                credentialProvider.Credentials = new Credentials(_username,
                     new SecureBytes(action.Password, RandomNumberGenerator.GetBytes(32)));
                 break;
         }
