@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -56,11 +57,21 @@ public sealed class Programs : IDisposable
         _collective.StandardInput.Flush();
     }
 
+    /// <summary>
+    /// Puts a certificate with its private key into the user certificate store of the service,
+    /// whose home is a folder of its own.
+    /// </summary>
+    public void AddUserCertificate(X509Certificate2 certificate)
+    {
+        var store = Directory.CreateDirectory(Path.Combine(Folder, "home", ".dotnet", "corefx", "cryptography", "x509stores", "my"));
+        File.WriteAllBytes(Path.Combine(store.FullName, certificate.Thumbprint + ".pfx"), certificate.Export(X509ContentType.Pkcs12));
+    }
+
     public void StartService()
     {
         UiPort = FreePort();
         Service = Start("service/bin/{0}/net10.0/client-service.dll",
-            $"--data {Path.Combine(Folder, "data")} --ui-port {UiPort} --driver 127.0.0.1:{DriverPort}", new StringBuilder());
+            $"--data {Path.Combine(Folder, "data")} --ui-port {UiPort} --driver 127.0.0.1:{DriverPort}", new StringBuilder(), Path.Combine(Folder, "home"));
         WaitFor(() => File.Exists(Path.Combine(Folder, "data", "logs", "client.log")) &&
                       ReadServiceLog().Contains("Client service started."), "the client service to start");
     }
@@ -93,7 +104,7 @@ public sealed class Programs : IDisposable
         }
     }
 
-    private Process Start(string dll, string arguments, StringBuilder output)
+    private Process Start(string dll, string arguments, StringBuilder output, string home = null)
     {
         var configuration = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
         var process = new Process
@@ -107,6 +118,10 @@ public sealed class Programs : IDisposable
                 UseShellExecute = false
             }
         };
+        if (home != null)
+        {
+            process.StartInfo.Environment["HOME"] = home;
+        }
         DataReceivedEventHandler append = (_, e) =>
         {
             lock (output) output.AppendLine(e.Data);
@@ -182,7 +197,7 @@ public sealed class Ui : IDisposable
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or ObjectDisposedException)
             {
             }
         }) { IsBackground = true }.Start();
