@@ -123,18 +123,16 @@ public class SamlSignInTests
 }
 
 /// <summary>
-/// The certificates are put in the user's store (a device key: its certificate there, its key on
-/// the key device stand-in) and removed after each test.
+/// The certificates are put in the service's user store (a device key: its certificate there, its
+/// key on the key device stand-in).
 /// </summary>
-public class CertificateSignInTests : IDisposable
+public class CertificateSignInTests
 {
-    private readonly List<X509Certificate2> _added = new();
-
     [Fact]
     public void AStoreCertificateSignsIn()
     {
-        var id = Add("alice", devicePin: null);
         using var programs = new Programs();
+        var id = Add(programs, "alice", devicePin: null);
         using var ui = programs.Start("Certificate");
         var form = ui.WaitForForm("CertificateLoginAction");
         Assert.Contains(form["certificates"].AsArray(), c => (string)c["id"] == id && (string)c["subject"] == "CN=alice");
@@ -149,7 +147,7 @@ public class CertificateSignInTests : IDisposable
         using var programs = new Programs();
         using var ui = programs.Start("Certificate");
         ui.WaitForForm("CertificateLoginAction");
-        var id = Add("erin", devicePin: "4321");
+        var id = Add(programs, "erin", devicePin: "4321");
         ui.Call("loginCertificateRefresh").Ok();
         ui.WaitForForm("CertificateLoginAction", f => f["certificates"].AsArray().Any(c => (string)c["id"] == id), "the reloaded list");
         ui.Call("setPinCaching", new { pinCaching = false }).Ok();
@@ -179,36 +177,21 @@ public class CertificateSignInTests : IDisposable
         ui.WaitForState(s => Steps.Form(s, "renewCertificate") != null, "the renewal to ask the user");
     }
 
-    private string Add(string user, string devicePin)
+    private static string Add(Programs programs, string user, string devicePin)
     {
         using var rsa = RSA.Create(2048);
         using var made = new CertificateRequest("CN=" + user, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-        var certificate = devicePin == null
-            ? X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable)
-            : X509CertificateLoader.LoadCertificate(made.RawData);
         var id = Convert.ToHexStringLower(SHA256.HashData(made.RawData));
         if (devicePin != null)
         {
-            Directory.CreateDirectory(KeyDevice.Folder);
-            File.WriteAllBytes(Path.Combine(KeyDevice.Folder, id + ".p12"), made.Export(X509ContentType.Pfx, devicePin));
+            var keyDevice = Directory.CreateDirectory(Path.Combine(programs.Folder, "home", ".local", "share", "key-device"));
+            File.WriteAllBytes(Path.Combine(keyDevice.FullName, id + ".p12"), made.Export(X509ContentType.Pfx, devicePin));
         }
-        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(certificate);
-        _added.Add(certificate);
+        using var certificate = devicePin == null ? X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable)
+            : X509CertificateLoader.LoadCertificate(made.RawData);
+        programs.AddUserCertificate(certificate);
         return id;
-    }
-
-    public void Dispose()
-    {
-        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        foreach (var certificate in _added)
-        {
-            store.Remove(certificate);
-            File.Delete(Path.Combine(KeyDevice.Folder, Convert.ToHexStringLower(SHA256.HashData(certificate.RawData)) + ".p12"));
-        }
     }
 }
 
