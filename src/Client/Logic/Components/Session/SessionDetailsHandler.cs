@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Tokens;
+using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Session
 {
@@ -16,6 +17,7 @@ namespace Shared.Client.Logic.Components.Session
     {
         private List<SiteEntitlements> _entitlements = new();
         private List<string> _unreachableSites = new();
+        private string _sitesJson;
 
         public event Action OnSessionDetailsUpdated;
 
@@ -79,8 +81,17 @@ namespace Shared.Client.Logic.Components.Session
             this.NotifyUpdated(webStatusChanged: true);
         }
 
+        /// <summary>
+        /// The session logic reports its sites on each tick; only a change is passed on.
+        /// </summary>
         public void UpdateSites(List<SiteDetails> sites)
         {
+            var sitesJson = Serializer.ToJson(sites);
+            if (sitesJson == this._sitesJson)
+            {
+                return;
+            }
+            this._sitesJson = sitesJson;
             this.SessionDetails.Sites = sites;
 
             var unreachableSites = (sites ?? new List<SiteDetails>()).Where(site => !IsUp(site)).Select(site => site.Name).ToList();
@@ -101,6 +112,7 @@ namespace Shared.Client.Logic.Components.Session
         {
             this._entitlements = new List<SiteEntitlements>();
             this._unreachableSites = new List<string>();
+            this._sitesJson = null;
             this.SessionDetails = new SessionDetails { PortalBannerShown = this.SessionDetails.PortalBannerShown };
             this.NotifyUpdated(webStatusChanged: true);
         }

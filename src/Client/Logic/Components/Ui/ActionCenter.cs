@@ -27,6 +27,7 @@ public class ActionCenter : IActionCenter
     public ActionCenter(IConfiguratorManager configuratorManager = null)
     {
         _configuratorManager = configuratorManager;
+        AppShortcutStore.OnShortcutsChanged += () => OnSendCurrentState?.Invoke();
     }
 
     public AppShortcutStore AppShortcutStore { get; } = new();

@@ -11,6 +11,8 @@ public class AppShortcutStore
     private readonly object _lock = new();
     private readonly List<AppShortcut> _shortcuts = new();
 
+    public event System.Action OnShortcutsChanged;
+
     public List<AppShortcut> Shortcuts
     {
         get
@@ -29,6 +31,7 @@ public class AppShortcutStore
             _shortcuts.RemoveAll(shortcut => shortcut.Source == source);
             _shortcuts.AddRange(shortcuts);
         }
+        OnShortcutsChanged?.Invoke();
     }
 
     public AppShortcut Find(string id)
