@@ -98,6 +98,14 @@ public sealed class Programs : IDisposable
             process.Kill(entireProcessTree: true);
             process.WaitForExit();
         }
+        try
+        {
+            Directory.Delete(Folder, recursive: true);
+        }
+        catch (IOException)
+        {
+            // a client run in the test process may still be writing there
+        }
     }
 
     public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
