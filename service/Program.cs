@@ -2,17 +2,9 @@ using System.Net;
 using System.Net.Sockets;
 using Shared.Base.Stream;
 using Shared.Base.Types;
-using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower;
-using Shared.Client.DeviceClaims;
-using Shared.Client.Logic;
-using Shared.Client.Logic.Components.AutoUpdate;
-using Shared.Client.Logic.Components.ClientIdle;
-using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Factory;
 using Shared.Debug;
 
 namespace Shared.Service;
@@ -35,25 +27,8 @@ public static class Program
         Directory.CreateDirectory(dataFolder);
         Log.Folder = Path.GetFullPath(options.GetValueOrDefault("logs", Path.Combine(dataFolder, "logs")));
 
-        var sessionCollection = new SessionCollection();
-        var settingsManager = new SettingsManager(dataFolder, isService: false, isWeb: false);
-        var secureStorage = new SecureStorage(dataFolder);
-        var platformTools = new PlatformTools();
-        var appConfig = new AppConfiguration(settingsManager, secureStorage, platformTools);
-        var systemInformationProvider = new SystemInformationProvider();
-        var logPackageHandler = new LogPackageHandler();
-        var versionUpdateLogic = new VersionUpdateLogic(Path.Combine(dataFolder, "updates"), new HttpClient());
-        var setup = new Setup(dataFolder, sessionCollection, secureStorage);
-        SessionLogicFactory sessionLogicFactory = null;
-        var setupLogic = new SetupLogic(setup, settingsManager, () => sessionLogicFactory.CreateControllerLoginApi());
-        var appSettings = new AppSettings(ClientType.Desktop, setup, settingsManager);
-        var statusProvider = new StatusProvider(setupLogic, logPackageHandler, settingsManager, secureStorage,
-            systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
-        sessionLogicFactory = new SessionLogicFactory(appConfig, statusProvider, setup, versionUpdateLogic,
-            systemInformationProvider, logPackageHandler, new TcpTextCommunicationFactory(driver[0], int.Parse(driver[1])),
-            ClientType.Desktop, dataFolder);
-        var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(platformTools));
-        statusProvider.SessionCollectionLogic = sessionCollectionLogic;
+        var service = new ClientService(dataFolder, new TcpTextCommunicationFactory(driver[0], int.Parse(driver[1])), new PlatformTools());
+        var statusProvider = service.StatusProvider;
 
         using var stop = new CancellationTokenSource();
         statusProvider.OnShutdown += stop.Cancel;
@@ -73,8 +48,7 @@ public static class Program
             var currentTime = Time.GetTimeInSecondsSinceStart();
             try
             {
-                setupLogic.Process(currentTime);
-                await sessionCollectionLogic.ProcessAsync(currentTime);
+                await service.ProcessAsync(currentTime);
             }
             catch (Exception e)
             {

@@ -1,19 +1,11 @@
 using System.Net;
 using System.Net.Sockets;
 using Shared.Base.Stream;
-using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower;
-using Shared.Client.DeviceClaims;
-using Shared.Client.Logic;
-using Shared.Client.Logic.Components.AutoUpdate;
-using Shared.Client.Logic.Components.ClientIdle;
-using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Factory;
 using Shared.Client.Resources;
-using Shared.Debug;
+using Shared.Service;
 using Shared.Tests.EndToEnd;
 using Xunit;
 
@@ -28,19 +20,7 @@ public class EmpowerLinkTests
     public async Task AWebUiGetsTheStateOnReadyAnErrorMessageWhereACallFailsMinus10ForDesktopCallsAndAPing()
     {
         var folder = Directory.CreateTempSubdirectory("client-empower-").FullName;
-        var sessionCollection = new SessionCollection();
-        var settingsManager = new SettingsManager(folder, isService: false, isWeb: false);
-        var secureStorage = new SecureStorage(folder);
-        var platformTools = new PlatformTools();
-        var systemInformationProvider = new SystemInformationProvider();
-        var logPackageHandler = new LogPackageHandler();
-        var versionUpdateLogic = new VersionUpdateLogic(folder, new HttpClient());
-        var setup = new Setup(folder, sessionCollection, secureStorage);
-        var statusProvider = new StatusProvider(new SetupLogic(setup, settingsManager, () => null), logPackageHandler, settingsManager,
-            secureStorage, systemInformationProvider, versionUpdateLogic, new AppSettings(ClientType.Desktop, setup, settingsManager), sessionCollection);
-        var sessionLogicFactory = new SessionLogicFactory(new AppConfiguration(settingsManager, secureStorage, platformTools), statusProvider, setup,
-            versionUpdateLogic, systemInformationProvider, logPackageHandler, null, ClientType.Desktop, folder);
-        statusProvider.SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(platformTools));
+        var statusProvider = new ClientService(folder, null, new PlatformTools()).StatusProvider;
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

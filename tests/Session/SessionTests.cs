@@ -1,22 +1,14 @@
 using System.Text.Json.Nodes;
 using Shared.Base.Stream;
 using Shared.Base.Types;
-using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Interfaces;
-using Shared.Client.DeviceClaims;
-using Shared.Client.Logic;
-using Shared.Client.Logic.Components.AutoUpdate;
-using Shared.Client.Logic.Components.ClientIdle;
-using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Factory;
-using Shared.Debug;
+using Shared.Service;
 using Shared.Tests.EndToEnd;
 using Xunit;
 
@@ -29,13 +21,8 @@ namespace Shared.Tests.Session;
 public sealed class InProcessClient : IPlatformTools, IDisposable
 {
     public readonly Programs Programs;
-    public readonly SessionCollection Sessions = new();
-    public readonly StatusProvider Status;
-    public readonly SecureStorage SecureStorage;
     public readonly List<ConnectionStatus> Statuses = new();
-    private readonly SetupLogic _setupLogic;
-    private readonly SessionCollectionLogic _logic;
-    private readonly AppSettings _appSettings;
+    private readonly ClientService _service;
     public double ClockOffset;
 
     public InProcessClient(Action<JsonNode> changeCollectiveData = null, string settings = null)
@@ -44,22 +31,7 @@ public sealed class InProcessClient : IPlatformTools, IDisposable
         var data = Path.Combine(Programs.Folder, "data");
         Directory.CreateDirectory(data);
         if (settings != null) File.WriteAllText(Path.Combine(data, SettingsManager.FileName), settings);
-        var settingsManager = new SettingsManager(data, isService: false, isWeb: false);
-        SecureStorage = new SecureStorage(data);
-        var versionUpdateLogic = new VersionUpdateLogic(Path.Combine(data, "updates"), new HttpClient());
-        var setup = new Setup(data, Sessions, SecureStorage);
-        SessionLogicFactory factory = null;
-        _setupLogic = new SetupLogic(setup, settingsManager, () => factory.CreateControllerLoginApi());
-        _appSettings = new AppSettings(ClientType.Desktop, setup, settingsManager);
-        var logPackageHandler = new LogPackageHandler();
-        var systemInformation = new SystemInformationProvider();
-        Status = new StatusProvider(_setupLogic, logPackageHandler, settingsManager, SecureStorage, systemInformation,
-            versionUpdateLogic, _appSettings, Sessions);
-        factory = new SessionLogicFactory(new AppConfiguration(settingsManager, SecureStorage, this), Status, setup,
-            versionUpdateLogic, systemInformation, logPackageHandler,
-            new TcpTextCommunicationFactory("127.0.0.1", Programs.DriverPort), ClientType.Desktop, data);
-        _logic = new SessionCollectionLogic(factory, Sessions, new ClientIdleLogic(this));
-        Status.SessionCollectionLogic = _logic;
+        _service = new ClientService(data, new TcpTextCommunicationFactory("127.0.0.1", Programs.DriverPort), this);
         Status.OnSendCurrentState += () =>
         {
             lock (Statuses) if (Statuses.Count == 0 || Statuses[^1] != Status.ConnectionStatus) Statuses.Add(Status.ConnectionStatus);
@@ -71,7 +43,9 @@ public sealed class InProcessClient : IPlatformTools, IDisposable
     public int UserIdleSeconds { get; set; }
     public void ClearCookies() { }
 
-    public ISessionLogic Session => Sessions.CurrentSessionLogic;
+    public StatusProvider Status => _service.StatusProvider;
+    public SecureStorage SecureStorage => _service.SecureStorage;
+    public ISessionLogic Session => _service.Sessions.CurrentSessionLogic;
 
     public CredentialsLoginAction LoginForm =>
         Status.GetPendingConsumerActions().OfType<CredentialsLoginAction>().FirstOrDefault();
@@ -80,9 +54,7 @@ public sealed class InProcessClient : IPlatformTools, IDisposable
 
     public async Task TickAsync()
     {
-        var now = new Time(Now);
-        _setupLogic.Process(now);
-        await _logic.ProcessAsync(now);
+        await _service.ProcessAsync(new Time(Now));
     }
 
     public async Task UntilAsync(Func<bool> done, string what)
@@ -100,16 +72,16 @@ public sealed class InProcessClient : IPlatformTools, IDisposable
     public async Task SignInAsync(string user, bool rememberMe = false)
     {
         await TickAsync();
-        var adding = _setupLogic.CreateNewProfileAsync(Programs.ProfileUrl("Credentials"));
+        var adding = _service.SetupLogic.CreateNewProfileAsync(Programs.ProfileUrl("Credentials"));
         await UntilAsync(() => adding.IsCompleted && LoginForm is { Authenticating: false }, "the sign-in form");
         await new LoginCredentialsContractLogic(new LoginCredentialsContract { Username = user, Password = user, RememberMe = rememberMe },
-            _appSettings.CryptoKey).ExecuteAsync(Status);
+            _service.AppSettings.CryptoKey).ExecuteAsync(Status);
         await UntilAsync(() => Session.ConnectionStatus == ConnectionStatus.Connecting, "the session to sign in");
     }
 
     public void Dispose()
     {
-        _logic.DisposeAsync().AsTask().Wait();
+        _service.SessionCollectionLogic.DisposeAsync().AsTask().Wait();
         Programs.Dispose();
     }
 }
