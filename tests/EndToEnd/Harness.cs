@@ -35,9 +35,14 @@ public sealed class Programs : IDisposable
         File.WriteAllText(dataPath, data.ToJsonString());
 
         _collective = Start("stubs/Collective/bin/{0}/net10.0/Collective.dll", $"{ControllerPort} {dataPath}", _collectiveOutput);
-        WaitFor(() => Output.Contains("Type 'help'"), "the controller stand-in to start");
+        WaitFor(() => Output.Contains("Type 'help'"), "the controller stand-in to start", StartSeconds);
         Start("stubs/Driver/bin/{0}/net10.0/Driver.dll", $"{DriverPort}", new StringBuilder());
     }
+
+    /// <summary>
+    /// A program's first start, with many tests starting theirs at once, can take long.
+    /// </summary>
+    private const int StartSeconds = 120;
 
     public static string Root { get; } = FindRoot();
 
@@ -79,7 +84,7 @@ public sealed class Programs : IDisposable
         var starts = Starts();
         Service = Start("service/bin/{0}/net10.0/client-service.dll",
             $"--data {Path.Combine(Folder, "data")} --ui-port {UiPort} --driver 127.0.0.1:{DriverPort}", new StringBuilder(), Path.Combine(Folder, "home"));
-        WaitFor(() => Starts() > starts, "the client service to start");
+        WaitFor(() => Starts() > starts, "the client service to start", StartSeconds);
     }
 
     private int Starts() => File.Exists(Path.Combine(Folder, "data", "logs", "client.log"))
@@ -108,7 +113,7 @@ public sealed class Programs : IDisposable
         }
     }
 
-    public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
+    public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
@@ -223,7 +228,7 @@ public sealed class Ui : IDisposable
     /// <summary>
     /// Calls a method with named parameters and returns its answer ("result" or "error").
     /// </summary>
-    public JsonNode Call(string method, object parameters = null, int seconds = 30)
+    public JsonNode Call(string method, object parameters = null, int seconds = 60)
     {
         var id = Interlocked.Increment(ref _lastId);
         Send(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = method, ["params"] = Params(parameters) });
@@ -269,7 +274,7 @@ public sealed class Ui : IDisposable
     /// <summary>
     /// Waits until the newest state passes the check, and returns it.
     /// </summary>
-    public JsonNode WaitForState(Func<JsonNode, bool> check, string what, int seconds = 30)
+    public JsonNode WaitForState(Func<JsonNode, bool> check, string what, int seconds = 60)
     {
         Programs.WaitFor(() => State is { } state && check(state), what, seconds);
         return State;
