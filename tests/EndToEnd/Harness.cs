@@ -35,7 +35,11 @@ public sealed class Programs : IDisposable
         File.WriteAllText(dataPath, data.ToJsonString());
 
         _collective = Start("stubs/Collective/bin/{0}/net10.0/Collective.dll", $"{ControllerPort} {dataPath}", _collectiveOutput);
-        WaitFor(() => Output.Contains("Type 'help'"), "the controller stand-in to start", StartSeconds);
+        WaitFor(() => Output.Contains("Type 'help'") || _collective.HasExited, "the controller stand-in to start", StartSeconds);
+        if (_collective.HasExited)
+        {
+            throw new InvalidOperationException("The controller stand-in stopped: " + Output);
+        }
         Start("stubs/Driver/bin/{0}/net10.0/Driver.dll", $"{DriverPort}", new StringBuilder());
     }
 
@@ -157,13 +161,28 @@ public sealed class Programs : IDisposable
         return process;
     }
 
+    private static int _lastPort = 20000 + Random.Shared.Next(10000);
+
+    /// <summary>
+    /// A free port below the range the system hands out for outgoing connections, so that no
+    /// connection takes it before the program that is given it listens.
+    /// </summary>
     private static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            var port = Interlocked.Increment(ref _lastPort);
+            try
+            {
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 
     private static string FindRoot()
