@@ -43,7 +43,7 @@ public class UserActionLifeCycleLogicTests
             Directory.CreateDirectory(KeyDevice.Folder);
             File.WriteAllBytes(deviceKey, made.Export(X509ContentType.Pfx, "1234"));
         }
-        using var cleanUp = new DeleteOnDispose(deviceKey);
+        using var cleanUp = onDevice ? new DeleteOnDispose(deviceKey) : null;
         IdentityProvider provider = signIn switch
         {
             "credentials" => new CredentialProvider(Guid.NewGuid(), "local"),
