@@ -46,6 +46,11 @@ public class DriverSession
         }
     }
 
+    /// <summary>
+    /// Pauses or resumes the client that deployed last, as a line typed on the console asks.
+    /// </summary>
+    public static void Pause(bool pause) => _owner?.Notify("pause", new { pause });
+
     [JsonRpcMethod("hello")]
     public void Hello()
     {

@@ -1,6 +1,6 @@
 // Stands in for the VPN driver service: a JSON-RPC server on a loopback port for what the client's
 // VpnDriverCommunication sends, hosting one ProxyVpnDevice whose events go back as notifications.
-// Usage: Driver <port>
+// Usage: Driver <port>; the lines "pause" and "resume" on its console pause and resume the client.
 using System.Net;
 using System.Net.Sockets;
 using Driver;
@@ -19,6 +19,15 @@ var device = new ProxyVpnDevice();
 var listener = new TcpListener(IPAddress.Loopback, port);
 listener.Start();
 Log.Info($"VPN driver listening on {listener.LocalEndpoint}");
+
+// "pause" or "resume" typed on the console is sent to the client.
+_ = Task.Run(() =>
+{
+    while (Console.ReadLine()?.Trim() is { } line)
+    {
+        if (line is "pause" or "resume") DriverSession.Pause(line == "pause");
+    }
+});
 
 while (true)
 {

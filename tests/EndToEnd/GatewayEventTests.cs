@@ -29,7 +29,15 @@ public class GatewayEventTests : IDisposable
     {
         SignInWithPassword("alice");
 
-        var id = Push("gw3 display-message Hello", "displayMessage");
+        // While the driver has paused the client, remedies wait.
+        _programs.Type("pause", onDriver: true);
+        Programs.WaitFor(() => _programs.ReadServiceLog().Contains("'Pause' received from the driver."), "the pause");
+        _programs.Type("gw3 display-message Hello");
+        Programs.WaitFor(() => _programs.ReadServiceLog().Contains("Display Message remedy action is received"), "the remedy");
+        Thread.Sleep(2000);
+        Assert.Null(Action(_ui.State, "displayMessage"));
+        _programs.Type("resume", onDriver: true);
+        var id = Push(null, "displayMessage");
         Answer(id, "respondMessage", new { id }, null);
 
         id = Push("gw3 reason", "reason");
@@ -166,8 +174,11 @@ public class GatewayEventTests : IDisposable
         Programs.WaitFor(() => office.IsMatch(_programs.Output), "the office site's session");
         var used = office.Match(_programs.Output).Groups[1].Value;
         var other = used == "gw1" ? "gw2" : "gw1";
+        // The redeploy rebuilds every site's tunnel, and each logs in again.
+        int labSessions = Count("lab: session of alice");
         _programs.Type($"{used} gateway-config-relay {other}");
-        Programs.WaitFor(() => _programs.Output.Contains($"[{other}] office: session of alice"), "the site at its new gateway", 60);
+        Programs.WaitFor(() => _programs.Output.Contains($"[{other}] office: session of alice") && Count("lab: session of alice") > labSessions,
+            "the site at its new gateway and the other site again", 60);
 
         Refuse();
         var id = Push($"{other} token-revocation", "renewCredentials");

@@ -15,7 +15,7 @@ public sealed class Programs : IDisposable
 {
     private readonly List<Process> _processes = new();
     private readonly StringBuilder _collectiveOutput = new();
-    private readonly Process _collective;
+    private readonly Process _collective, _driver;
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("client-e2e-").FullName;
     public int ControllerPort { get; } = FreePort();
@@ -40,7 +40,7 @@ public sealed class Programs : IDisposable
         {
             throw new InvalidOperationException("The controller stand-in stopped: " + Output);
         }
-        Start("stubs/Driver/bin/{0}/net10.0/Driver.dll", $"{DriverPort}", new StringBuilder());
+        _driver = Start("stubs/Driver/bin/{0}/net10.0/Driver.dll", $"{DriverPort}", new StringBuilder());
     }
 
     /// <summary>
@@ -63,12 +63,13 @@ public sealed class Programs : IDisposable
     public string ProfileUrl(string identityKind) => Output.Split($"Profile URL ({identityKind}): ")[1].Split('\n')[0].Trim();
 
     /// <summary>
-    /// A line typed on the stand-in's console: a gateway event, or "totp user".
+    /// A line typed on the stand-in's console: a gateway event, or "totp user"; on the driver's: "pause" or "resume".
     /// </summary>
-    public void Type(string line)
+    public void Type(string line, bool onDriver = false)
     {
-        _collective.StandardInput.WriteLine(line);
-        _collective.StandardInput.Flush();
+        var console = (onDriver ? _driver : _collective).StandardInput;
+        console.WriteLine(line);
+        console.Flush();
     }
 
     /// <summary>

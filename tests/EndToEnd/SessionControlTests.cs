@@ -21,6 +21,7 @@ public class SessionControlTests
         ui.Call("ready", new { autoLogin = true });
         ProfileTests.SignIn(ui, programs, rememberMe: true);
         Assert.Single(StoredCredentials(programs));
+        ui.Call("respondMotd", new { id = "message-of-the-day" });
 
         ui.Call("suspend");
         ui.WaitForState(s => (bool)s["suspended"], "the suspended state");
@@ -28,12 +29,19 @@ public class SessionControlTests
         ui.Notify("resume");
         Programs.WaitFor(() => Count(programs.Output, "office: session of alice") >= 2 && Count(programs.Output, "lab: session of alice") >= 2,
             "the sites to open again");
-        ui.WaitForState(s => !(bool)s["suspended"] && (string)s["connectionStatus"] == "Connected", "the resumed session");
+        ui.WaitForState(s => !(bool)s["suspended"] && (string)s["connectionStatus"] == "Connected" && s["appShortcuts"].AsArray().Count > 0,
+            "the resumed session with its app shortcuts");
 
         ui.Notify("logout");
-        var form = LoginForm(ui.WaitForState(s => (string)s["connectionStatus"] == "Idle" && LoginForm(s) != null, "the sign-in form"));
+        var form = LoginForm(ui.WaitForState(s => (string)s["connectionStatus"] == "Idle" && LoginForm(s) != null && s["appShortcuts"].AsArray().Count == 0,
+            "the sign-in form without the session's shortcuts"));
         Assert.False((bool)form["useStoredCredentials"]);
         Assert.Empty(StoredCredentials(programs));
+
+        // The confirmed message of the day is not asked again.
+        ui.Call("loginCredentials", new { username = "alice", password = "alice" });
+        var state = ui.WaitForState(s => (string)s["connectionStatus"] == "Connected", "the second session");
+        Assert.DoesNotContain(state["pendingActions"].AsArray(), a => (string)a["type"] == "messageOfTheDay");
 
         ui.Notify("quit");
         Assert.True(programs.Service.WaitForExit(15000));
@@ -129,6 +137,7 @@ public class IdleSignOutTests
 
         var form = LoginForm(ui.WaitForState(s => (string)s["connectionStatus"] == "Idle" && LoginForm(s) != null, "the idle sign-out", 150));
         Assert.Equal("You have been signed out after a period of inactivity.", (string)form["logoutErrorMessage"]["message"]);
+        Assert.Equal("You have been signed out after a period of inactivity.", (string)Assert.Single(ui.Notifications("logout"))["errorMessage"]);
         Assert.True((bool)form["useStoredCredentials"]);
     }
 }

@@ -42,7 +42,7 @@ sealed class Session : IDisposable
         var storage = new SecureStorage(_folder);
         Certificates = new CertificateProvider(storage, Tokens);
         var factory = new ConnectedLogicFactory(ClientType.Headless, Tokens, Certificates, null, null, new DeviceClaimsHandler(null, null),
-            null, null, null, new TcpTextCommunicationFactory("127.0.0.1", Driver.Port), null);
+            null, null, null, new TcpTextCommunicationFactory("127.0.0.1", Driver.Port), null, null);
         SiteStatus = factory.CreateSiteStatusProvider(null);
         DriverLogic = factory.CreateVpnDriverLogic(SiteStatus);
         Sites = factory.CreateSitesLogic(Tokens, null, SiteStatus);

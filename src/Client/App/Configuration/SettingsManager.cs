@@ -79,6 +79,8 @@ public class SettingsManager : ISettingsManager
         set => Update(s => s.UiControllerSettings = value);
     }
 
+    public IReadOnlyDictionary<string, string> ConfirmedMessagesOfTheDay => _settings.ConfirmedMessagesOfTheDay;
+
     public void AddOrUpdateConfirmedMessageOfTheDay(string collective, string message)
     {
         Update(s => s.ConfirmedMessagesOfTheDay[collective ?? ""] = message);

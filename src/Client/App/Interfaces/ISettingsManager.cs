@@ -46,6 +46,11 @@ public interface ISettingsManager
 
     UiControllerSettingsContract UiControllerSettings { get; set; }
 
+    /// <summary>
+    /// The last message of the day the user confirmed, by controller host.
+    /// </summary>
+    IReadOnlyDictionary<string, string> ConfirmedMessagesOfTheDay { get; }
+
     void AddOrUpdateConfirmedMessageOfTheDay(string collective, string message);
 
     void Wipe();

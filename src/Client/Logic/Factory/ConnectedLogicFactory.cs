@@ -2,6 +2,7 @@ using Shared.Base.Stream.Interfaces;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
+using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
@@ -42,13 +43,14 @@ public class ConnectedLogicFactory
     private readonly LogPackageHandler _logPackageHandler;
     private readonly ITextCommunicationFactory _vpnDriverLink;
     private readonly TimeoutSettings _timeoutSettings;
+    private readonly IPlatformTools _platformTools;
     private VpnDriverClient _vpnDriver;
 
     public ConnectedLogicFactory(ClientType clientType, ITokenProvider tokenProvider,
         ICertificateProvider certificateProvider, ControllerApi controllerApi, IActionCenter actionCenter,
         DeviceClaimsHandler deviceClaimsHandler, ProviderHandlerFactory providerHandlerFactory,
         ISystemInformationProvider systemInformationProvider, LogPackageHandler logPackageHandler,
-        ITextCommunicationFactory vpnDriverLink, TimeoutSettings timeoutSettings)
+        ITextCommunicationFactory vpnDriverLink, TimeoutSettings timeoutSettings, IPlatformTools platformTools)
     {
         _clientType = clientType;
         _tokenProvider = tokenProvider;
@@ -61,6 +63,7 @@ public class ConnectedLogicFactory
         _logPackageHandler = logPackageHandler;
         _vpnDriverLink = vpnDriverLink;
         _timeoutSettings = timeoutSettings;
+        _platformTools = platformTools;
     }
 
     public SiteStatusProvider CreateSiteStatusProvider(LoginData loginData) =>
@@ -79,7 +82,7 @@ public class ConnectedLogicFactory
     /// </summary>
     public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider)
     {
-        _vpnDriver = new VpnDriverClient(_vpnDriverLink, VpnDriverName);
+        _vpnDriver = new VpnDriverClient(_vpnDriverLink, VpnDriverName, _platformTools);
         return new VpnDriverLogic(_vpnDriver, new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive),
             siteStatusProvider, _certificateProvider);
     }

@@ -66,7 +66,7 @@ public class SessionLogicFactory
             _appConfig.SecureStorage, _appConfig.SettingsManager, providerHandlerFactory);
         var connectedLogicFactory = new ConnectedLogicFactory(_clientType, tokenProvider, certificateProvider,
             controllerApi, actionCenter, deviceClaimsHandler, providerHandlerFactory, _systemInformationProvider,
-            _logPackageHandler, _vpnDriverLink, _appConfig.SettingsManager.TimeoutSettings);
+            _logPackageHandler, _vpnDriverLink, _appConfig.SettingsManager.TimeoutSettings, _appConfig.PlatformTools);
 
         return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler,
             loginLogicFactory, connectedLogicFactory, _appConfig, _versionUpdateLogic, _statusProvider,

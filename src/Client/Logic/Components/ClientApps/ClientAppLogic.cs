@@ -69,5 +69,10 @@ public class ClientAppLogic : IDisposable
     public void Dispose()
     {
         _tokenProvider.OnEntitlementTokensUpdated -= HandleEntitlementTokensUpdatedAsync;
+        // The session's shortcuts end with it.
+        foreach (var site in ClientApps.Select(app => app.SiteName).Distinct())
+        {
+            _userActionLifeCycleLogic.AppShortcutStore.SetShortcuts(site, Enumerable.Empty<AppShortcut>());
+        }
     }
 }

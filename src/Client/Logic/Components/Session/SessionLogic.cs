@@ -850,6 +850,7 @@ namespace Shared.Client.Logic.Components.Session
                 (this.Profile.IdentityProvider as IdentityProviders.CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
             }
             this.Logout();
+            this._statusProvider.NotifyOnLogout(this._removeCredentialsOnLogout, this._logoutErrorMessage);
             // The policy's keep-me-signed-in value is carried into the next login attempt.
             this._loginData.ForceKeepMeSignedIn = this.ClientSettings?.KeepMeSignedIn;
             await this.ActionCenter.CleanUpAsync().ConfigureAwait(false);
@@ -900,7 +901,10 @@ namespace Shared.Client.Logic.Components.Session
                     this._userActionLifeCycleLogic =
                         this._connectedLogicFactory.CreateUserActionLifeCycleLogic(this._loginData);
                     // Consumables queued in the login data by AddConsumableAsync while no user
-                    // action logic existed are handed over here.
+                    // action logic existed are handed over here; a message of the day already
+                    // confirmed for the controller is not asked again.
+                    this._loginData.Consumables.RemoveAll(consumable => consumable is MotdConsumable motd &&
+                        this._settingsManager.ConfirmedMessagesOfTheDay.GetValueOrDefault(motd.Collective) == motd.Message);
                     await this._userActionLifeCycleLogic.ConsumeAsync(this._loginData.Consumables);
 
                     this._sitesLogic = this._connectedLogicFactory.CreateSitesLogic(this._tokenProvider,

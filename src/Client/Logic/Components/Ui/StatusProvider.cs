@@ -529,6 +529,12 @@ public class StatusProvider : IActionCenterConsumer
         OnSendWeblink?.Invoke(url);
     }
 
+    public void NotifyOnLogout(bool removeCredentials, ErrorMessage errorMessage)
+    {
+        Log.Trace("[NotifyOnLogout]");
+        OnLogout?.Invoke(removeCredentials, errorMessage);
+    }
+
     /// <summary>
     /// Adds session details to the log package and returns the shortcut store, the default one if
     /// no session exists.

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Shared.Base.Stream.Interfaces;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
@@ -27,7 +28,7 @@ public class VpnDriverClient : IVpnDriver, IVpnDriverControlChannelCommunication
     public event ControlChannelMessageReceivedDelegate? OnControlChannelMessageReceived;
     public event ControlChannelErrorReceivedDelegate? OnControlChannelErrorReceived;
 
-    public VpnDriverClient(ITextCommunicationFactory driverCommunicationFactory, string driverName)
+    public VpnDriverClient(ITextCommunicationFactory driverCommunicationFactory, string driverName, IPlatformTools platformTools)
     {
         DriverName = driverName;
         _communication = new VpnDriverCommunication(driverCommunicationFactory);
@@ -37,6 +38,7 @@ public class VpnDriverClient : IVpnDriver, IVpnDriverControlChannelCommunication
         _communication.OnNetworkIdleStatusReceived += secondsIdle => OnNetworkIdleStatus?.Invoke(secondsIdle);
         _communication.OnSendToMessageReceived += (siteId, message) => OnControlChannelMessageReceived?.Invoke(siteId, message);
         _communication.OnSendToErrorReceived += siteId => OnControlChannelErrorReceived?.Invoke(siteId);
+        _communication.OnPauseOrResumeReceived += pause => platformTools.Pause = pause;
     }
 
     public string DriverName { get; }
@@ -61,10 +63,10 @@ public class VpnDriverClient : IVpnDriver, IVpnDriverControlChannelCommunication
     /// Deploys the configuration unless the driver already holds this one; a configuration with no
     /// site undeploys.
     /// </summary>
-    public void SynchronizeSiteConfig(SiteConfig siteConfig)
+    public bool SynchronizeSiteConfig(SiteConfig siteConfig)
     {
         var configJson = Serializer.ToJson(siteConfig);
-        if (configJson == _deployedConfigJson && !OutOfSync) return;
+        if (configJson == _deployedConfigJson && !OutOfSync) return false;
 
         if (siteConfig.Sites.Count == 0)
         {
@@ -80,6 +82,7 @@ public class VpnDriverClient : IVpnDriver, IVpnDriverControlChannelCommunication
         _deployedConfigJson = configJson;
         _deployedSites = siteConfig.Sites.Select(site => site.Name).ToHashSet();
         OutOfSync = false;
+        return true;
     }
 
     public void GatewayDisconnected(List<DisconnectedGateway> disconnectedGateways)

@@ -170,9 +170,15 @@ public class VpnDriverLogic
 
             if (_vpnDriver.Connected)
             {
-                if (_siteStatusProvider.SiteConfig != null)
+                if (_siteStatusProvider.SiteConfig != null && _vpnDriver.SynchronizeSiteConfig(_siteStatusProvider.SiteConfig))
                 {
-                    _vpnDriver.SynchronizeSiteConfig(_siteStatusProvider.SiteConfig);
+                    // A new deployment rebuilds the tunnels of every site, so their gateways are
+                    // logged in again once the driver reports them connected.
+                    lock (_siteStatusProvider)
+                    {
+                        _updatedSites = null;
+                        _siteStatusProvider.SetAllSitesDisconnected();
+                    }
                 }
             }
         }

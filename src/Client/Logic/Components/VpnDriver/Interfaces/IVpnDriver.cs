@@ -33,7 +33,10 @@ public interface IVpnDriver
 
     void LogExtraInfo();
 
-    void SynchronizeSiteConfig(SiteConfig siteConfig);
+    /// <summary>
+    /// True when the configuration was sent to the driver, which then sets up every site anew.
+    /// </summary>
+    bool SynchronizeSiteConfig(SiteConfig siteConfig);
 
     void GatewayDisconnected(List<DisconnectedGateway> disconnectedGateways);
 }
