@@ -174,11 +174,7 @@ public class VpnDriverLogic
                 {
                     // A new deployment rebuilds the tunnels of every site, so their gateways are
                     // logged in again once the driver reports them connected.
-                    lock (_siteStatusProvider)
-                    {
-                        _updatedSites = null;
-                        _siteStatusProvider.SetAllSitesDisconnected();
-                    }
+                    _siteStatusProvider.SetAllSitesDisconnected();
                 }
             }
         }
