@@ -2,6 +2,7 @@
 // names (identity providers, CA, authentication per identity kind, on-boarding and remedy OTP,
 // enter-password, authorization, VPN certificate signing, device scripts, logs, logout) and the
 // page of a SAML identity provider.
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -46,10 +47,12 @@ public class Controller
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, _port, l => l.UseHttps(_pki.ServerCertificate)));
+        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, _port, l => l.UseHttps(o => o.ServerCertificateSelector = (_, _) => _pki.ServerCertificate)));
         var app = builder.Build();
         app.Use(async (context, next) =>
         {
+            // After the move to the next CA each answer ends its connection, so the client's next one meets the new certificate.
+            if (_pki.MovedToNextCa) context.Response.Headers.Connection = "close";
             await next();
             Console.WriteLine($"[controller] {context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}");
         });
@@ -223,7 +226,7 @@ public class Controller
     private IResult AuthenticationResponse(UserData user, string provider, IEnumerable<string> claims, string onBoardingCookie) => Json(new JsonObject
     {
         ["claimsToken"] = _tokens.ClaimsToken(user.Name, provider, claims),
-        ["onDemandClaims"] = new JsonArray(),
+        ["onDemandClaims"] = _data.OnDemandClaims.DeepClone(),
         ["deviceScriptChecksums"] = new JsonArray(),
         ["verifiedDnsNamesJwts"] = new JsonArray(),
         ["onBoardingCookie"] = onBoardingCookie,
@@ -378,6 +381,7 @@ public class Controller
             var contract = JsonNode.Parse(Convert.FromBase64String(header["Bearer ".Length..].Trim()));
             var check = _tokens.Check(Str(contract, "claimsToken"), "claims", out claims);
             if (check != TokenCheck.Valid) return Error(401, $"The claims token is {check.ToString().ToLower()}.");
+            if (DeviceClaims(contract) is { } device) Console.WriteLine($"[controller] {request.Path}: device claims {device}");
             user = _data.User(Str(claims, "sub"));
             return user == null ? Error(401, "Unknown user.") : null;
         }
@@ -405,6 +409,10 @@ public class Controller
 
     public static string Str(JsonNode node, string name) =>
         Find(node, name) is JsonValue v ? (v.TryGetValue<string>(out var s) ? s : v.ToJsonString()) : null;
+
+    /// <summary>The claims of the untrusted device claims token (an unsigned JWT) that a contract carries, as JSON; null without one.</summary>
+    public static string DeviceClaims(JsonNode contract) => Str(contract, "untrustedClaimsToken")?.Split('.') is [_, var payload, ..]
+        ? Find(JsonNode.Parse(Base64Url.DecodeFromChars(payload)), "claims")?.ToJsonString() : null;
 
     private static IResult Json(JsonNode node, int status = 200) => Results.Content(node.ToJsonString(), "application/json", statusCode: status);
 

@@ -12,16 +12,33 @@ namespace Collective;
 
 public class Pki
 {
-    public X509Certificate2 Ca { get; }
-    public X509Certificate2 NextCa { get; }
-    public X509Certificate2 ServerCertificate { get; }
+    public X509Certificate2 Ca { get; private set; }
+    public X509Certificate2 NextCa { get; private set; }
+    public X509Certificate2 ServerCertificate { get; private set; }
+    public bool MovedToNextCa { get; private set; }
     private readonly RSA _jwtKey = RSA.Create(2048);
 
     public Pki(bool nextCa)
     {
         Ca = CreateCa("Collective CA");
         NextCa = nextCa ? CreateCa("Collective Next CA") : null;
+        ServerCertificate = CreateServerCertificate(Ca);
+    }
 
+    /// <summary>
+    /// The next CA becomes the CA: it issues the HTTPS server certificate and the VPN certificates from now on.
+    /// False when there is no next CA.
+    /// </summary>
+    public bool MoveToNextCa()
+    {
+        if (NextCa == null) return false;
+        ServerCertificate = CreateServerCertificate(NextCa);
+        (Ca, NextCa, MovedToNextCa) = (NextCa, null, true);
+        return true;
+    }
+
+    private static X509Certificate2 CreateServerCertificate(X509Certificate2 ca)
+    {
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
@@ -31,10 +48,10 @@ public class Pki
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
             new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
-        using var signed = request.Create(Ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), Serial());
+        using var signed = request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), Serial());
         using var withKey = signed.CopyWithPrivateKey(key);
         // Loaded again from PKCS#12 so the TLS stack gets a certificate whose key it can use.
-        ServerCertificate = X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
+        return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
     }
 
     private static X509Certificate2 CreateCa(string name)

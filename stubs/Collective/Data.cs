@@ -22,6 +22,8 @@ public class Data
     public JsonNode ProfileSettings { get; set; }
     public List<string> DnsServers { get; set; } = new();
     public List<string> DnsSearchDomains { get; set; } = new();
+    /// <summary>The device claims the client collects after sign-in: each a name and a command ("hostname", "os", ...).</summary>
+    public JsonArray OnDemandClaims { get; set; } = new();
     public List<IdentityProviderData> IdentityProviders { get; set; } = new();
     public List<OtpProviderData> OtpProviders { get; set; } = new();
     public List<UserData> Users { get; set; } = new();

@@ -181,7 +181,7 @@ public class Gateway
                 case "login":
                     var login = CheckTokens(parameters, required: true);
                     if (login != null) return (null, login);
-                    Log($"session of {User} (claims token {ClaimsTokenId}, entitlement token {EntitlementTokenId})");
+                    Log($"session of {User} (claims token {ClaimsTokenId}, entitlement token {EntitlementTokenId}, device claims {Controller.DeviceClaims(parameters) ?? "none"})");
                     return (true, null);
                 case "update-tokens":
                     if (!HasSession) return (null, (ErrorCode.NoSession, "No session."));

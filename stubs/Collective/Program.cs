@@ -58,13 +58,18 @@ async Task HandleLineAsync(string line)
     if (words[0] == "help")
     {
         Console.WriteLine("[gateway] <event> [text]  events: " + string.Join(", ", Events.Names));
-        Console.WriteLine("totp <user>  prints the user's current TOTP code;  refuse <user>  refuses the user's next sign-in;  quit");
+        Console.WriteLine("totp <user>  prints the user's current TOTP code;  refuse <user>  refuses the user's next sign-in;  next-ca  moves to the next CA;  quit");
         return;
     }
     if (words[0] == "refuse" && words.Length > 1)
     {
         controller.RefuseNextSignIn(words[1]);
         Console.WriteLine($"The next sign-in of {words[1]} is refused.");
+        return;
+    }
+    if (words[0] == "next-ca")
+    {
+        Console.WriteLine(pki.MoveToNextCa() ? $"The controller's certificate is issued by the next CA ({Pki.Fingerprint(pki.Ca)}) from now on." : "No next CA (\"nextCa\": true in collective.json makes one).");
         return;
     }
     if (words[0] == "totp")

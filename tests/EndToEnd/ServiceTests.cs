@@ -1,17 +1,19 @@
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Shared.Tests.EndToEnd;
 
 /// <summary>
-/// The service from the start: a UI adds a profile, signs in, gets connected, signs out and quits.
+/// The service from the start: a UI adds a profile, signs in, gets connected (sending its device claims), follows the
+/// controller to its next CA, signs out and quits.
 /// </summary>
 public class ServiceTests
 {
     [Fact]
     public void AUiSignsInConnectsSignsOutAndQuits()
     {
-        using var programs = new Programs();
+        using var programs = new Programs(data => data["nextCa"] = true);
         programs.StartService();
         using var ui = new Ui(programs.UiPort);
 
@@ -32,6 +34,19 @@ public class ServiceTests
         Assert.Equal(new[] { "connected", "connected" }, state["sessionDetails"]["sites"].AsArray().Select(site => (string)site["status"]));
         Programs.WaitFor(() => programs.Output.Contains("office: session of alice") && programs.Output.Contains("lab: session of alice"),
             "each gateway's control channel to log in");
+        // The device claims that collective.json asks for reach the controller's authorization and each gateway's login.
+        var claims = $"device claims {{\"hostname\":\"{Environment.MachineName}\",\"os\":\"";
+        Assert.Contains("[controller] /authorization/: " + claims, programs.Output);
+        Assert.Equal(2, Regex.Matches(programs.Output, @"(office|lab): session of alice \(.*, " + Regex.Escape(claims)).Count);
+
+        // Once the controller's certificate comes from its next CA, the client's next request moves it there, profile included.
+        Programs.WaitFor(() => programs.ReadServiceLog().Contains("Received a next CA certificate. Storing it."), "the next CA to be stored");
+        programs.Type("next-ca");
+        programs.Type("gw3 token-renewal-notification");
+        Programs.WaitFor(() => programs.ReadServiceLog().Contains("Next CA certificate is in use. Migrating storage."), "the move to the next CA");
+        var next = programs.Output.Split("Next CA fingerprint: ")[1].Split('\n')[0].Trim();
+        Programs.WaitFor(() => File.ReadAllText(Path.Combine(programs.Folder, "data", "profiles.json")).Contains(next), "the profile's next CA fingerprint");
+        Assert.Equal("Connected", (string)ui.State["connectionStatus"]);
 
         ui.Notify("logout");
         ui.WaitForState(s => (string)s["connectionStatus"] == "Idle" && LoginForm(s) != null, "the sign-in form after logout");
