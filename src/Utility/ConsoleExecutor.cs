@@ -23,19 +23,21 @@ namespace Shared.Utility
                 shell = "cmd.exe";
                 commandFlag = "/C";
             }
-            // The whole argument string is wrapped in one pair of double quotes so the shell gets
-            // it as a single command. Quotes inside the arguments are not escaped here.
-            var args = $"{commandFlag} \"{arguments}\"";
-            return await ExecuteAsync(shell, args, timeoutMilliseconds);
+            // The flag and the whole command go as two arguments of their own, so the shell gets
+            // the command as it was written, quotes included.
+            return await ExecuteAsync(shell, null, timeoutMilliseconds, commandFlag, arguments);
         }
 
-        public static async Task<ProcessResult> ExecuteAsync(string fileName, string arguments, int timeoutMilliseconds = 10000)
+        public static async Task<ProcessResult> ExecuteAsync(string fileName, string arguments, int timeoutMilliseconds = 10000, params string[] argumentList)
         {
+            // Without an argument string, the list is passed as it is and joined only for the log.
+            var hasArgumentList = arguments == null;
+            arguments ??= string.Join(" ", argumentList);
             Log.Debug($"Running '''{fileName} {arguments}''' with timeout {timeoutMilliseconds}ms.");
             var psi = new ProcessStartInfo()
             {
                 FileName = fileName,
-                Arguments = arguments,
+                Arguments = hasArgumentList ? null : arguments,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -43,6 +45,10 @@ namespace Shared.Utility
                 StandardOutputEncoding = Encoding.UTF8,
                 StandardErrorEncoding = Encoding.UTF8
             };
+            foreach (var argument in argumentList)
+            {
+                psi.ArgumentList.Add(argument);
+            }
 
             using var process = new Process();
             process.StartInfo = psi;
@@ -94,6 +100,7 @@ namespace Shared.Utility
             }
 
 
+            int? exitCode = timedOut ? null : process.ExitCode;
             var stdout = "";
             var stderr = "";
             try
@@ -118,11 +125,11 @@ namespace Shared.Utility
             Log.Debug($"Process '''{fileName} {arguments}''' completed.\n" +
                       $"stdout: {stdout}\n" +
                       $"stderr: {stderr}\n" +
-                      $"exit code: {process.ExitCode}\n" +
+                      $"exit code: {exitCode}\n" +
                       $"timed out: {timedOut}");
             return new ProcessResult()
             {
-                ExitCode = timedOut ? null : process.ExitCode,
+                ExitCode = exitCode,
                 StandardOutput = stdout.Trim(),
                 StandardError = stderr.Trim(),
                 TimedOut = timedOut,

@@ -248,10 +248,8 @@ namespace Shared.Utility
             }
             foreach (var subDir in dirInfo.GetDirectories())
             {
-                // Short-circuit evaluation: after the first failure, the remaining subdirectories
-                // are no longer emptied recursively. They are only attempted with a non-recursive
-                // Delete.
-                result = result && RemoveFolder(subDir.FullName);
+                // Every subdirectory is removed, also after an earlier failure.
+                result = RemoveFolder(subDir.FullName) && result;
                 try
                 {
                     // The recursive call above already deleted the directory when it succeeded.

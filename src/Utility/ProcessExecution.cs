@@ -98,7 +98,10 @@ namespace Shared.Utility
                 {
                     if (e.Data != null)
                     {
-                        stdout.AppendLine(e.Data);
+                        lock (stdout)
+                        {
+                            stdout.AppendLine(e.Data);
+                        }
                     }
                     else
                     {
@@ -109,7 +112,10 @@ namespace Shared.Utility
                 {
                     if (e.Data != null)
                     {
-                        stderr.AppendLine(e.Data);
+                        lock (stderr)
+                        {
+                            stderr.AppendLine(e.Data);
+                        }
                     }
                     else
                     {
@@ -130,7 +136,16 @@ namespace Shared.Utility
                     countdownEvent.Wait(timeout / 2); // magic 2, don't ever wait for the entire thing
                     watch.Stop();
 
-                    var tmpout = stdout.ToString().Trim();
+                    // The handlers may still be appending when the wait above gives up.
+                    string tmpout, tmperr;
+                    lock (stdout)
+                    {
+                        tmpout = stdout.ToString().Trim();
+                    }
+                    lock (stderr)
+                    {
+                        tmperr = stderr.ToString().Trim();
+                    }
                     // Newlines are escaped only for logging. The returned text keeps them.
                     var stdoutStr = tmpout.Replace(Environment.NewLine, "\\n").Trim();
                     Log.Debug($"Full stdout: {stdoutStr}");
@@ -147,13 +162,13 @@ namespace Shared.Utility
                     {
                         Log.Info($"'{path} {args}' finished with return code {process.ExitCode}. " +
                                  $"stdout: \"{stdoutStr}\", " +
-                                 $"stderr: \"{stderr.ToString().Trim()}\", " +
+                                 $"stderr: \"{tmperr}\", " +
                                  $"elapsed: {watch.Elapsed.TotalMilliseconds}ms");
                     }
                     else
                     {
                         Log.Info($"'{path} {args}' finished with return code {process.ExitCode}. " +
-                                 $"stderr: \"{stderr.ToString().Trim()}\", " +
+                                 $"stderr: \"{tmperr}\", " +
                                  $"elapsed: {watch.Elapsed.TotalMilliseconds}ms");
                     }
 

@@ -59,6 +59,7 @@ public class ConsoleExecutorTests
         var result = await ConsoleExecutor.ExecuteShellAsync("echo hello; echo oops >&2; exit 3");
 
         Assert.Equal(("hello", "oops", 3, false), (result.StandardOutput, result.StandardError, result.ExitCode, result.TimedOut));
+        Assert.Equal("a b|c|", (await ConsoleExecutor.ExecuteShellAsync("printf '%s|' \"a b\" c")).StandardOutput);
     }
 
     [Fact]
@@ -147,6 +148,7 @@ public class ApplicationVersionTests
     public void AConfiguredFetcherWinsOverTheEntryAssembly()
     {
         Assert.NotEqual("Client 1.2.3", ApplicationVersion.Current().ToString());
+        Assert.DoesNotContain("Version=", ApplicationVersion.Current().Name);
         ApplicationVersion.VersionFetcher = new FixedVersion();
         try
         {

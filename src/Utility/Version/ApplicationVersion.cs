@@ -36,7 +36,7 @@ namespace Shared.Utility.Version
             }
 
             // Version is null when the assembly has no informational version attribute.
-            return new ApplicationVersion(entryAssembly.FullName, entryAssembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion);
+            return new ApplicationVersion(entryAssembly.GetName().Name, entryAssembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion);
         }
     }
 }
