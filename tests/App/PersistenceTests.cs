@@ -1,5 +1,6 @@
 using Shared.Base.Types;
 using Shared.Client.App.Configuration;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Setup;
@@ -77,4 +78,26 @@ public class PersistenceTests
         var profile = Assert.Single(setup.FetchAllProfiles());
         Assert.Equal(("f2", "f2"), (profile.CaFingerprint, profile.ConfiguringCollective));
     }
+
+    [Fact]
+    public void AConfiguredProfileWhoseControllerDoesNotAnswerIsNoUpdate()
+    {
+        var setupLogic = new SetupLogic(new Setup(_folder, new SessionCollection(), new SecureStorage(_folder)),
+            new SettingsManager(_folder, false, false), () => throw new IOException("The controller does not answer."));
+        setupLogic.Process(Time.GetTimeInSecondsSinceStart());
+        var updates = 0;
+        setupLogic.OnSetupUpdated += () => updates++;
+
+        var configured = new ProfileContract { Name = "c", Url = "https://c.test", IdentityProviderName = "local", CaFingerprint = "f2" };
+        setupLogic.HandleProfileConfiguration(new ProfileSettingsContract { ControlledByAdmin = true, Profiles = { configured } },
+            new ConfiguringCollectiveIdentifier("f2", "c.test"), applyProfilesDirectly: true);
+        setupLogic.Process(Time.GetTimeInSecondsSinceStart());
+
+        Assert.Equal(0, updates);
+    }
+
+    [Fact]
+    public void WithoutSessionsATokenRenewalAsksForAReconnect() =>
+        Assert.True(new SetupLogic(new Setup(_folder, new SessionCollection(), new SecureStorage(_folder)),
+            new SettingsManager(_folder, false, false), null).ShouldTryReconnectOnTokenRenewal());
 }

@@ -387,9 +387,9 @@ namespace Shared.Client.Logic.Components.Setup {
 
     // Should we try to reconnect when a token has been renewed?
     public bool ShouldTryReconnectOnTokenRenewal() {
-      // Max throws when the current profile has no sessions. With the latest UnavailableAt six
-      // minutes ago, waitMinutes is 6 and the result is true.
-      var latestEntry = _currentSetup.GetSessionsForCurrentProfile().Max(s => s.UnavailableAt);
+      // With no sessions the latest entry is the default, as after a reset, and the result is true.
+      // With the latest UnavailableAt six minutes ago, waitMinutes is 6 and the result is true.
+      var latestEntry = _currentSetup.GetSessionsForCurrentProfile().Select(s => s.UnavailableAt).DefaultIfEmpty().Max();
       var waitMinutes = (DateTimeOffset.Now - latestEntry).TotalMinutes;
       return waitMinutes > 5;
     }
@@ -407,9 +407,13 @@ namespace Shared.Client.Logic.Components.Setup {
     public bool Process(Time currentTime) {
       if (!_taskProcessingQueue.IsEmpty) {
         // All queued tasks, including ones queued by running tasks, are drained in this tick. The
-        // update event fires after each task.
+        // update event fires after each task that succeeded; a failed one is logged.
         while (_taskProcessingQueue.TryDequeue(out var task)) {
           task.RunSynchronously();
+          if (task.IsFaulted) {
+            Log.Error("Setup task failed: " + task.Exception?.GetBaseException().Message);
+            continue;
+          }
           OnSetupUpdated?.Invoke();
         }
       } else if (_settingsManager.IsService || _settingsManager.IsWeb) {
