@@ -22,9 +22,13 @@ public class SessionControlTests
         ProfileTests.SignIn(ui, programs, rememberMe: true);
         Assert.Single(StoredCredentials(programs));
         ui.Call("respondMotd", new { id = "message-of-the-day" });
+        // A UI that connects once the session is there hears of its web status too.
+        using var later = new Ui(programs.UiPort);
+        later.Call("getEntitlements");
 
         ui.Call("suspend");
         ui.WaitForState(s => (bool)s["suspended"], "the suspended state");
+        Programs.WaitFor(() => later.Notifications("webStatus").Any(n => (bool)n["sessionDetails"]["suspended"]), "the later UI's web status");
         Programs.WaitFor(() => programs.Output.Contains("office: closed") && programs.Output.Contains("lab: closed"), "the sites to close");
         ui.Notify("resume");
         Programs.WaitFor(() => Count(programs.Output, "office: session of alice") >= 2 && Count(programs.Output, "lab: session of alice") >= 2,

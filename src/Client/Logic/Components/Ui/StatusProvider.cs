@@ -175,6 +175,7 @@ public class StatusProvider : IActionCenterConsumer
                 SwitchingStatus = ProfileSwitching.Done,
                 Timestamp = new DateTimeOffset(DateTime.Now)
             };
+            SendCurrentState();
         }
     }
     
@@ -196,7 +197,7 @@ public class StatusProvider : IActionCenterConsumer
         // Never null here because the property falls back to a default handler.
         if (SessionDetailsHandler != null)
         {
-            SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+            SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
         }
 
         // A null session means no session is in use; handlers stay detached.
@@ -206,7 +207,7 @@ public class StatusProvider : IActionCenterConsumer
             return;
         }
 
-        sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+        sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
         // Fires once immediately so the UI picks up the new session's web status without waiting
         // for its next change.
         OnWebStatusUpdated?.Invoke();
@@ -527,6 +528,11 @@ public class StatusProvider : IActionCenterConsumer
     {
         Log.Trace("[NotifyOnSendWeblink]");
         OnSendWeblink?.Invoke(url);
+    }
+
+    private void NotifyOnWebStatusUpdated()
+    {
+        OnWebStatusUpdated?.Invoke();
     }
 
     public void NotifyOnLogout(bool removeCredentials, ErrorMessage errorMessage)
