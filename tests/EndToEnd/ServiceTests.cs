@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Shared.Client.Resources;
 using Xunit;
 
 namespace Shared.Tests.EndToEnd;
@@ -29,6 +30,12 @@ public class ServiceTests
         state = ui.WaitForState(s => LoginForm(s)?["errorMessage"] != null, "the wrong password's error");
         Assert.Equal("Invalid username or password.", (string)LoginForm(state)["errorMessage"]["message"]);
 
+        // A user without sites gets as far as sending the device claims; after the system changes, the next sign-in
+        // sends the changed claims.
+        ui.Call("loginCredentials", new { username = "dave", password = "dave" });
+        ui.WaitForState(s => (string)LoginForm(s)?["errorMessage"]?["message"] == DisplayMessages.NoEntitlementToken, "the error of a user without sites");
+        ui.Call("systemInformation", new { locale = "en-US", os = "Web", deviceId = "d1", browser = new { }, host = "portal" });
+
         ui.Call("loginCredentials", new { username = "alice", password = "alice" });
         state = ui.WaitForState(s => (string)s["connectionStatus"] == "Connected", "the session to connect");
         Assert.Equal(new[] { "connected", "connected" }, state["sessionDetails"]["sites"].AsArray().Select(site => (string)site["status"]));
@@ -36,7 +43,7 @@ public class ServiceTests
             "each gateway's control channel to log in");
         // The device claims that collective.json asks for reach the controller's authorization and each gateway's login.
         var claims = $"device claims {{\"hostname\":\"{Environment.MachineName}\",\"os\":\"";
-        Assert.Contains("[controller] /authorization/: " + claims, programs.Output);
+        Assert.Contains("[controller] /authorization/: " + claims + "Web\"}", programs.Output);
         Assert.Equal(2, Regex.Matches(programs.Output, @"(office|lab): session of alice \(.*, " + Regex.Escape(claims)).Count);
 
         // Once the controller's certificate comes from its next CA, the client's next request moves it there, profile included.

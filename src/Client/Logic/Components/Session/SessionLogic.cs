@@ -252,9 +252,12 @@ namespace Shared.Client.Logic.Components.Session
             // dispose of all logic components
             if (this._controllerLogic != null)
             {
-                // Device network logic and client app logic are not disposed here; they are
-                // released only when DisconnectingState is discarded.
                 await this._controllerLogic.DisposeAsync().ConfigureAwait(false);
+            }
+
+            if (this._userActionLifeCycleLogic != null)
+            {
+                await this._userActionLifeCycleLogic.DisposeAsync().ConfigureAwait(false);
             }
 
             if (this._loginLogic != null)
@@ -267,6 +270,8 @@ namespace Shared.Client.Logic.Components.Session
                 await this._sitesLogic.DisposeAsync().ConfigureAwait(false);
             }
 
+            this._clientAppLogic?.Dispose();
+            this._deviceNetworkLogic?.Dispose();
             this._siteStatusProvider?.Dispose();
             this._vpnDriverLogic?.Dispose();
             // The controller login API is disposed here although it was passed in by the caller.
@@ -497,7 +502,8 @@ namespace Shared.Client.Logic.Components.Session
         /// </summary>
         private void HandleDeviceClaimsNeedUpdate()
         {
-            this._controllerLogic.ResetDeviceClaimUpdateTimer();
+            // No controller logic exists outside the logged-in state.
+            this._controllerLogic?.ResetDeviceClaimUpdateTimer();
 
             // undo the claims token timer since there might be an in-flight request that will overwrite it.
             this._tokenProvider.EntitlementTokensValidity = TokenValidity.Expired;
@@ -553,10 +559,8 @@ namespace Shared.Client.Logic.Components.Session
             // send failure info on the UI channel
             if (!succeeded)
             {
-                // Assumes a user action logic exists, which holds only between entering
-                // LoggedInState and discarding it.
-                await this._userActionLifeCycleLogic.ConsumeAsync(new UnsupportedShortcutConsumable(source))
-                    .ConfigureAwait(false);
+                // Queued in the login data while no user action logic exists.
+                await this.AddConsumableAsync(new UnsupportedShortcutConsumable(source)).ConfigureAwait(false);
             }
         }
 
