@@ -41,6 +41,7 @@ public class ProxyVpnDevice : IVpnDevice
     string? _ip4;
     string? _ip6;
     volatile bool _keepConnecting = true;
+    int _connectingSites;
 
     private const string _debugName = "VPN Proxy Device";
 
@@ -334,11 +335,14 @@ public class ProxyVpnDevice : IVpnDevice
             s = System.Text.RegularExpressions.Regex.Replace(s, pattern, replacement);
 
             var success = false;
-            lock (_vpnDeployment!.Sites)
+            lock (_vpnProxySites)
             {
-                var site = _vpnProxySites[contract.SiteId!];
-                Log.Debug("SendToServer / " + site.Name + " : " + s);
-                success = site.SendTo(Serializer.ToJson(contract.Message!));
+                // A site not connected, or gone with a logout, fails the send like a lost tunnel.
+                if (_vpnProxySites.TryGetValue(contract.SiteId!, out var site))
+                {
+                    Log.Debug("SendToServer / " + site.Name + " : " + s);
+                    success = site.SendTo(Serializer.ToJson(contract.Message!));
+                }
             }
 
             if (!success)
@@ -404,7 +408,7 @@ public class ProxyVpnDevice : IVpnDevice
                 _ip4 = null;
                 _ip6 = null;
 
-                lock (deployment?.Sites)
+                lock (_vpnProxySites)
                 {
                     Log.Debug("Sites Logout");
                     foreach (var site in deployment?.Sites ?? new List<VpnSite>())
@@ -430,7 +434,10 @@ public class ProxyVpnDevice : IVpnDevice
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
+                    lock (_vpnProxySites)
+                    {
+                        _vpnProxySites.Clear();
+                    }
                 }
                 // A policy that asks for its PAC URL to persist keeps it in the OS settings;
                 // otherwise the settings captured at construction are restored.
@@ -495,10 +502,13 @@ public class ProxyVpnDevice : IVpnDevice
             _keepConnecting = true;
             // Sites from an earlier deployment are removed from the native proxy before new ones
             // are added.
-            if (_vpnProxySites.Count > 0)
+            lock (_vpnProxySites)
             {
-                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                if (_vpnProxySites.Count > 0)
+                {
+                    SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    _vpnProxySites.Clear();
+                }
             }
             foreach (var site in _vpnDeployment.Sites)
             {
@@ -527,8 +537,8 @@ public class ProxyVpnDevice : IVpnDevice
             _proxyPacUpdateDisabled = true;
 
             bool isSiteCollectionEmpty = true;
-            // Waits until at least one site has connected; with no site ever connecting this loop
-            // does not end.
+            // Waits until at least one site has connected, every connect has ended (no sites, or
+            // all given up) or a logout has stopped connecting.
             do
             {
                 lock (_vpnProxySites)
@@ -536,7 +546,11 @@ public class ProxyVpnDevice : IVpnDevice
                     isSiteCollectionEmpty = (_vpnProxySites.Count == 0);
                 }
                 Thread.Sleep(500);
-            } while (isSiteCollectionEmpty);
+            } while (isSiteCollectionEmpty && _keepConnecting && _connectingSites > 0);
+            if (!_keepConnecting)
+            {
+                return; // logged out while the sites were connecting
+            }
 
             bool bHasDefaultDNSServer = false;
             bool bHasSearchDomains = false;
@@ -697,7 +711,8 @@ public class ProxyVpnDevice : IVpnDevice
                 Log.Info($"Reconnecting to Site: '{site.Name}'");
             }
 
-            var thr = new Thread(() => ConnectSite(site));
+            Interlocked.Increment(ref _connectingSites);
+            var thr = new Thread(() => { ConnectSite(site); Interlocked.Decrement(ref _connectingSites); });
             thr.IsBackground = true;
             thr.Start();
             // A short pause staggers connect threads when many sites are started in a row.
@@ -724,7 +739,8 @@ public class ProxyVpnDevice : IVpnDevice
                 return;// user was unploaded before site was deployed
             }
             int sslcert_err_count = 0;
-            while (_keepConnecting)
+            // A logout or a newer deployment ends the retries of this deployment's site.
+            while (_keepConnecting && deployment == _vpnDeployment)
             {
                 var err = site.Connect(p12, ca);
                 if (err == VpnErrorCode.None)
@@ -740,6 +756,14 @@ public class ProxyVpnDevice : IVpnDevice
                     Log.Info("Site '" + site.Name + "' registered in SdpProxy");
                     lock (_vpnProxySites)
                     {
+                        // Logged out or redeployed while connecting: the site is taken out again.
+                        if (!_keepConnecting || deployment != _vpnDeployment)
+                        {
+                            Log.Info("Deployment had been aborted. Unregistering site '" + site.Name + "' from SdpProxy");
+                            SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, site.ProxySiteId);
+                            site.CloseTunnel(false);
+                            return;
+                        }
                         _vpnProxySites[site.Name!] = site;
                     }
 

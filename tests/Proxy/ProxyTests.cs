@@ -64,6 +64,51 @@ public sealed class ProxyTests : IDisposable
     }
 
     [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ADeployReturnsWhenNoSiteIsLeftToConnect(bool logout)
+    {
+        var json = logout ? Deployment() : Serializer.ToJson(new VpnDeployment());
+        _gateway.Stop();
+        var deploy = Task.Run(() => _device.Deploy(json, "p12", "ca"));
+        if (logout)
+        {
+            WaitForStatus("disconnected");
+            _device.Logout();
+        }
+        Assert.True(deploy.Wait(10000));
+        Assert.False(_device.IsRedeploying);
+    }
+
+    [Fact]
+    public void ARedeployEndsTheRetriesOfTheEarlierDeployment()
+    {
+        var earlier = new TcpListener(IPAddress.Loopback, 0);
+        earlier.Start();
+        var earlierPort = ((IPEndPoint)earlier.LocalEndpoint).Port;
+        earlier.Stop();
+        var first = Task.Run(() => _device.Deploy(Deployment(port: earlierPort), "p12", "ca"));
+        WaitForStatus("disconnected");
+        Deploy();
+        earlier = new TcpListener(IPAddress.Loopback, earlierPort);
+        earlier.Start();
+        Assert.False(earlier.Server.Poll(3_000_000, SelectMode.SelectRead));
+        earlier.Stop();
+        Assert.True(first.Wait(10000));
+    }
+
+    [Fact]
+    public void ALogoutWhileASiteConnectsLeavesNoTunnel()
+    {
+        _device.OnSiteStatusChanged += (sites, _, _) =>
+        {
+            if (sites.Statuses.GetValueOrDefault("office")?.Status == "connecting") _device.Logout();
+        };
+        Deploy();
+        Assert.Equal(0, _tunnel.Read(new byte[1]));
+    }
+
+    [Theory]
     [InlineData("10.0.0.9,fd00::9", "dns.server.10.0.0.53.corp.example,dns.server.fd00::53.lab,dns.server.10.0.0.1.default,dns.server.10.0.0.2.nxdomain",
         "10.0.0.9,10.0.0.1", "corp.example,lab")]
     [InlineData("", "dns.server.10.0.0.53.corp", "169.254.254.169", "corp")]
@@ -134,6 +179,18 @@ public sealed class ProxyTests : IDisposable
         Assert.Equal((json, packets), (text, count));
     }
 
+    [Fact]
+    public void AMessageToASiteNotConnectedIsReportedFailed()
+    {
+        var failed = new BlockingCollection<string>();
+        _device.OnControlChannelErrorReceived += failed.Add;
+        Deploy();
+        _device.SendToServer(new VpnDriverControlChannelMessageContract { SiteId = "lab", Message = JsonDocument.Parse("{}") });
+        _device.Logout();
+        _device.SendToServer(new VpnDriverControlChannelMessageContract { SiteId = "office", Message = JsonDocument.Parse("{}") });
+        Assert.Equal(["lab", "office"], failed);
+    }
+
     [Theory]
     [InlineData("0,1", ",", 1)]
     [InlineData("100,1", "1,", 1)]
@@ -162,9 +219,9 @@ public sealed class ProxyTests : IDisposable
 
     private int Port => ((IPEndPoint)_gateway.LocalEndpoint).Port;
 
-    private string Deployment(string dnsServers = "", string searchDomains = "") => Serializer.ToJson(new VpnDeployment
+    private string Deployment(string dnsServers = "", string searchDomains = "", int? port = null) => Serializer.ToJson(new VpnDeployment
     {
-        Sites = [new VpnSite { Name = "office", Ip4 = "10.250.1.10", Gateways = [new VpnGateway { Id = "gw1", Hostname = "127.0.0.1", Port = Port, Weight = 1 }] }],
+        Sites = [new VpnSite { Name = "office", Ip4 = "10.250.1.10", Gateways = [new VpnGateway { Id = "gw1", Hostname = "127.0.0.1", Port = port ?? Port, Weight = 1 }] }],
         DnsServers = dnsServers.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList(),
         SearchDomains = searchDomains.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList()
     });
