@@ -795,7 +795,7 @@ namespace Shared.Proxy
                     packet[2] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     packet[3] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     packet[4] = (byte)VpnSubTypeJsonRpc;
-                    packet[5] = (byte)ZlibCompression;
+                    packet[5] = vpnpacket[CTRL_MSG_HDR_SIZE];
 
                     int remain = len - pos - chunk;
                     packet[6] = (byte)((remain >> 24) & 0xFF);
