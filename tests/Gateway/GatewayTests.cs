@@ -9,7 +9,13 @@ using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.ControlChannel;
+using Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
+using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Gateway;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver;
@@ -94,7 +100,7 @@ sealed class Session : IDisposable
 
 /// <summary>
 /// The driver's end of the link: answers requests (log-extra-info never), reports each deployed site connected through its
-/// first gateway, and answers a gateway request with Answer(site, method)'s error code (null: success).
+/// first gateway, and answers a gateway request with Answer(site, method)'s error code (null: success; -1: no answer).
 /// </summary>
 sealed class Driver : IDisposable
 {
@@ -164,6 +170,7 @@ sealed class Driver : IDisposable
         }
         if ((string)message["method"] != "send-to" || parameters["message"]["id"] is not { } id) return;
         var code = Answer((string)parameters["siteId"], (string)parameters["message"]["method"]);
+        if (code == -1) return;
         var reply = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id.DeepClone() };
         reply[code == null ? "result" : "error"] = code == null ? true : new JsonObject { ["code"] = code, ["message"] = "refused" };
         // Its twin with an error for a site not deployed first: only a channel that takes other
@@ -240,6 +247,28 @@ public class GatewayTests
     }
 
     [Fact]
+    public void ALoginTheGatewayLeavesUnansweredEndsAtItsTimeoutAndIsSentAgain()
+    {
+        using var session = new Session("office");
+        session.Driver.Answer = (_, _) => session.Driver.Requests("office").Count == 1 ? -1 : null;
+        session.Until(() => session.LoggedIn(1), "the second login");
+        Assert.Equal(["login", "$/cancelRequest", "login"], session.Driver.Requests("office").Select(m => (string)m["method"]));
+    }
+
+    [Fact]
+    public void ALoginWithoutAClaimsTokenIsSentOnceOneArrives()
+    {
+        var tokens = new TokenProvider();
+        var channel = new Channel();
+        var logic = new GatewayLogic("office", "office-1", "office", channel, tokens, new DeviceClaimsHandler(null, null),
+            new RetryTimer(1, RetryTimer.Behavior.Inactive), new RetryTimer(3, RetryTimer.Behavior.Inactive));
+        logic.Process(new Time(1));
+        tokens.AuthenticationData = new AuthenticationData(Session.Claims("c1"), null, null, null, null, null, false, false, null, 0, false);
+        logic.Process(new Time(2));
+        Assert.Equal(["login"], channel.Sent);
+    }
+
+    [Fact]
     public void AGatewayThatLostTheSessionOnATokenUpdateIsLoggedInAgain()
     {
         using var session = new Session("office");
@@ -309,5 +338,30 @@ public class GatewayTests
         using var session = new Session("office");
         session.Until(() => session.LoggedIn(1), "the gateway to log in");
         Assert.True(Task.Run(session.DriverLogic.LogExtraInfo).Wait(10000));
+    }
+
+    /// <summary>
+    /// A control channel that is connected at once and never answers; it notes what is sent.
+    /// </summary>
+    private sealed class Channel : IControlChannelFactory, IControlChannelClient
+    {
+        public readonly List<string> Sent = new();
+        public Connection Connection => Connection.Connected;
+        public IControlChannelClient CreateControlChannelClient(IGatewayLogic gatewayLogic) => this;
+        public void CleanUp() { }
+        public void Dispose() { }
+        public void BeginSendUnreachableSites(IEnumerable<string> siteNames) => Sent.Add("unreachable-sites");
+
+        public IControlChannelRequestHandler BeginLogin(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken)
+        {
+            Sent.Add("login");
+            return new ControlChannelRequestHandler("office");
+        }
+
+        public IControlChannelRequestHandler BeginUpdateTokens(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken)
+        {
+            Sent.Add("update-tokens");
+            return new ControlChannelRequestHandler("office");
+        }
     }
 }

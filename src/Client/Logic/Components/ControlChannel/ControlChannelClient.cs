@@ -141,37 +141,36 @@ namespace Shared.Client.Logic.Components.ControlChannel
             // API version.
             data.Version = _apiVersion;
             var requestHandler = new ControlChannelRequestHandler(_debugName);
-            // The timeout source is disposed when this method returns, usually before the call
-            // completes; the request token must stay usable after disposal.
-            using (var request = CommunicationHelper.GetTimeoutTokenSource())
-            {
-                // The result value is discarded; success means only that the call did not fault or
-                // cancel.
-                _rpc.InvokeWithParameterObjectAsync<T>(method, data, request.Token)
-                    .ContinueWith(task =>
+            // The timeout source is disposed once the call completes, so its timer runs until then.
+            // The cancellation only asks the gateway to cancel; the wait itself ends at the timeout.
+            var request = CommunicationHelper.GetTimeoutTokenSource();
+            // The result value is discarded; success means only that the call did not fault or
+            // cancel.
+            _rpc.InvokeWithParameterObjectAsync<T>(method, data, request.Token).WaitAsync(request.Token)
+                .ContinueWith(task =>
+                {
+                    request.Dispose();
+                    Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Request '{method}' completed."));
+                    if (task.IsFaulted)
                     {
-                        Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Request '{method}' completed."));
-                        if (task.IsFaulted)
-                        {
-                            // Faults arrive wrapped in an AggregateException; the inner exception
-                            // carries the RPC error code.
-                            var exception = task.Exception!.InnerException ?? task.Exception;
-                            requestHandler.CreateRequest().Invoke(new AsyncRequestResult<bool>(false, ConvertFromErrorCode(exception)), method);
-                        }
-                        else if (task.IsCanceled)
-                        {
-                            // A cancelled call, including a timeout, is reported as an IOException
-                            // like a lost connection.
-                            requestHandler.CreateRequest().Invoke(new AsyncRequestResult<bool>(false, new IOException()), method);                            
-                        }
-                        else
-                        {
-                            requestHandler.CreateRequest().Invoke(new AsyncRequestResult<bool>(true, null), method);
-                        }
-                    }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
+                        // Faults arrive wrapped in an AggregateException; the inner exception
+                        // carries the RPC error code.
+                        var exception = task.Exception!.InnerException ?? task.Exception;
+                        requestHandler.CreateRequest().Invoke(new AsyncRequestResult<bool>(false, ConvertFromErrorCode(exception)), method);
+                    }
+                    else if (task.IsCanceled)
+                    {
+                        // A cancelled call, including a timeout, is reported as an IOException
+                        // like a lost connection.
+                        requestHandler.CreateRequest().Invoke(new AsyncRequestResult<bool>(false, new IOException()), method);
+                    }
+                    else
+                    {
+                        requestHandler.CreateRequest().Invoke(new AsyncRequestResult<bool>(true, null), method);
+                    }
+                }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
 
-                return requestHandler;
-            }
+            return requestHandler;
         }
 
         /// <summary>

@@ -191,11 +191,11 @@ public class GatewayLogic : IGatewayLogic
             if (result != ProcessResult.Failed)
             {
                 _reconnectRetryTimer.Reset();
-                // Continue and Aborted reset the timer but leave IsConnected as it is; only
-                // Success on a live channel sets it.
-                if (result == ProcessResult.Success && _controlChannelClient?.Connection == Connection.Connected)
+                // Continue and Aborted reset the timer but leave IsConnected as it is; Success sets
+                // it to whether the channel is live.
+                if (result == ProcessResult.Success)
                 {
-                    IsConnected = true;
+                    IsConnected = _controlChannelClient?.Connection == Connection.Connected;
                 }
                 return;
             }
@@ -410,9 +410,9 @@ public class GatewayLogic : IGatewayLogic
         }
 
         if (_loginRequestHandler == null) _loginRequestHandler = CreateLoginRequest(controlChannelClient);
-        // With no claims token, login is skipped and reported as Success, which leaves the Login
+        // With no claims token, login is skipped and reported as Continue, which leaves the Login
         // action pending for a later pass.
-        if (_loginRequestHandler == null) return ProcessResult.Success;
+        if (_loginRequestHandler == null) return ProcessResult.Continue;
         // Continue keeps the handler so the same request is polled again on the next pass.
         if (!_loginRequestHandler.ResultCollected()) return ProcessResult.Continue;
 
