@@ -21,6 +21,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Client.Url;
@@ -361,6 +362,22 @@ public class ControllerLoginTests : IDisposable
         _api.InitializeController(new ControllerUrl(_server.Url), _server.CaPem.GetSha256ThumbprintLower(), "local", null, out _, out _, out _);
 
         Assert.Equal(seed, JsonSerializer.Serialize(_api.InitializeOnBoardingOtpSeed()));
+    }
+
+    [Fact]
+    public async Task AnOnBoardingOtpCancelledWhileTheControllerAnswersKeepsNoTokensEvenWithoutAUsername()
+    {
+        _server.Routes["POST /authentication/on-boarding/otp/"] = _server.Routes["POST /authentication/"];
+        var storage = new SecureStorage(_folder);
+        var tokens = new TokenProvider();
+        var certificates = new Shared.Client.Logic.Provider.CertificateProvider(storage, tokens) { CaCertificate = _server.CaPem };
+        var api = new ControllerApi(storage, new SystemInformationProvider(), certificates, tokens, null, new DeviceClaimsHandler(null, null),
+            new OverrideSrcIpProvider(), 10);
+        api.Initialize(new ControllerUrl(_server.Url), _server.CaPem);
+
+        var saml = new SamlProvider(Guid.NewGuid(), "saml") { Token = "response" };
+        Assert.Null(await api.ValidateOnBoardingOtpAsync(saml, null, "123456", () => true));
+        Assert.Null(tokens.ClaimsToken);
     }
 
     private Task LoginAsync()

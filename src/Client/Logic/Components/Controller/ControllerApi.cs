@@ -419,12 +419,15 @@ namespace Shared.Client.Logic.Components.Controller
         }
 
         string onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(this._certificateProvider.CaCertificate, identityProvider, this._systemInformationProvider.DeviceInfo);
-        // When the user canceled, the cookie from the successful on-boarding is still kept so the
-        // next attempt can skip OTP. The caller gets null instead of a response.
-        if (isCanceled() && onBoardingKey != null)
+        // When the user canceled, the cookie from the successful on-boarding is still kept, where
+        // it has a key, so the next attempt can skip OTP. The caller gets null instead of a response.
+        if (isCanceled())
         {
           Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the authentication response but storing the on-boarding cookie.");
-          this._secureStorage.StoreOnBoardingCookie(onBoardingKey, authenticationResponse.OnBoardingCookie);
+          if (onBoardingKey != null)
+          {
+            this._secureStorage.StoreOnBoardingCookie(onBoardingKey, authenticationResponse.OnBoardingCookie);
+          }
           return null;
         }
 
