@@ -1,9 +1,12 @@
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Exceptions;
 using Xunit;
 
 namespace Shared.Tests.UserActions;
@@ -64,5 +67,29 @@ public class ActionCenterTests
         await _center.RequestNewInputAsync(form);
         await _center.CleanUpAsync();
         Assert.Empty(_center.GetPendingConsumerActions());
+    }
+
+    [Fact]
+    public async Task AFormAskedForAfterAFailedAutoSignInReachesTheUi()
+    {
+        var handler = new FailingHandler(_center);
+        await Assert.ThrowsAsync<IOErrorMessageException>(() => handler.AutoLoginAsync(true));
+        var form = (CredentialsLoginAction)Assert.Single(_center.GetPendingConsumerActions());
+        Assert.True(form.Authenticating);
+
+        _ = handler.StartAsync(new ErrorMessage("Unreachable."));
+        Assert.False(form.Authenticating);
+    }
+
+    /// <summary>
+    /// A sign-in step whose input handling fails, as one that cannot reach its controller.
+    /// </summary>
+    private sealed class FailingHandler(IActionCenter center) : LoginHandler<CredentialsLoginAction>(center)
+    {
+        protected override bool CanAutoLogin(bool allowAutoLogin) => allowAutoLogin;
+        protected override Task HandleInputAsync(CredentialsLoginAction action) => throw new IOErrorMessageException("Unreachable.");
+        protected override Task DefaultActionDataAsync(CredentialsLoginAction action) => Task.CompletedTask;
+        protected override Task HandleCancelAsync(CredentialsLoginAction action) => Task.CompletedTask;
+        protected override void RemoveErrorMessages(CredentialsLoginAction action) { }
     }
 }

@@ -56,11 +56,17 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         _consumerLoginAction.SetAutoLoginOngoingIfApplicable(true);
         await RequestNewInputAsync(_consumerLoginAction, authenticating: true).ConfigureAwait(false);
         
-        // Runs inline with no UI events attached. An exception from HandleInputAsync leaves
-        // AutoLoginOngoing true and passes to the caller.
-        await HandleInputAsync(_consumerLoginAction);
+        // Runs inline with no UI events attached. An exception from HandleInputAsync ends
+        // AutoLoginOngoing and passes to the caller.
+        try
+        {
+            await HandleInputAsync(_consumerLoginAction);
+        }
+        finally
+        {
+            AutoLoginOngoing = false;
+        }
 
-        AutoLoginOngoing = false;
         _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
         // An unfinished task means the handler still waits on the user; the current error goes
         // back with the Login state.
