@@ -113,9 +113,12 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
     {
         try
         {
+            _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+            _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+            _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
             _cancellationTokenSource.Cancel();
-            // The writer is completed after cancelling. Late driver messages then fail in TryWrite
-            // and are ignored by FilterIncomingMessage.
+            // The writer is completed after cancelling. Driver messages already on their way then
+            // fail in TryWrite and are ignored by FilterIncomingMessage.
             _incomingMessages.Writer.Complete();
         }
         catch (ThreadAbortException)

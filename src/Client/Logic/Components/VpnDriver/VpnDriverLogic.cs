@@ -72,6 +72,7 @@ public class VpnDriverLogic
         _vpnDriver.OnConnectionChanged -= VpnDriverOnConnectionChanged;
         _vpnDriver.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
         _siteStatusProvider.OnSiteConfigUpdated -= HandleOnSiteConfigUpdated;
+        Log.OnLogLevelChanged -= HandleLogLevelChanged;
 
         Log.Info(_debugName.CreateCallerLog("Closing connection."));
         _vpnDriver.Close();
@@ -144,11 +145,12 @@ public class VpnDriverLogic
 
         if (_trySetLogLevel)
         {
-            Log.Info(_debugName.CreateCallerLog($"Setting log level to '{Log.Level}'."));
-            _vpnDriver.SetLogLevel(Log.Level);
-            // This is cleared only after SetLogLevel succeeds. If it throws, the flag stays set
-            // and the next pass tries again.
-            _trySetLogLevel = false;
+            var level = Log.Level;
+            Log.Info(_debugName.CreateCallerLog($"Setting log level to '{level}'."));
+            _vpnDriver.SetLogLevel(level);
+            // This is cleared only after SetLogLevel succeeds, and only when the level did not
+            // change meanwhile. If it throws, the flag stays set and the next pass tries again.
+            _trySetLogLevel = Log.Level != level;
         }
 
         if (!_siteStatusProvider.ArePrerequisitesFulfilled())
