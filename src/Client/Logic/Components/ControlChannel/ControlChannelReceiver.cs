@@ -147,11 +147,18 @@ public class ControlChannelReceiver : IControlChannelRemedyEvents
     {
         Log.Info($"Sends logs received by '{DebugName}'.");
         // Runs in the background so the RPC call returns at once. The zip path is handed over
-        // later by setting the SendLogs tuple.
+        // later by setting the SendLogs tuple; a failure to save the logs is logged.
         Task.Run(async () =>
         {
-            var zipPath = await LogPackageHandler.SaveLogsAsync().ConfigureAwait(false);
-            TokenProvider.SendLogs = (DebugName, id, hostname, zipPath);
+            try
+            {
+                var zipPath = await LogPackageHandler.SaveLogsAsync().ConfigureAwait(false);
+                TokenProvider.SendLogs = (DebugName, id, hostname, zipPath);
+            }
+            catch (Exception e)
+            {
+                Log.Error(DebugName.CreateCallerLog($"Could not save the logs to send. Reason: '{e.Message}'."));
+            }
         });
     }
 }
