@@ -423,7 +423,7 @@ namespace Shared.Client.Logic.Components.Controller
         // it has a key, so the next attempt can skip OTP. The caller gets null instead of a response.
         if (isCanceled())
         {
-          Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the authentication response but storing the on-boarding cookie.");
+          Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the authentication response but keeping the on-boarding cookie where it has a key.");
           if (onBoardingKey != null)
           {
             this._secureStorage.StoreOnBoardingCookie(onBoardingKey, authenticationResponse.OnBoardingCookie);
