@@ -81,12 +81,12 @@ namespace Shared.Utility.Url
                     continue;
                 }
 
-                var removedBeginningOrEndSeparator = seg.IndexOf('/');
-                if (removedBeginningOrEndSeparator >= 0)
+                var separatorIndex = seg.IndexOf('/');
+                if (separatorIndex >= 0)
                 {
                     // After unescaping, the only '/' allowed is one trailing slash. An encoded
                     // "%2F" inside a segment is rejected.
-                    if (removedBeginningOrEndSeparator != seg.Length - 1 || seg.LastIndexOf('/') != removedBeginningOrEndSeparator)
+                    if (separatorIndex != seg.Length - 1 || seg.LastIndexOf('/') != separatorIndex)
                     {
                         return false;
                     }

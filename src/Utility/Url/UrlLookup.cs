@@ -16,9 +16,9 @@ namespace Shared.Utility.Url
                 var host = url.Host;
                 Log.Info("Resolving hostname '" + host + "'");
                 // An IP literal skips DNS, and the host stays as it is.
-                if (IPAddress.TryParse(host, out var hostIsIp))
+                if (IPAddress.TryParse(host, out var hostIp))
                 {
-                    ips = new[] { hostIsIp };
+                    ips = new[] { hostIp };
                 }
                 else
                 {
