@@ -361,10 +361,10 @@ namespace Shared.Utility
 
                 // FileShare.ReadWrite lets the archive read log files that are still open for
                 // writing.
-                using (var inputStreamReader = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var inputStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var newEntryStream = newEntry.Open())
                 {
-                    inputStreamReader.CopyTo(newEntryStream);
+                    inputStream.CopyTo(newEntryStream);
                 }
             }
             catch (Exception ex)

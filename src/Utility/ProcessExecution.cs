@@ -47,7 +47,7 @@ namespace Shared.Utility
             {
                 // ArgumentList passes the url as a separate argument, so its spaces and quotes are
                 // not re-split.
-                var process = new ProcessStartInfo
+                var startInfo = new ProcessStartInfo
                 {
                     FileName = browserPath,
                     ArgumentList = { url },
@@ -57,9 +57,9 @@ namespace Shared.Utility
                 };
                 foreach (var arg in arguments)
                 {
-                    process.ArgumentList.Add(arg);
+                    startInfo.ArgumentList.Add(arg);
                 }
-                return Process.Start(process) != null;
+                return Process.Start(startInfo) != null;
             }
             catch (Win32Exception e)
             {
@@ -129,7 +129,7 @@ namespace Shared.Utility
 
                 // Returns null on timeout. The output is returned only when the process exits in
                 // time.
-                if (process.WaitForExit(timeout) == true)
+                if (process.WaitForExit(timeout))
                 {
                     // The wait for buffered output is at most half the timeout. For example, 5000
                     // ms gives up to 2500 ms, after which the text may be incomplete.
