@@ -85,7 +85,7 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
                 foreach (var ni in networkInterfaces)
                 {
                     Log.Debug($"Checking adapter {ni.Name}.");
-                    string name = ni.Description.ToLower();
+                    string description = ni.Description.ToLower();
 
                     var status = ni.OperationalStatus;
 
@@ -139,7 +139,7 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
                             continue;
                         }
 
-                        validAdapterIps.Add((name, addressString));
+                        validAdapterIps.Add((description, addressString));
                     }
                 }
 
