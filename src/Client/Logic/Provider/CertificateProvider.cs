@@ -130,19 +130,19 @@ public class CertificateProvider : ICertificateProvider
     public bool RetrieveVpnCertificate(IVpnCertificateFetcher fetcher, ISecureStorage storage, string storageName)
     {
         // Throws when there is no claims token.
-        string cn = tokenProvider.ClaimsToken.Info.DistinguishedName;
+        string distinguishedName = tokenProvider.ClaimsToken.Info.DistinguishedName;
         string storedVpnCertificate = storage.FetchClientCertificate(storageName);
         if (!string.IsNullOrEmpty(storedVpnCertificate) && CertificationForceUpdate != CertificationForceUpdate.VpnCert)
         {
             VpnCertificate = storedVpnCertificate;
-            Log.Info("VPN certificate found in secure storage for '" + cn + "'.");
+            Log.Info("VPN certificate found in secure storage for '" + distinguishedName + "'.");
             return true;
         }
 
         Log.Info(
             (VpnCertificate == null)
-                ? "No VPN certificate found in secure storage for '" + cn + "'. Generating a new key pair."
-                : "VPN certificate needs to be updated for '" + cn + "'. Generating a new key pair."
+                ? "No VPN certificate found in secure storage for '" + distinguishedName + "'. Generating a new key pair."
+                : "VPN certificate needs to be updated for '" + distinguishedName + "'. Generating a new key pair."
         );
 
         // Generate a new RSA key pair for the VPN Certificate.
@@ -154,20 +154,20 @@ public class CertificateProvider : ICertificateProvider
         // Let's get it.
         if (!SignVpnCertificate(rsaKeyPair.PublicKey, out string signedVpnCertificate, fetcher))
         {
-            Log.Error("VPN certificate signing for '" + cn + "' has failed.");
+            Log.Error("VPN certificate signing for '" + distinguishedName + "' has failed.");
             // On signing failure the stored value, possibly null, is restored so the in-memory
             // certificate is not left stale.
             VpnCertificate = storedVpnCertificate;
             return false;
         }
 
-        Log.Info("New VPN certificate for '" + cn + "' is retrieved from controller.");
+        Log.Info("New VPN certificate for '" + distinguishedName + "' is retrieved from controller.");
         Log.Debug(signedVpnCertificate);
 
         // Avoid requesting the certificate again and store it locally.
         CertificationForceUpdate = CertificationForceUpdate.NoUpdate;
 
-        Log.Info("VPN certificate retrieved for " + cn + ".");
+        Log.Info("VPN certificate retrieved for " + distinguishedName + ".");
         VpnCertificate = sslProvider.CreateCertificate(rsaKeyPair, signedVpnCertificate);
 
         // Stored through the provider's own storage, which may differ from the storage passed in
