@@ -143,13 +143,13 @@ namespace Shared.Client.Logic.Components.ControlChannel
             var requestHandler = new ControlChannelRequestHandler(_debugName);
             // The timeout source is disposed once the call completes, so its timer runs until then.
             // The cancellation only asks the gateway to cancel; the wait itself ends at the timeout.
-            var request = CommunicationHelper.GetTimeoutTokenSource();
+            var timeoutSource = CommunicationHelper.GetTimeoutTokenSource();
             // The result value is discarded; success means only that the call did not fault or
             // cancel.
-            _rpc.InvokeWithParameterObjectAsync<T>(method, data, request.Token).WaitAsync(request.Token)
+            _rpc.InvokeWithParameterObjectAsync<T>(method, data, timeoutSource.Token).WaitAsync(timeoutSource.Token)
                 .ContinueWith(task =>
                 {
-                    request.Dispose();
+                    timeoutSource.Dispose();
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Request '{method}' completed."));
                     if (task.IsFaulted)
                     {
