@@ -446,10 +446,10 @@ public class GatewayLogic : IGatewayLogic
         if (_updateTokensRequestHandler == null) return ProcessResult.Aborted;
         if (!_updateTokensRequestHandler.ResultCollected()) return ProcessResult.Continue;
 
-        var result = _updateTokensRequestHandler;
+        var updateTokensRequestHandler = _updateTokensRequestHandler;
         _updateTokensRequestHandler = null;
 
-        return result.GetResult() ? ProcessResult.Success : ProcessResult.Failed;
+        return updateTokensRequestHandler.GetResult() ? ProcessResult.Success : ProcessResult.Failed;
     }
 
     private IControlChannelRequestHandler? CreateTokenUpdateRequest(IControlChannelClient controlChannelClient)
