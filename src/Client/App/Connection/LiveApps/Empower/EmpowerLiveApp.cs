@@ -80,10 +80,10 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             JsonRpcService = new EmpowerRpcService(statusProvider, _incomingContractLogic, isWeb, clientSessionId);
 
             // Convert the communication into a stream and wrap it to support messages delimited by a newline character
-            var clientStreams = communication.AsStream(logTag: "EmpowerRpc");
+            var clientStream = communication.AsStream(logTag: "EmpowerRpc");
             // The same stream is used for reading and writing; each JSON message is framed by a
             // newline.
-            var rpcHandler = new NewLineDelimitedMessageHandlerWrapper(clientStreams, clientStreams, new SystemTextJsonFormatter());
+            var rpcHandler = new NewLineDelimitedMessageHandlerWrapper(clientStream, clientStream, new SystemTextJsonFormatter());
             _jsonRpc = new NoStackTraceJsonRpc(rpcHandler, JsonRpcService)
             {
                 ExceptionOptions = ExceptionSettings.UntrustedData,
