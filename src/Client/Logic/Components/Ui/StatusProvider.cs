@@ -92,7 +92,7 @@ public class StatusProvider : IActionCenterConsumer
     /// <summary>
     /// With no session the status falls back to the enum value 0.
     /// </summary>
-    public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? 0;
+    public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? ConnectionStatus.Idle;
     public bool Suspended => CurrentSessionLogic?.IsSuspended ?? false;
     public string CurrentCollective => CurrentSessionLogic?.Profile.CaFingerprint;
     public bool HasPendingVersionUpdate => _versionUpdateLogic.HasPendingVersionUpdate();
