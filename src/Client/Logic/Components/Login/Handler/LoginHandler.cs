@@ -100,9 +100,9 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
 
         // Events are attached only here and detached in FinishAsync, so a second StartAsync after
         // finishing attaches them again.
-        _consumerLoginAction.OnUserInputAsync += HandleInputAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnUserInputAsync += HandleLoginActionInputAsync;
 
-        _consumerLoginAction.OnCancelAsync += HandleCancelAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnCancelAsync += HandleLoginActionCancelAsync;
         
         await RequestNewInputAsync(_consumerLoginAction).ConfigureAwait(false);
 
@@ -133,7 +133,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         return await _taskSource.Task;
     }
 
-    private async Task HandleInputAsyncLoginLoginActionAsync()
+    private async Task HandleLoginActionInputAsync()
     {
         if (_consumerLoginAction.GoToLogin)
         {
@@ -154,7 +154,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
     }
 
-    private async Task HandleCancelAsyncLoginLoginActionAsync()
+    private async Task HandleLoginActionCancelAsync()
     {
         Log.Debug("Process cancel for action");
 
@@ -179,8 +179,8 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
     protected async Task FinishAsync(LoginHandlerResult result)
     {
         Log.Debug($"Finish handler with new state '{result.LoginState}'");
-        _consumerLoginAction.OnUserInputAsync -= HandleInputAsyncLoginLoginActionAsync;
-        _consumerLoginAction.OnCancelAsync -= HandleCancelAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnUserInputAsync -= HandleLoginActionInputAsync;
+        _consumerLoginAction.OnCancelAsync -= HandleLoginActionCancelAsync;
 
         // Subclass cleanup runs before the request is removed and before the result is set, so
         // awaiting callers resume with state already cleared.
