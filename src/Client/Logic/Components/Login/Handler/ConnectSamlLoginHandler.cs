@@ -19,7 +19,7 @@ namespace Shared.Client.Logic.Components.Login.Handler;
 /// </summary>
 public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
 {
-    private readonly ProviderHandlerFactory _tokenHandlerFactory;
+    private readonly ProviderHandlerFactory _providerHandlerFactory;
     private readonly SamlProvider _samlProvider;
     private ProviderHandler _providerHandler;
     /// <summary>
@@ -29,10 +29,10 @@ public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
     private bool _tryProviderLogin;
 
     public ConnectSamlLoginHandler(LoginData loginData, App.AppSettings appSettings, Controller.ControllerLoginApi controllerLoginApi,
-        Ui.Interfaces.IActionCenter actionCenter, ProviderHandlerFactory tokenHandlerFactory)
+        Ui.Interfaces.IActionCenter actionCenter, ProviderHandlerFactory providerHandlerFactory)
         : base(loginData, appSettings, controllerLoginApi, actionCenter, new Resources.AuthenticationDisplayMessages(Resources.DisplayMessages.SamlFailed))
     {
-        _tokenHandlerFactory = tokenHandlerFactory;
+        _providerHandlerFactory = providerHandlerFactory;
         _samlProvider = (SamlProvider)loginData.IdentityProvider;
     }
 
@@ -158,7 +158,7 @@ public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
             action.LoginInProgress = true;
             // The provider calls back through the delegate; that callback drops this handler, so
             // the fields must be set before RenewTokenAsync runs.
-            _providerHandler = _tokenHandlerFactory.CreateProviderHandler(_samlProvider)!;
+            _providerHandler = _providerHandlerFactory.CreateProviderHandler(_samlProvider)!;
             try
             {
                 await _providerHandler.RenewTokenAsync(async () =>
