@@ -29,7 +29,7 @@ namespace Shared.Client.Logic.Components.Setup {
     private readonly Setup _currentSetup;
     private readonly ISettingsManager _settingsManager;
     private readonly Func<IControllerLoginApi> _controllerLoginApiFactory;
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
 
     public event Action? OnSetupWillBeUpdated;
     public event SetupUpdated? OnSetupUpdated;
@@ -43,7 +43,7 @@ namespace Shared.Client.Logic.Components.Setup {
       _currentSetup = setup;
       _settingsManager = settingsManager;
       _controllerLoginApiFactory = controllerLoginApiFactory;
-      _headlessRetryRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
+      _headlessRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
       RetrieveSetupAsync();
     }
 
@@ -55,7 +55,7 @@ namespace Shared.Client.Logic.Components.Setup {
         if (_settingsManager.IsService || _settingsManager.IsWeb) {
           // Headless clients (service or web) restart the retry timer on every attempt. When the
           // queue is idle and the timer has timed out, Process queues this method again.
-          _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+          _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
         }
 
         // Pending administrator configurations are applied before Preload, so the profile list
@@ -196,7 +196,7 @@ namespace Shared.Client.Logic.Components.Setup {
           var newProfile = new Profile(name, controller, next ?? urlConfigContract.CaFingerprint, identityProvider);
           _currentSetup.StoreProfile(newProfile, tlsFingerprint);
           // Storing a profile succeeded, so the headless retry timer is reset.
-          _headlessRetryRetryTimer.Reset();
+          _headlessRetryTimer.Reset();
           return newProfile;
         }
       } catch (UrlException ex) {
@@ -418,7 +418,7 @@ namespace Shared.Client.Logic.Components.Setup {
         }
       } else if (_settingsManager.IsService || _settingsManager.IsWeb) {
         // Headless retry is considered only when no work is queued.
-        if (!_headlessRetryRetryTimer.HasTimedOut(currentTime)) {
+        if (!_headlessRetryTimer.HasTimedOut(currentTime)) {
           return false;
         }
 
