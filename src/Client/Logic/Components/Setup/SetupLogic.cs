@@ -189,12 +189,12 @@ namespace Shared.Client.Logic.Components.Setup {
 
         var controller = new ControllerUrl(controllerUrl, urlConfigContract.Spa);
         using (var controllerApi = _controllerLoginApiFactory()) {
-          controllerApi.InitializeController(controller, urlConfigContract.CaFingerprint, urlConfigContract.IdentityProviderName, urlConfigContract.NextCaFingerprint, out var identityProvider, out var tlsFingerprint, out var next);
+          controllerApi.InitializeController(controller, urlConfigContract.CaFingerprint, urlConfigContract.IdentityProviderName, urlConfigContract.NextCaFingerprint, out var identityProvider, out var caCertificate, out var next);
           var name = urlConfigContract.ProfileName ?? controllerUrl.Host + "-" + identityProvider.Name;
           // The next CA fingerprint returned by the controller is preferred over the one given in
           // the URL.
           var newProfile = new Profile(name, controller, next ?? urlConfigContract.CaFingerprint, identityProvider);
-          _currentSetup.StoreProfile(newProfile, tlsFingerprint);
+          _currentSetup.StoreProfile(newProfile, caCertificate);
           // Storing a profile succeeded, so the headless retry timer is reset.
           _headlessRetryTimer.Reset();
           return newProfile;
@@ -333,7 +333,7 @@ namespace Shared.Client.Logic.Components.Setup {
 
       foreach (var profile in updatedProfiles) {
         Log.Info("Updating " + profile.ToLogString() + ".");
-        // A null TLS fingerprint is passed for updates, because no controller was contacted for
+        // A null CA certificate is passed for updates, because no controller was contacted for
         // them.
         _currentSetup.StoreProfile(profile, null);
       }
@@ -346,8 +346,8 @@ namespace Shared.Client.Logic.Components.Setup {
       // Always null, so no next CA fingerprint is offered to the controller.
       string? collectiveFingerprint = null;
       using (var controllerApi = _controllerLoginApiFactory()) {
-        controllerApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, collectiveFingerprint, out var identityProvider, out var tlsFingerprint, out _);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), tlsFingerprint);
+        controllerApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, collectiveFingerprint, out var identityProvider, out var caCertificate, out _);
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), caCertificate);
       }
     }
 
