@@ -344,9 +344,9 @@ namespace Shared.Client.Logic.Components.Setup {
 
     private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveIdentifier) {
       // Always null, so no next CA fingerprint is offered to the controller.
-      string? collectiveFingerprint = null;
+      string? nextCaFingerprint = null;
       using (var controllerApi = _controllerLoginApiFactory()) {
-        controllerApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, collectiveFingerprint, out var identityProvider, out var caCertificate, out _);
+        controllerApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, nextCaFingerprint, out var identityProvider, out var caCertificate, out _);
         _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), caCertificate);
       }
     }
