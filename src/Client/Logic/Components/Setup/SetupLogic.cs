@@ -29,7 +29,7 @@ namespace Shared.Client.Logic.Components.Setup {
     private readonly Setup _currentSetup;
     private readonly ISettingsManager _settingsManager;
     private readonly Func<IControllerLoginApi> _controllerLoginApiFactory;
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
 
     public event Action? OnSetupWillBeUpdated;
     public event SetupUpdated? OnSetupUpdated;
@@ -43,7 +43,7 @@ namespace Shared.Client.Logic.Components.Setup {
       _currentSetup = setup;
       _settingsManager = settingsManager;
       _controllerLoginApiFactory = controllerLoginApiFactory;
-      _headlessRetryRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
+      _headlessRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
       RetrieveSetupAsync();
     }
 
@@ -55,7 +55,7 @@ namespace Shared.Client.Logic.Components.Setup {
         if (_settingsManager.IsService || _settingsManager.IsWeb) {
           // Headless clients (service or web) restart the retry timer on every attempt. When the
           // queue is idle and the timer has timed out, Process queues this method again.
-          _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+          _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
         }
 
         // Pending administrator configurations are applied before Preload, so the profile list
@@ -189,14 +189,14 @@ namespace Shared.Client.Logic.Components.Setup {
 
         var controller = new ControllerUrl(controllerUrl, urlConfigContract.Spa);
         using (var controllerApi = _controllerLoginApiFactory()) {
-          controllerApi.InitializeController(controller, urlConfigContract.CaFingerprint, urlConfigContract.IdentityProviderName, urlConfigContract.NextCaFingerprint, out var identityProvider, out var tlsFingerprint, out var next);
+          controllerApi.InitializeController(controller, urlConfigContract.CaFingerprint, urlConfigContract.IdentityProviderName, urlConfigContract.NextCaFingerprint, out var identityProvider, out var caCertificate, out var next);
           var name = urlConfigContract.ProfileName ?? controllerUrl.Host + "-" + identityProvider.Name;
           // The next CA fingerprint returned by the controller is preferred over the one given in
           // the URL.
           var newProfile = new Profile(name, controller, next ?? urlConfigContract.CaFingerprint, identityProvider);
-          _currentSetup.StoreProfile(newProfile, tlsFingerprint);
+          _currentSetup.StoreProfile(newProfile, caCertificate);
           // Storing a profile succeeded, so the headless retry timer is reset.
-          _headlessRetryRetryTimer.Reset();
+          _headlessRetryTimer.Reset();
           return newProfile;
         }
       } catch (UrlException ex) {
@@ -333,7 +333,7 @@ namespace Shared.Client.Logic.Components.Setup {
 
       foreach (var profile in updatedProfiles) {
         Log.Info("Updating " + profile.ToLogString() + ".");
-        // A null TLS fingerprint is passed for updates, because no controller was contacted for
+        // A null CA certificate is passed for updates, because no controller was contacted for
         // them.
         _currentSetup.StoreProfile(profile, null);
       }
@@ -344,10 +344,10 @@ namespace Shared.Client.Logic.Components.Setup {
 
     private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveIdentifier) {
       // Always null, so no next CA fingerprint is offered to the controller.
-      string? collectiveFingerprint = null;
+      string? nextCaFingerprint = null;
       using (var controllerApi = _controllerLoginApiFactory()) {
-        controllerApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, collectiveFingerprint, out var identityProvider, out var tlsFingerprint, out _);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), tlsFingerprint);
+        controllerApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, nextCaFingerprint, out var identityProvider, out var caCertificate, out _);
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), caCertificate);
       }
     }
 
@@ -418,7 +418,7 @@ namespace Shared.Client.Logic.Components.Setup {
         }
       } else if (_settingsManager.IsService || _settingsManager.IsWeb) {
         // Headless retry is considered only when no work is queued.
-        if (!_headlessRetryRetryTimer.HasTimedOut(currentTime)) {
+        if (!_headlessRetryTimer.HasTimedOut(currentTime)) {
           return false;
         }
 
