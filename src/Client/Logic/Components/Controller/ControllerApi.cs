@@ -122,7 +122,7 @@ namespace Shared.Client.Logic.Components.Controller
       string onBoardingCookie = null;
       if (onBoardingKey != null)
       {
-        Log.Info(string.Format("Fetching on-boarding cookie for '{0}' from secure storage.", (object) onBoardingKey));
+        Log.Info(string.Format("Fetching on-boarding cookie for '{0}' from secure storage.", onBoardingKey));
         onBoardingCookie = this._secureStorage.FetchOnBoardingCookie(onBoardingKey);
         // An empty stored cookie is normalized to null so the controller gets no cookie at all.
         if (string.IsNullOrEmpty(onBoardingCookie))
@@ -132,7 +132,7 @@ namespace Shared.Client.Logic.Components.Controller
         }
         else
         {
-          Log.Info(string.Format("On-boarding cookie available for '{0}'.", (object) onBoardingKey));
+          Log.Info(string.Format("On-boarding cookie available for '{0}'.", onBoardingKey));
         }
       }
 
@@ -153,7 +153,7 @@ namespace Shared.Client.Logic.Components.Controller
       // is then left unchanged, and only forced admin profile settings are acted on.
       if (authorizationData.Tokens.Count > 0)
       {
-        Log.Info(string.Format("{0} new entitlement token(s) retrieved.", (object) authorizationData.Tokens.Count));
+        Log.Info(string.Format("{0} new entitlement token(s) retrieved.", authorizationData.Tokens.Count));
         SortedSet<string> policies = new SortedSet<string>();
         foreach (SiteEntitlements siteInfo in authorizationData.SiteEntitlements)
         {
@@ -165,7 +165,7 @@ namespace Shared.Client.Logic.Components.Controller
         List<RingfenceRuleContract> ringfenceRules = authorizationData.RingfenceRules;
         if (ringfenceRules != null && ringfenceRules.Count > 0)
         {
-          Log.Info(string.Format("{0} Ringfence Rules are received.", (object) ringfenceRules.Count));
+          Log.Info(string.Format("{0} Ringfence Rules are received.", ringfenceRules.Count));
         }
 
         string proxyAutoConfig = authorizationData.ProxyAutoConfigUrl;
@@ -356,12 +356,12 @@ namespace Shared.Client.Logic.Components.Controller
       }
       catch (IOException e)
       {
-        Log.Error(string.Format("Connection to controller during OTP seed initialization has failed. Reason: {0}", (object) e.Message));
+        Log.Error(string.Format("Connection to controller during OTP seed initialization has failed. Reason: {0}", e.Message));
       }
       catch (HttpException e)
       {
         Log.Error(string.Format("Request to controller during OTP initialization has been rejected." +
-          " Reason: (HTTP {0}) {1}", (object) e.StatusCode, (object) e.Message));
+          " Reason: (HTTP {0}) {1}", e.StatusCode, e.Message));
       }
 
       return false;
@@ -381,7 +381,7 @@ namespace Shared.Client.Logic.Components.Controller
       catch (IOException e)
       {
         Log.Error(string.Format("Connection to controller during on-boarding OTP seed initialization" +
-          " has failed. Reason: {0}", (object) e.Message));
+          " has failed. Reason: {0}", e.Message));
         // The I/O message is shown to the user. HTTP rejections instead get a generic internal
         // error.
         throw new ErrorMessageException(e.Message);
@@ -529,7 +529,7 @@ namespace Shared.Client.Logic.Components.Controller
       }
       catch (IOException e)
       {
-        Log.Error(string.Format("Connection to controller during OTP authentication has failed. Reason: {0}", (object) e.Message));
+        Log.Error(string.Format("Connection to controller during OTP authentication has failed. Reason: {0}", e.Message));
         throw new ErrorMessageException(e.Message);
       }
       catch (HttpException e)
@@ -590,7 +590,7 @@ namespace Shared.Client.Logic.Components.Controller
       catch (HttpException e)
       {
         Log.Error(string.Format("Request to controller during Password authentication has been rejected. " +
-          "Reason: (HTTP {0}) {1}", (object) e.StatusCode, (object) e.Message));
+          "Reason: (HTTP {0}) {1}", e.StatusCode, e.Message));
         string errorMessageString = DisplayMessages.InternalError;
         // The message depends on the credential that was sent. SAML is checked first, then signed
         // data, and plain password is the fallback.
@@ -614,7 +614,7 @@ namespace Shared.Client.Logic.Components.Controller
       }
       catch (IOException e)
       {
-        Log.Error(string.Format("Connection to controller during Password authentication has failed. Reason: {0}", (object) e.Message));
+        Log.Error(string.Format("Connection to controller during Password authentication has failed. Reason: {0}", e.Message));
         errorMessage = new ErrorMessage(e.Message);
       }
       catch (InvalidClaimsTokenException e)
