@@ -247,8 +247,8 @@ namespace Shared.Client.Logic.Components.Controller
     private bool RetrieveVpnCertificate()
     {
       string claimsDistinguishedName = this._tokenProvider.ClaimsToken.Info.DistinguishedName;
-      string createCertificateStorageName = ControllerCertificate.CreateCertificateStorageName(this._coreApi.ControllerUrl, claimsDistinguishedName);
-      return this._certificateProvider.RetrieveVpnCertificate(this, this._secureStorage, createCertificateStorageName);
+      string certificateStorageName = ControllerCertificate.CreateCertificateStorageName(this._coreApi.ControllerUrl, claimsDistinguishedName);
+      return this._certificateProvider.RetrieveVpnCertificate(this, this._secureStorage, certificateStorageName);
     }
 
     /// <summary>
