@@ -117,8 +117,8 @@ namespace Shared.Client.Logic.Components.Controller
         /// </summary>
         private static string CreateAuthorizationBearer(AuthTokenContract claimsTokenContract)
         {
-            var base64JsonString = JsonSerializer.SerializeToUtf8Bytes(claimsTokenContract);
-            return "Bearer " + Convert.ToBase64String(base64JsonString);
+            var jsonUtf8Bytes = JsonSerializer.SerializeToUtf8Bytes(claimsTokenContract);
+            return "Bearer " + Convert.ToBase64String(jsonUtf8Bytes);
         }
 
         /// <summary>
