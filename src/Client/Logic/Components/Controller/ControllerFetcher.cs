@@ -525,9 +525,7 @@ MRrFkhPQTRUra1HH26mdPu8CAwEAAQ==
             try
             {
                 // The name is escaped because it becomes a path segment.
-                var providerObject =
-                    Request<ProviderNameObject, object>($"GET:{UriProviderNames}{Uri.EscapeDataString(name)}", null);
-                return providerObject;
+                return Request<ProviderNameObject, object>($"GET:{UriProviderNames}{Uri.EscapeDataString(name)}", null);
             }
             catch (HttpNotFoundException)
             {
@@ -539,9 +537,8 @@ MRrFkhPQTRUra1HH26mdPu8CAwEAAQ==
         {
             try
             {
-                var providerObject = Request<ProviderNameObject, object>(
+                return Request<ProviderNameObject, object>(
                     $"GET:{UriProviderNamesId}{Uri.EscapeDataString(id.ToString())}", null);
-                return providerObject;
             }
             catch (Exception e) when (e is HttpNotFoundException or IOException)
             {
