@@ -458,11 +458,11 @@ MRrFkhPQTRUra1HH26mdPu8CAwEAAQ==
                         State = info.State
                     };
 
-            var authenticationResponseContract =
+            var authenticationData =
                 RequestAuthenticationResponse(otpContract,
                     authorizationHeader, UriOtpAuthentication, info.Timeout);
 
-            return authenticationResponseContract.ClaimsToken;
+            return authenticationData.ClaimsToken;
         }
 
         public ClaimsToken GetEnterPasswordClaimsToken(ClaimsToken claimsToken, EnterPasswordInfo info)
