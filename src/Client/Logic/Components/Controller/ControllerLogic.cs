@@ -80,8 +80,8 @@ public partial class ControllerLogic
 
         // Starts inactive so the first ProcessAsync call runs at once; failed passes then back off
         // between 1 and 60 seconds.
-        _controllerRetryTimer = new RetryTimerIncreasing((TimePassed)1d, (TimePassed)60d, RetryTimer.Behavior.Inactive);
-        _updateDeviceClaimsRetryTimer = new RetryTimer((TimePassed)(double)updateDeviceClaimsFrequencySeconds, RetryTimer.Behavior.Normal);
+        _controllerRetryTimer = new RetryTimerIncreasing(1, 60, RetryTimer.Behavior.Inactive);
+        _updateDeviceClaimsRetryTimer = new RetryTimer(updateDeviceClaimsFrequencySeconds, RetryTimer.Behavior.Normal);
 
         _certificateProvider = certificateProvider;
     }
