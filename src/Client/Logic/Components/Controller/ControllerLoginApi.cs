@@ -326,7 +326,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 // The response may be null; the password-warning helper treats a null warning as
                 // "nothing to add".
-                PostAuthenticationResponse response = (await _controllerApi.ValidateOnBoardingOtpAsync(_identityProvider, loginData.OnBoardingOtpSeed, otp, isCanceled).ConfigureAwait(false));
+                PostAuthenticationResponse response = await _controllerApi.ValidateOnBoardingOtpAsync(_identityProvider, loginData.OnBoardingOtpSeed, otp, isCanceled).ConfigureAwait(false);
                 AddPasswordWarningUserActionIfNeeded(loginData, response?.PasswordWarning);
                 await RetrieveEntitlementTokenAsync(loginData).ConfigureAwait(false);
                 await UpdateVpnTokenAsync().ConfigureAwait(false);
