@@ -117,8 +117,8 @@ namespace Shared.Client.Logic.Components.Controller
         /// </summary>
         private static string CreateAuthorizationBearer(AuthTokenContract claimsTokenContract)
         {
-            var base64JsonString = JsonSerializer.SerializeToUtf8Bytes(claimsTokenContract);
-            return "Bearer " + Convert.ToBase64String(base64JsonString);
+            var jsonUtf8Bytes = JsonSerializer.SerializeToUtf8Bytes(claimsTokenContract);
+            return "Bearer " + Convert.ToBase64String(jsonUtf8Bytes);
         }
 
         /// <summary>
@@ -458,11 +458,11 @@ MRrFkhPQTRUra1HH26mdPu8CAwEAAQ==
                         State = info.State
                     };
 
-            var authenticationResponseContract =
+            var authenticationData =
                 RequestAuthenticationResponse(otpContract,
                     authorizationHeader, UriOtpAuthentication, info.Timeout);
 
-            return authenticationResponseContract.ClaimsToken;
+            return authenticationData.ClaimsToken;
         }
 
         public ClaimsToken GetEnterPasswordClaimsToken(ClaimsToken claimsToken, EnterPasswordInfo info)
@@ -525,9 +525,7 @@ MRrFkhPQTRUra1HH26mdPu8CAwEAAQ==
             try
             {
                 // The name is escaped because it becomes a path segment.
-                var providerObject =
-                    Request<ProviderNameObject, object>($"GET:{UriProviderNames}{Uri.EscapeDataString(name)}", null);
-                return providerObject;
+                return Request<ProviderNameObject, object>($"GET:{UriProviderNames}{Uri.EscapeDataString(name)}", null);
             }
             catch (HttpNotFoundException)
             {
@@ -539,9 +537,8 @@ MRrFkhPQTRUra1HH26mdPu8CAwEAAQ==
         {
             try
             {
-                var providerObject = Request<ProviderNameObject, object>(
+                return Request<ProviderNameObject, object>(
                     $"GET:{UriProviderNamesId}{Uri.EscapeDataString(id.ToString())}", null);
-                return providerObject;
             }
             catch (Exception e) when (e is HttpNotFoundException or IOException)
             {
