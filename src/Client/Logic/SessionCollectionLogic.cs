@@ -90,7 +90,7 @@ public class SessionCollectionLogic : IAsyncDisposable
     /// Throws when there is no current session; a profile with no session logics yields
     /// DateTimeOffset.MinValue.
     /// </summary>
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
         Profile groupingProfile = CurrentSessionLogic.Profile;
         return sessionCollection.TryGetSessionLogics(groupingProfile, out var sessionLogics)

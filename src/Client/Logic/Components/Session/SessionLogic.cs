@@ -692,7 +692,7 @@ namespace Shared.Client.Logic.Components.Session
             }
             Log.Info("Collective failover triggered.");
 
-            var firstUnavailableAt = this._statusProvider.GetFirstUnavailableAtAtInGroup();
+            var firstUnavailableAt = this._statusProvider.GetFirstUnavailableAtInGroup();
             // Uses local time, while UnavailableAt is set from UtcNow elsewhere; the subtraction
             // of DateTimeOffset values compares instants, so the offset does not change the
             // result.

@@ -75,7 +75,7 @@ public class StatusProvider : IActionCenterConsumer
     }
 
     public bool IsSessionFallback() => _sessionCollectionLogic.IsFallbackSession();
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup() => _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
+    public DateTimeOffset GetFirstUnavailableAtInGroup() => _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
 
     private ISessionLogic CurrentSessionLogic => _sessionCollection.CurrentSessionLogic;
     public IActionCenter ActionCenter => CurrentSessionLogic?.ActionCenter;
