@@ -325,7 +325,7 @@ namespace Shared.Client.Logic.Components.Controller
       this._coreApi.Initialize(controllerUrl, nextCaCertificate);
       Log.Info("Next CA certificate is in use. Migrating storage.");
       // This must run while _certificateProvider.CaCertificate still holds the old CA. Both this
-      // call and the prefix on the next line read the old value, and line 300 overwrites it.
+      // call and the prefix on the next line read the old value, and the assignment below overwrites it.
       this.MigrateProfilesCaFingerprints(nextCaCertificate);
       string currentOnBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(this._certificateProvider.CaCertificate);
       string nextOnBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(nextCaCertificate);
