@@ -395,7 +395,7 @@ public class ProxyVpnDevice : IVpnDevice
         public void Logout(bool undeploy = true)
         {
             Log.Info($"Logout undeploy={undeploy}");
-            if (undeploy == true && _vpnDeployment != null)
+            if (undeploy && _vpnDeployment != null)
             {
                 var deployment = _vpnDeployment;
                 // Stopping the connect loops comes first so no site thread reconnects while sites
