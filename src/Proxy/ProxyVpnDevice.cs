@@ -556,7 +556,7 @@ public class ProxyVpnDevice : IVpnDevice
             bool bHasSearchDomains = false;
             bool bHasDNSServerConfigInForSearchDomain = false;
 
-            List<string> defaultDNSDomains = new List<string>();
+            List<string> defaultDNSServers = new List<string>();
             List<string> unqualifedNameResolutionDomains = new List<string>();
 
             foreach (string strDNSServer in _vpnDeployment.DnsServers ?? new List<string>())
@@ -568,7 +568,7 @@ public class ProxyVpnDevice : IVpnDevice
                     if (_ip4 != null)
                     {
                         SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, strDNSServer);
-                        defaultDNSDomains.Add(strDNSServer);
+                        defaultDNSServers.Add(strDNSServer);
                         Log.Info("Default DNS Server: " + strDNSServer);
                     }
                 }
@@ -629,7 +629,7 @@ public class ProxyVpnDevice : IVpnDevice
                         Log.Info("Found special DNS domain .default");
                         Log.Info("Default DNS Server: " + strRewriteServer);
                         SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, strRewriteServer);
-                        defaultDNSDomains.Add(strRewriteServer);
+                        defaultDNSServers.Add(strRewriteServer);
                     }
                     else if ((strDomainName == "nxdomain") && (strRewriteServer != string.Empty))
                     {
@@ -653,16 +653,16 @@ public class ProxyVpnDevice : IVpnDevice
             }
             // With search domains but no default server, the link-local fallback is used so other
             // names still have a resolver.
-            if((defaultDNSDomains.Count == 0) & bHasSearchDomains)
+            if((defaultDNSServers.Count == 0) & bHasSearchDomains)
             {
                 if (_ip4 != null)
                 {  
                     Log.Info("No default DNS Server configured. Using fallback DNS Server: " + _dnsPolicyFallbackServer);
                     SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, _dnsPolicyFallbackServer);
-                    defaultDNSDomains.Add(_dnsPolicyFallbackServer);
+                    defaultDNSServers.Add(_dnsPolicyFallbackServer);
                 }
             }
-            string strDefaultDnsServers = string.Join(",", defaultDNSDomains);
+            string strDefaultDnsServers = string.Join(",", defaultDNSServers);
             string strUnqualifiedNameResolutionDomains = string.Join(",", unqualifedNameResolutionDomains);
             // The rewriter is only set up when some search domain carried its own server.
             if (bHasDNSServerConfigInForSearchDomain)
