@@ -602,11 +602,11 @@ public class ProxyVpnDevice : IVpnDevice
                     { // ipv6 server in domain setting
                         // For IPv6 the address has no dots, so the first dot after the prefix ends
                         // it: "dns.server.fd00::1.corp" gives server "fd00::1" and domain "corp".
-                        var ipv6colonPos = strDomain.IndexOf('.', prefixLen);
-                        if (ipv6colonPos != -1)
+                        var ipv6DotPos = strDomain.IndexOf('.', prefixLen);
+                        if (ipv6DotPos != -1)
                         {
-                            strDomainName = strDomain.Substring(ipv6colonPos + 1);
-                            strRewriteServer = strDomain.Substring(prefixLen, ipv6colonPos - prefixLen);
+                            strDomainName = strDomain.Substring(ipv6DotPos + 1);
+                            strRewriteServer = strDomain.Substring(prefixLen, ipv6DotPos - prefixLen);
 
                             unqualifedNameResolutionDomains.Add(strDomain);
                         }
