@@ -588,13 +588,13 @@ public class ProxyVpnDevice : IVpnDevice
 
                     if (strDomain.IndexOf(":", prefixLen) == -1)
                     { // ipv4 server in domain setting
-                        int pos = 0;
-                        int pos1 = prefixLen;
-                        while (pos < 4 && (pos1 = strDomain.IndexOf('.', pos1 + 1)) != -1)
-                            pos++;
+                        int dotCount = 0;
+                        int dotPos = prefixLen;
+                        while (dotCount < 4 && (dotPos = strDomain.IndexOf('.', dotPos + 1)) != -1)
+                            dotCount++;
 
-                        strDomainName = strDomain.Substring(pos1 + 1);
-                        strRewriteServer = strDomain.Substring(prefixLen, pos1 - prefixLen);
+                        strDomainName = strDomain.Substring(dotPos + 1);
+                        strRewriteServer = strDomain.Substring(prefixLen, dotPos - prefixLen);
 
                         unqualifedNameResolutionDomains.Add(strDomain);
                     }
