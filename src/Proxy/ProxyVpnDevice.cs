@@ -748,11 +748,11 @@ public class ProxyVpnDevice : IVpnDevice
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
                     // Neither handle is freed here, so the site and device stay reachable while
                     // the native gateway may call back with them.
-                    var siteGCHandler = GCHandle.Alloc(site);
+                    var siteGCHandle = GCHandle.Alloc(site);
                     var gch = GCHandle.Alloc(this);
 
                     site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr, site.Name ?? "", site.Ip4 ?? "", site.Ip6 ?? "", site.Tunnel,
-                        vpnCtrlCallback, GCHandle.ToIntPtr(siteGCHandler), vpnCloseCallback, GCHandle.ToIntPtr(gch));
+                        vpnCtrlCallback, GCHandle.ToIntPtr(siteGCHandle), vpnCloseCallback, GCHandle.ToIntPtr(gch));
                     Log.Info("Site '" + site.Name + "' registered in SdpProxy");
                     lock (_vpnProxySites)
                     {
