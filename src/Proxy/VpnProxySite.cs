@@ -794,7 +794,7 @@ namespace Shared.Proxy
 
                     packet[2] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     packet[3] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) % 256);
-                    packet[4] = (byte)VpnSubTypeJsonRpc;
+                    packet[4] = VpnSubTypeJsonRpc;
                     packet[5] = vpnpacket[CTRL_MSG_HDR_SIZE];
 
                     int remain = len - pos - chunk;
