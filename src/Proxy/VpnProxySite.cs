@@ -195,7 +195,7 @@ namespace Shared.Proxy
 
         private VpnGateway PickGateway()
         {
-            var worstApps = Gateways.Min(gw => gw.AppsUnhealthy);
+            var fewestUnhealthyApps = Gateways.Min(gw => gw.AppsUnhealthy);
             int totalWeight = 0;
 
             foreach (var gw in Gateways)
@@ -203,7 +203,7 @@ namespace Shared.Proxy
                 if (DateTime.Now.Subtract(gw.DeadAt).TotalSeconds < 30)
                     continue;
 
-                if (gw.AppsUnhealthy > worstApps)
+                if (gw.AppsUnhealthy > fewestUnhealthyApps)
                     continue;
 
                 totalWeight += gw.Weight;
@@ -220,7 +220,7 @@ namespace Shared.Proxy
                     if (DateTime.Now.Subtract(gw.DeadAt).TotalSeconds < 30)
                         continue;
 
-                    if (gw.AppsUnhealthy > worstApps)
+                    if (gw.AppsUnhealthy > fewestUnhealthyApps)
                         continue;
 
                     totalWeight += gw.Weight;
@@ -234,7 +234,7 @@ namespace Shared.Proxy
                 if (gw.DeadAt == DateTime.MinValue)
                     return gw;
 
-            if (worstApps == 0)
+            if (fewestUnhealthyApps == 0)
                 return Gateways.Aggregate((VpnGateway)null, (best, next) => best != null && best.DeadAt <= next.DeadAt ? best : next, best => best);
 
             return Gateways.Aggregate((VpnGateway)null, (best, next) => best != null && best.AppsUnhealthy <= next.AppsUnhealthy ? best : next, best => best);
