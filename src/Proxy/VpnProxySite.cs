@@ -580,10 +580,10 @@ namespace Shared.Proxy
                             break;
                         }
 
-                        uint filelen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
+                        uint remainingLen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
                         uint fraglen = (uint)(datalen - CTRL_FRAGMENT_HDR_SIZE);
 
-                        if ((long)filelen + fraglen > int.MaxValue - CTRL_MSG_HDR_SIZE - 1)
+                        if ((long)remainingLen + fraglen > int.MaxValue - CTRL_MSG_HDR_SIZE - 1)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Invalid fragment length"));
                             fragmentPacketPos = 0;
@@ -595,12 +595,12 @@ namespace Shared.Proxy
                         {
                             fragmentSubtype = packet[CTRL_MSG_HDR_SIZE];
                             fragmentCompression = packet[CTRL_MSG_HDR_SIZE + 1];
-                            fragmentTotalLength = filelen + fraglen;
+                            fragmentTotalLength = remainingLen + fraglen;
                             fragmentPacket = new byte[CTRL_MSG_HDR_SIZE + 1 + fraglen];
                         }
                         else if (packet[CTRL_MSG_HDR_SIZE] != fragmentSubtype ||
                             packet[CTRL_MSG_HDR_SIZE + 1] != fragmentCompression ||
-                            fragmentTotalLength - fragmentPacketPos != filelen + fraglen)
+                            fragmentTotalLength - fragmentPacketPos != remainingLen + fraglen)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Out of order fragment"));
                             fragmentPacketPos = 0;
