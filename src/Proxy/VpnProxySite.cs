@@ -615,7 +615,7 @@ namespace Shared.Proxy
                             Array.Resize(ref fragmentPacket, (int)Math.Min(grown, CTRL_MSG_HDR_SIZE + 1 + (long)fragmentTotalLength));
                         }
 
-                        Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, fragmentPacket, CTRL_MSG_HDR_SIZE + 1 + fragmentPacketPos, fraglen);
+                        Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fragmentPacket, CTRL_MSG_HDR_SIZE + 1 + fragmentPacketPos, fraglen);
                         fragmentPacketPos += fraglen;
 
                         if (fragmentPacketPos == fragmentTotalLength)
