@@ -395,7 +395,7 @@ public class ProxyVpnDevice : IVpnDevice
         public void Logout(bool undeploy = true)
         {
             Log.Info($"Logout undeploy={undeploy}");
-            if (undeploy == true && _vpnDeployment != null)
+            if (undeploy && _vpnDeployment != null)
             {
                 var deployment = _vpnDeployment;
                 // Stopping the connect loops comes first so no site thread reconnects while sites
@@ -556,7 +556,7 @@ public class ProxyVpnDevice : IVpnDevice
             bool bHasSearchDomains = false;
             bool bHasDNSServerConfigInForSearchDomain = false;
 
-            List<string> defaultDNSDomains = new List<string>();
+            List<string> defaultDNSServers = new List<string>();
             List<string> unqualifedNameResolutionDomains = new List<string>();
 
             foreach (string strDNSServer in _vpnDeployment.DnsServers ?? new List<string>())
@@ -568,7 +568,7 @@ public class ProxyVpnDevice : IVpnDevice
                     if (_ip4 != null)
                     {
                         SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, strDNSServer);
-                        defaultDNSDomains.Add(strDNSServer);
+                        defaultDNSServers.Add(strDNSServer);
                         Log.Info("Default DNS Server: " + strDNSServer);
                     }
                 }
@@ -588,13 +588,13 @@ public class ProxyVpnDevice : IVpnDevice
 
                     if (strDomain.IndexOf(":", prefixLen) == -1)
                     { // ipv4 server in domain setting
-                        int pos = 0;
-                        int pos1 = prefixLen;
-                        while (pos < 4 && (pos1 = strDomain.IndexOf('.', pos1 + 1)) != -1)
-                            pos++;
+                        int dotCount = 0;
+                        int dotPos = prefixLen;
+                        while (dotCount < 4 && (dotPos = strDomain.IndexOf('.', dotPos + 1)) != -1)
+                            dotCount++;
 
-                        strDomainName = strDomain.Substring(pos1 + 1);
-                        strRewriteServer = strDomain.Substring(prefixLen, pos1 - prefixLen);
+                        strDomainName = strDomain.Substring(dotPos + 1);
+                        strRewriteServer = strDomain.Substring(prefixLen, dotPos - prefixLen);
 
                         unqualifedNameResolutionDomains.Add(strDomain);
                     }
@@ -602,11 +602,11 @@ public class ProxyVpnDevice : IVpnDevice
                     { // ipv6 server in domain setting
                         // For IPv6 the address has no dots, so the first dot after the prefix ends
                         // it: "dns.server.fd00::1.corp" gives server "fd00::1" and domain "corp".
-                        var ipv6colonPos = strDomain.IndexOf('.', prefixLen);
-                        if (ipv6colonPos != -1)
+                        var ipv6DotPos = strDomain.IndexOf('.', prefixLen);
+                        if (ipv6DotPos != -1)
                         {
-                            strDomainName = strDomain.Substring(ipv6colonPos + 1);
-                            strRewriteServer = strDomain.Substring(prefixLen, ipv6colonPos - prefixLen);
+                            strDomainName = strDomain.Substring(ipv6DotPos + 1);
+                            strRewriteServer = strDomain.Substring(prefixLen, ipv6DotPos - prefixLen);
 
                             unqualifedNameResolutionDomains.Add(strDomain);
                         }
@@ -629,7 +629,7 @@ public class ProxyVpnDevice : IVpnDevice
                         Log.Info("Found special DNS domain .default");
                         Log.Info("Default DNS Server: " + strRewriteServer);
                         SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, strRewriteServer);
-                        defaultDNSDomains.Add(strRewriteServer);
+                        defaultDNSServers.Add(strRewriteServer);
                     }
                     else if ((strDomainName == "nxdomain") && (strRewriteServer != string.Empty))
                     {
@@ -653,16 +653,16 @@ public class ProxyVpnDevice : IVpnDevice
             }
             // With search domains but no default server, the link-local fallback is used so other
             // names still have a resolver.
-            if((defaultDNSDomains.Count == 0) & bHasSearchDomains)
+            if((defaultDNSServers.Count == 0) & bHasSearchDomains)
             {
                 if (_ip4 != null)
                 {  
                     Log.Info("No default DNS Server configured. Using fallback DNS Server: " + _dnsPolicyFallbackServer);
                     SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, _dnsPolicyFallbackServer);
-                    defaultDNSDomains.Add(_dnsPolicyFallbackServer);
+                    defaultDNSServers.Add(_dnsPolicyFallbackServer);
                 }
             }
-            string strDefaultDnsServers = string.Join(",", defaultDNSDomains);
+            string strDefaultDnsServers = string.Join(",", defaultDNSServers);
             string strUnqualifiedNameResolutionDomains = string.Join(",", unqualifedNameResolutionDomains);
             // The rewriter is only set up when some search domain carried its own server.
             if (bHasDNSServerConfigInForSearchDomain)
@@ -748,11 +748,11 @@ public class ProxyVpnDevice : IVpnDevice
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
                     // Neither handle is freed here, so the site and device stay reachable while
                     // the native gateway may call back with them.
-                    var siteGCHandler = GCHandle.Alloc(site);
+                    var siteGCHandle = GCHandle.Alloc(site);
                     var gch = GCHandle.Alloc(this);
 
                     site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr, site.Name ?? "", site.Ip4 ?? "", site.Ip6 ?? "", site.Tunnel,
-                        vpnCtrlCallback, GCHandle.ToIntPtr(siteGCHandler), vpnCloseCallback, GCHandle.ToIntPtr(gch));
+                        vpnCtrlCallback, GCHandle.ToIntPtr(siteGCHandle), vpnCloseCallback, GCHandle.ToIntPtr(gch));
                     Log.Info("Site '" + site.Name + "' registered in SdpProxy");
                     lock (_vpnProxySites)
                     {
@@ -840,44 +840,44 @@ public class ProxyVpnDevice : IVpnDevice
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
                 // The route must be "address/prefix"; a string without a slash leaves split[1] out
                 // of range and throws.
-                var split = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var split = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, split[0], split[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var split = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var split = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, split[0], split[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var split = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var split = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, split[0], split[1], siteId);
             }
         }
 
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var split = routeIp4.Split('/');
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                var split = route.Split('/');
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, split[0], split[1], siteId);
             }
         }

@@ -195,7 +195,7 @@ namespace Shared.Proxy
 
         private VpnGateway PickGateway()
         {
-            var worstApps = Gateways.Min(gw => gw.AppsUnhealthy);
+            var fewestUnhealthyApps = Gateways.Min(gw => gw.AppsUnhealthy);
             int totalWeight = 0;
 
             foreach (var gw in Gateways)
@@ -203,7 +203,7 @@ namespace Shared.Proxy
                 if (DateTime.Now.Subtract(gw.DeadAt).TotalSeconds < 30)
                     continue;
 
-                if (gw.AppsUnhealthy > worstApps)
+                if (gw.AppsUnhealthy > fewestUnhealthyApps)
                     continue;
 
                 totalWeight += gw.Weight;
@@ -220,7 +220,7 @@ namespace Shared.Proxy
                     if (DateTime.Now.Subtract(gw.DeadAt).TotalSeconds < 30)
                         continue;
 
-                    if (gw.AppsUnhealthy > worstApps)
+                    if (gw.AppsUnhealthy > fewestUnhealthyApps)
                         continue;
 
                     totalWeight += gw.Weight;
@@ -234,7 +234,7 @@ namespace Shared.Proxy
                 if (gw.DeadAt == DateTime.MinValue)
                     return gw;
 
-            if (worstApps == 0)
+            if (fewestUnhealthyApps == 0)
                 return Gateways.Aggregate((VpnGateway)null, (best, next) => best != null && best.DeadAt <= next.DeadAt ? best : next, best => best);
 
             return Gateways.Aggregate((VpnGateway)null, (best, next) => best != null && best.AppsUnhealthy <= next.AppsUnhealthy ? best : next, best => best);
@@ -580,10 +580,10 @@ namespace Shared.Proxy
                             break;
                         }
 
-                        uint filelen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
+                        uint remainingLen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
                         uint fraglen = (uint)(datalen - CTRL_FRAGMENT_HDR_SIZE);
 
-                        if ((long)filelen + fraglen > int.MaxValue - CTRL_MSG_HDR_SIZE - 1)
+                        if ((long)remainingLen + fraglen > int.MaxValue - CTRL_MSG_HDR_SIZE - 1)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Invalid fragment length"));
                             fragmentPacketPos = 0;
@@ -595,12 +595,12 @@ namespace Shared.Proxy
                         {
                             fragmentSubtype = packet[CTRL_MSG_HDR_SIZE];
                             fragmentCompression = packet[CTRL_MSG_HDR_SIZE + 1];
-                            fragmentTotalLength = filelen + fraglen;
+                            fragmentTotalLength = remainingLen + fraglen;
                             fragmentPacket = new byte[CTRL_MSG_HDR_SIZE + 1 + fraglen];
                         }
                         else if (packet[CTRL_MSG_HDR_SIZE] != fragmentSubtype ||
                             packet[CTRL_MSG_HDR_SIZE + 1] != fragmentCompression ||
-                            fragmentTotalLength - fragmentPacketPos != filelen + fraglen)
+                            fragmentTotalLength - fragmentPacketPos != remainingLen + fraglen)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Out of order fragment"));
                             fragmentPacketPos = 0;
@@ -615,7 +615,7 @@ namespace Shared.Proxy
                             Array.Resize(ref fragmentPacket, (int)Math.Min(grown, CTRL_MSG_HDR_SIZE + 1 + (long)fragmentTotalLength));
                         }
 
-                        Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, fragmentPacket, CTRL_MSG_HDR_SIZE + 1 + fragmentPacketPos, fraglen);
+                        Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fragmentPacket, CTRL_MSG_HDR_SIZE + 1 + fragmentPacketPos, fraglen);
                         fragmentPacketPos += fraglen;
 
                         if (fragmentPacketPos == fragmentTotalLength)
@@ -689,8 +689,7 @@ namespace Shared.Proxy
 
         private uint GetUInt32(byte[] x, int pos)
         {
-            uint ret = (((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | x[pos + 3]);
-            return ret;
+            return (((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | x[pos + 3]);
         }
 
         private void UpdateDynamicRoutes(List<string> routes, bool excluded)
@@ -794,7 +793,7 @@ namespace Shared.Proxy
 
                     packet[2] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     packet[3] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) % 256);
-                    packet[4] = (byte)VpnSubTypeJsonRpc;
+                    packet[4] = VpnSubTypeJsonRpc;
                     packet[5] = vpnpacket[CTRL_MSG_HDR_SIZE];
 
                     int remain = len - pos - chunk;
