@@ -90,7 +90,7 @@ public class StatusProvider : IActionCenterConsumer
     public bool IsProfileGroup => CurrentSessionLogic.Profile.Grouping is not null;
     public SessionDetailsHandler SessionDetailsHandler => CurrentSessionLogic?.SessionDetailsHandler ?? _sessionDetailsHandlerDefault;
     /// <summary>
-    /// With no session the status falls back to the enum value 0.
+    /// With no session the status falls back to Idle.
     /// </summary>
     public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? ConnectionStatus.Idle;
     public bool Suspended => CurrentSessionLogic?.IsSuspended ?? false;
